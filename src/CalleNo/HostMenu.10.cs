@@ -12,10 +12,10 @@ using TMPro;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
+using CalleNo.Util;
 
 namespace CalleNo
 {
-    [BepInPlugin("bravinex.repo.jaldezo", "JaldeZo by Bravinex", "1.4.0")]
     public sealed partial class HostMenu : BaseUnityPlugin
     {
         private void SaveModerator(string steamId, Rights rights)
@@ -790,7 +790,7 @@ namespace CalleNo
                     finalizer: new HarmonyMethod(GetType(), nameof(RestoreShotDrain)));
                 patches.Patch(
                     AccessTools.Method(typeof(ItemGunRevolver), "TriggerPull"),
-                    postfix: new HarmonyMethod(GetType(), nameof(PreserveRevolverRound)));
+                    transpiler: new HarmonyMethod(GetType(), nameof(PreserveRevolverRound)));
                 // Any patch failure makes infinite ammo unsupported.
                 return true;
             }

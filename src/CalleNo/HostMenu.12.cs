@@ -10,6 +10,7 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.AI;
 using System.Collections;
+using CalleNo.Util;
 namespace CalleNo
 {
     public sealed partial class HostMenu:BaseUnityPlugin

@@ -45,10 +45,9 @@ public sealed partial class HostMenu : BaseUnityPlugin
     string status = "Ready.";
     readonly HashSet<int> admittedActors = new();
     readonly Dictionary<int, Join> joins = new();
-    readonly List<(PhotonView view, string method, object[] args)> moduleLayout = new();
+    readonly List<(PhotonView View, string Method, object[] Arguments)> moduleLayout = new();
     readonly Dictionary<string, string> edits = new(StringComparer.Ordinal);
     string search = "";
-    ExtractionPoint[] stationList = Array.Empty<ExtractionPoint>();
     int monsterQuantity = 1, spawnMoney = 1000;
     readonly Dictionary<int, Rights> grants = new();
 

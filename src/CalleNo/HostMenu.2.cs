@@ -11,6 +11,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using System.Runtime.CompilerServices;
+using CalleNo.Util;
 
 namespace CalleNo;
 

@@ -9,10 +9,8 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using ExitGames.Client.Photon;
-using Unity.Profiling;
 using ExtraInventorySlots;
 using ExtraInventorySlots.Configuration;
-using ExtraInventorySlots.Inventory.Control;
 using ExtraInventorySlots.Ownership;
 using ExtraInventorySlots.Slots;
 using HarmonyLib;
@@ -22,7 +20,6 @@ using REPOFidelity;
 using REPOFidelity.Patches;
 using Steamworks;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
@@ -234,6 +231,8 @@ namespace CalleNo
             if (!fidelitySupported) return;
             REPOFidelity.Settings.UpdateCpuGate();
             SceneOptimizer.TickDeferredApply();
+            UltrawideResolutionWatcher.Tick(); UltrawideCompareResolution.TickEnforcement(); GameCameraAspectGuard.Tick();
+            OverlayCameraWiden.Tick(); UltrawideMenuTweaks.Tick(); REPOFidelity.Upscalers.NeuralPass.Tick();
             Overlay.UpdateLines();
         }
 

@@ -17,6 +17,7 @@ using Steamworks.Data;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using CalleNo.Util;
 
 namespace CalleNo;
 
@@ -638,7 +639,7 @@ public sealed partial class HostMenu : BaseUnityPlugin
             moduleLayout.Clear();
         }
         var entry = (module.photonView, method, ports);
-        int index = moduleLayout.FindIndex(item => item.view == module.photonView);
+        int index = moduleLayout.FindIndex(item => item.View == module.photonView);
         if (index < 0) moduleLayout.Add(entry); else moduleLayout[index] = entry;
     }
 

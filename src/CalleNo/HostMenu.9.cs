@@ -16,7 +16,6 @@ using UnityEngine.UI;
 using TMPro;
 using Steamworks;
 using ExitGames.Client.Photon;
-using REPOPaint;
 using CalleNo.Util;
 
 namespace CalleNo
@@ -132,7 +131,7 @@ namespace CalleNo
             if (SemiFunc.RunIsLevel())
             {
                 if (Button("Open next extraction")) Queue(OpenExtraction, true);
-                if (Button("Confirm current extraction")) Queue(() => FinishExtraction(), true);
+                if (Button("Confirm current extraction")) Queue(() => FinishExtraction(false), true);
                 if (Button("Complete extraction without quota")) Confirm("Complete this extraction without meeting the quota?", () => Queue(() => FinishExtraction(true), true));
             }
         }

@@ -165,8 +165,6 @@ namespace CalleNo
         int selectedActor;
         int spawnPage;
         Vector2 guestScroll;
-        RoundDirector stationListRound;
-        float nextStationScan;
         int upgradesFor;
         const string TeamProtocol = "noxara.team.1";
         const byte TeamEvent = 176;
@@ -226,7 +224,6 @@ namespace CalleNo
         float cosmeticScanAt;
         float nextEnemySpawn;
         bool enemySpawnInProgress;
-        Font terminalFont;
         GUIStyle sectionTitle;
         GUIStyle hudTitle;
         GUIStyle railButton;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using REPOFidelity.Settings;
 
 #pragma warning disable IDE0060
 
@@ -36,8 +35,8 @@ namespace REPOFidelity.Patches {
         /// original when the mod or the CPU patches are off.
         /// </summary>
         static bool Prefix(Enemy enemy, ref Vector3 __result) {
-            if (!Settings.Settings.ModEnabled)     return true;
-            if (!Settings.Settings.CpuPatchesActive) return true;
+            if (!Settings.ModEnabled)     return true;
+            if (!Settings.CpuPatchesActive) return true;
             long t0 = FrameTimeMeter.Begin();
 
             int id = enemy.GetInstanceID();
@@ -99,8 +98,8 @@ namespace REPOFidelity.Patches {
         internal static void ClearRbCache() => _rbCache.Clear();
 
         static bool Prefix(PhysGrabObject __instance) {
-            if (!Settings.Settings.ModEnabled)       return true;
-            if (!Settings.Settings.CpuPatchesActive)  return true;
+            if (!Settings.ModEnabled)       return true;
+            if (!Settings.CpuPatchesActive)  return true;
             // Non-grabbed objects: skip the frame while the rigidbody sleeps
             if (!__instance.grabbed) {
                 // A missing Rigidbody is stored as null, so GetComponent runs once per object.
@@ -137,8 +136,8 @@ namespace REPOFidelity.Patches {
     static class LightManagerBatchPatch {
         // Prefix fully re-implements the method with the improved loop code.
         static bool Prefix(LightManager __instance) {
-            if (!Settings.Settings.ModEnabled) return true;
-            if (!Settings.Settings.CpuPatchesActive)  return true;
+            if (!Settings.ModEnabled) return true;
+            if (!Settings.CpuPatchesActive)  return true;
             long t0 = FrameTimeMeter.Begin();
 
             // The original body is skipped, so the last check position has to be stored here.
@@ -191,7 +190,7 @@ namespace REPOFidelity.Patches {
         static Camera _cam;
 
         internal static bool ShouldSkip(Transform t) {
-            if (!Settings.Settings.CpuPatchesActive) return false;
+            if (!Settings.CpuPatchesActive) return false;
             // The parent search runs once per transform. Its result, true or false, is kept until
             // ClearAvatarCache.
             if (!_isWorldAvatar.TryGetValue(t, out bool isAv)) {
@@ -201,7 +200,7 @@ namespace REPOFidelity.Patches {
             if (!isAv) return false;
 
             // Only skip player avatars beyond the fog distance (1.1x safety margin)
-            float distEnd = Settings.Settings.ResolvedEffectiveFogEnd;
+            float distEnd = Settings.ResolvedEffectiveFogEnd;
             // A fog end of zero or less gives no cull distance, so nothing is skipped.
             if (distEnd <= 0f) return false; // no fog → no cull
 

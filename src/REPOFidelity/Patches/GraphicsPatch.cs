@@ -1,5 +1,4 @@
 using HarmonyLib;
-using REPOFidelity.Settings;
 using UnityEngine;
 namespace REPOFidelity.Patches {
     [HarmonyPatch(typeof(ExtractionPoint))]
@@ -7,7 +6,7 @@ namespace REPOFidelity.Patches {
         [HarmonyPrefix]
         [HarmonyPatch("Start")]
         public static void PrefixStart(ExtractionPoint __instance) {
-            if (!Settings.Settings.ExtractionPointFlicker)
+            if (!Settings.ExtractionPointFlicker)
                 return;
             bool noScreen = __instance.haulGoalScreen?.transform == null;
             // Moves the screen 0.002 units along local -z. This runs once per extraction point in
@@ -23,7 +22,7 @@ namespace REPOFidelity.Patches {
         /// only when not grabbing and while the player is neither disabled nor dead.
         /// </summary>
         private static void Prefix(PhysGrabber __instance, bool _grab) {
-            if (!Settings.Settings.ModEnabled)
+            if (!Settings.ModEnabled)
                 return;
             bool grabbing = _grab;
             if (!grabbing) {
@@ -125,7 +124,7 @@ namespace REPOFidelity.Patches {
     [HarmonyPatch(typeof(PhysGrabber), "ForceGrabPhysObject")]
     internal static class ForceGrabPatch {
         private static bool Prefix(PhysGrabber __instance, PhysGrabObject _physObject) {
-            if (!Settings.Settings.ModEnabled)
+            if (!Settings.ModEnabled)
                 return true;
             if (__instance.playerCamera == null || _physObject == null)
                 return true;
@@ -164,24 +163,24 @@ namespace REPOFidelity.Patches {
         [HarmonyPrefix]
         [HarmonyPatch("UpdateRenderSize")]
         public static bool PrefixUpdateRenderSize() {
-            if (!Settings.Settings.ModEnabled)
+            if (!Settings.ModEnabled)
                 return true;
             // The original render-size update runs only with VR compatibility or pixelation
             // enabled.
-            return VRCompat.Active || Settings.Settings.Pixelation;
+            return VRCompat.Active || Settings.Pixelation;
         }
     }
     [HarmonyPatch(typeof(ParticlePrefabExplosion), "Start")]
     internal static class ExplosionShadowPatch {
         private static void Postfix(ParticlePrefabExplosion __instance) {
-            if (Settings.Settings.ShouldOptimize(Settings.Settings.PerfOpt.ExplosionShadows))
+            if (Settings.ShouldOptimize(Settings.PerfOpt.ExplosionShadows))
                 SceneOptimizer.CullExplosionLightShadow(__instance.light);
         }
     }
     [HarmonyPatch(typeof(ItemLight), "Start")]
     internal static class ItemLightShadowPatch {
         private static void Postfix(ItemLight __instance) {
-            if (Settings.Settings.ShouldOptimize(Settings.Settings.PerfOpt.ItemLightShadows))
+            if (Settings.ShouldOptimize(Settings.PerfOpt.ItemLightShadows))
                 SceneOptimizer.CullItemLightShadow(__instance.itemLight);
         }
     }
@@ -190,9 +189,9 @@ namespace REPOFidelity.Patches {
         private static void Postfix() {
             // Runs every LateUpdate while spectating. It only lowers the shadow distance to the
             // resolved cap and never raises it.
-            bool tooFar = QualitySettings.shadowDistance > Settings.Settings.ResolvedShadowDistance;
+            bool tooFar = QualitySettings.shadowDistance > Settings.ResolvedShadowDistance;
             if (tooFar)
-                QualitySettings.shadowDistance = Settings.Settings.ResolvedShadowDistance;
+                QualitySettings.shadowDistance = Settings.ResolvedShadowDistance;
         }
     }
 }

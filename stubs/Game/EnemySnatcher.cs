@@ -1,0 +1,62 @@
+// Stand-in for the game's EnemySnatcher (the "pony"): an enemy that locks onto one player and attacks it with kicks, punches and a zap.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public partial class EnemySnatcher : MonoBehaviour
+{
+    public Enemy enemy;
+    /// <summary>The player being hunted.</summary>
+    private PlayerAvatar playerTarget;
+    public int backKickDamage = 20;
+    public int frontPunchDamage = 30;
+    /// <summary>The last player a hit was applied to (host-facing record).</summary>
+    public PlayerAvatar lastHitPlayer;
+    public int hitsApplied;
+
+    public PlayerAvatar PlayerTarget => playerTarget;
+
+    void Awake()
+    {
+        if (!enemy) enemy = GetComponentInParent<Enemy>();
+    }
+
+    /// <summary>Makes <paramref name="_player"/> the hunted player.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetPlayerTarget(PlayerAvatar _player)
+    {
+        if (!_player || _player.deadSet || _player.isDisabled) return;
+        playerTarget = _player;
+        if (enemy) enemy.SetChaseTarget(_player);
+    }
+
+    /// <summary>True when the hunted player is gone, dead or disabled (the hunt is then over).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool PlayerTargetLost()
+    {
+        bool lost = !playerTarget || playerTarget.deadSet || playerTarget.isDisabled;
+        if (lost) playerTarget = null;
+        return lost;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void BackKickHitApply(PlayerAvatar _player) => Hit(_player, backKickDamage);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void FrontPunchHitApply(PlayerAvatar _player) => Hit(_player, frontPunchDamage);
+
+    /// <summary>The zap kills the player outright.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DeathZapPlayerApply(PlayerAvatar _player)
+    {
+        if (!_player || !_player.playerHealth) return;
+        Hit(_player, Mathf.Max(1, _player.playerHealth.health));
+    }
+
+    void Hit(PlayerAvatar player, int damage)
+    {
+        if (!player || player.deadSet || !player.playerHealth) return;
+        lastHitPlayer = player;
+        hitsApplied++;
+        player.playerHealth.HurtOther(damage, transform.position, false);
+    }
+}

@@ -1,0 +1,25 @@
+// Stand-in for the game: InputKey, the game's named player actions that the input manager maps to keys.
+public enum InputKey
+{
+    Jump,
+    Forward,
+    Back,
+    Left,
+    Right,
+    Sprint,
+    Crouch,
+    Tumble,
+    Interact,
+    Grab,
+    Rotate,
+    Push,
+    Pull,
+    Map,
+    Inventory1,
+    Inventory2,
+    Inventory3,
+    Chat,
+    Menu,
+    Confirm,
+    BackEscape,
+}

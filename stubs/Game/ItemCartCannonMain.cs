@@ -1,0 +1,28 @@
+// Stand-in for the game: ItemCartCannonMain, the cart cannon, which fires whole battery bars as shots.
+using UnityEngine;
+
+public partial class ItemCartCannonMain : MonoBehaviour
+{
+    public ItemBattery itemBattery;
+    public int shotsFired;
+
+    void Awake() => FindParts();
+
+    void Start() => FindParts();
+
+    /// <summary>Looks up the parts the host did not set (again at Start, once every component is added).</summary>
+    void FindParts()
+    {
+        if (!itemBattery) itemBattery = GetComponent<ItemBattery>();
+        if (itemBattery) itemBattery.usesFullBars = true;
+    }
+
+    /// <summary>Fires one shot if a bar is left, paying one bar.</summary>
+    public bool Shoot()
+    {
+        if (itemBattery && itemBattery.batteryLife <= 0f) return false;
+        shotsFired++;
+        if (itemBattery && SemiFunc.IsMasterClientOrSingleplayer()) itemBattery.RemoveFullBar(1);
+        return true;
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in for the game: ItemState, the state numbers an equippable item sends over the network (see ItemEquippable.ItemState).
+public enum ItemState
+{
+    Idle = 0,
+    Equipping = 1,
+    Held = 2,
+    Unequipping = 3,
+}

@@ -1,0 +1,27 @@
+// Stand-in for the game: MenuPage, one page of the game's menus; an open page shows the menu cursor.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public partial class MenuPage : MonoBehaviour
+{
+    public string menuHeaderName = "";
+    public bool pageActive;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Start()
+    {
+        pageActive = true;
+    }
+
+    void Update()
+    {
+        if (pageActive && MenuCursor.instance) MenuCursor.instance.Show();
+    }
+
+    /// <summary>Closes the page.</summary>
+    public void PageStateSet(bool active)
+    {
+        pageActive = active;
+        if (!active) gameObject.SetActive(false);
+    }
+}

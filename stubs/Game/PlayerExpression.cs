@@ -1,0 +1,29 @@
+// Stand-in for the game's PlayerExpression: a player model's facial expression, which fades back to neutral.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public partial class PlayerExpression : MonoBehaviour
+{
+    /// <summary>The expression shown (0 is neutral).</summary>
+    public int expression;
+    /// <summary>Seconds until the face returns to neutral.</summary>
+    public float expressionTimer;
+    /// <summary>How many frames the expression was animated.</summary>
+    public int animatedFrames;
+
+    /// <summary>Shows an expression for a while.</summary>
+    public void SetExpression(int value, float time)
+    {
+        expression = value;
+        expressionTimer = Mathf.Max(0f, time);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Update()
+    {
+        animatedFrames++;
+        if (expressionTimer <= 0f) return;
+        expressionTimer -= Time.deltaTime;
+        if (expressionTimer <= 0f) { expressionTimer = 0f; expression = 0; }
+    }
+}

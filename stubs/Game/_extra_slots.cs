@@ -1,0 +1,27 @@
+// Stand-in for the game: what a battery display (BatteryVisualLogic) of an inventory slot shows, used by the extra slots.
+using UnityEngine;
+
+public partial class BatteryVisualLogic
+{
+    /// <summary>The battery whose charge the display shows; null while it shows none.</summary>
+    public ItemBattery itemBattery;
+    /// <summary>Bars lit, as last drawn (the battery's whole bars).</summary>
+    public int barsShown;
+    /// <summary>Bars of a full battery, as last drawn.</summary>
+    public int barsTotal;
+
+    /// <summary>Draws the bars of <see cref="itemBattery"/>'s charge now; with no battery every bar is off.</summary>
+    public void BatteryBarsUpdate()
+    {
+        if (itemBattery)
+        {
+            barsTotal = Mathf.Max(0, itemBattery.batteryBars);
+            barsShown = Mathf.Clamp(itemBattery.batteryLifeInt, 0, barsTotal);
+        }
+        else
+        {
+            barsShown = 0;
+            barsTotal = 0;
+        }
+    }
+}

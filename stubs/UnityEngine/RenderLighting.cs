@@ -1,0 +1,67 @@
+// Stand-in for the Unity engine: Light, QualitySettings, RenderSettings (fog) and SystemInfo (the host machine; the stand-in graphics device).
+using System;
+using System.Runtime.InteropServices;
+
+namespace UnityEngine
+{
+    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
+    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21, Metal = 16 }
+
+    public class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public LightShadows shadows { get; set; } = LightShadows.None;
+    }
+
+    public static class QualitySettings
+    {
+        static QualitySettings() { EngineHost.Resetting += HostReset; }
+
+        public static float shadowDistance { get; set; } = 150f;
+
+        static void HostReset()
+        {
+            shadowDistance = 150f;
+        }
+    }
+
+    public static class RenderSettings
+    {
+        static RenderSettings() { EngineHost.Resetting += HostReset; }
+
+        public static bool fog { get; set; }
+        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
+        public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
+        public static float fogDensity { get; set; } = 0.01f;
+        public static float fogStartDistance { get; set; }
+        public static float fogEndDistance { get; set; } = 300f;
+
+        static void HostReset()
+        {
+            fog = false; fogMode = FogMode.ExponentialSquared; fogColor = new Color(0.5f, 0.5f, 0.5f, 1f);
+            fogDensity = 0.01f; fogStartDistance = 0f; fogEndDistance = 300f;
+        }
+    }
+
+    /// <summary>The machine the program runs on. There is no GPU here: the graphics device is the stand-in "Null" device, which follows the OpenGL conventions.</summary>
+    public static class SystemInfo
+    {
+        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
+        public static string graphicsDeviceName => "Null Device";
+        public static string graphicsDeviceVendor => "None";
+        public static int graphicsMemorySize => 0;
+        /// <summary>False: texture v runs bottom to top (OpenGL convention).</summary>
+        public static bool graphicsUVStartsAtTop => false;
+        /// <summary>False: depth runs from -1 (near) to 1 (far), OpenGL convention.</summary>
+        public static bool usesReversedZBuffer => false;
+        public static int processorCount => Environment.ProcessorCount;
+        public static string operatingSystem => RuntimeInformation.OSDescription;
+        public static string deviceName => Environment.MachineName;
+        public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
+    }
+}

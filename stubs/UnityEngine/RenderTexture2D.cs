@@ -1,0 +1,103 @@
+// Stand-in for the Unity engine: textures (Texture, Texture2D with real pixels, TextureFormat, FilterMode, TextureWrapMode).
+using System;
+
+namespace UnityEngine
+{
+    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
+    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+
+    public class Texture : Object
+    {
+        internal int m_Width, m_Height;
+
+        public virtual int width { get => m_Width; set => m_Width = value; }
+        public virtual int height { get => m_Height; set => m_Height = value; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
+
+        /// <summary>A handle standing for the GPU texture: nonzero while the texture exists on the "GPU".</summary>
+        public virtual IntPtr GetNativeTexturePtr() => this ? new IntPtr(0x10000 + GetInstanceID()) : IntPtr.Zero;
+    }
+
+    public class Texture2D : Texture
+    {
+        static Texture2D s_White;
+        Color32[] m_Pixels;
+
+        public TextureFormat format { get; private set; }
+        public bool isReadable { get; private set; } = true;
+        internal int mipmapCount { get; private set; } = 1;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
+        {
+            if (width < 0 || height < 0) throw new ArgumentException("Texture2D size must not be negative");
+            m_Width = width; m_Height = height; format = textureFormat;
+            m_Pixels = new Color32[width * height];
+            mipmapCount = mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) : 1;
+        }
+
+        public override int width { get => m_Width; set => throw new UnityException("Texture2D width is read only"); }
+        public override int height { get => m_Height; set => throw new UnityException("Texture2D height is read only"); }
+
+        /// <summary>A small all-white texture (IMGUI draws plain colours with it).</summary>
+        public static Texture2D whiteTexture => s_White ? s_White : (s_White = Solid("UnityWhite", new Color32(255, 255, 255, 255)));
+
+        static Texture2D Solid(string name, Color32 c)
+        {
+            var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
+            Array.Fill(t.m_Pixels, c);
+            return t;
+        }
+
+        void Readable() { if (!isReadable) throw new UnityException("Texture '" + name + "' is not readable."); }
+
+        int Index(int x, int y)
+        {
+            if (wrapMode == TextureWrapMode.Repeat)
+            {
+                x = ((x % m_Width) + m_Width) % m_Width; y = ((y % m_Height) + m_Height) % m_Height;
+            }
+            else { x = Mathf.Clamp(x, 0, m_Width - 1); y = Mathf.Clamp(y, 0, m_Height - 1); }
+            return y * m_Width + x;
+        }
+
+        public Color GetPixel(int x, int y) { Readable(); return m_Pixels.Length == 0 ? new Color(0, 0, 0, 0) : m_Pixels[Index(x, y)]; }
+        public void SetPixel(int x, int y, Color color)
+        {
+            Readable();
+            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
+            m_Pixels[y * m_Width + x] = color;
+        }
+
+        public Color[] GetPixels() { Readable(); var r = new Color[m_Pixels.Length]; for (int i = 0; i < r.Length; i++) r[i] = m_Pixels[i]; return r; }
+        public Color32[] GetPixels32() { Readable(); return (Color32[])m_Pixels.Clone(); }
+
+        public void SetPixels(Color[] colors)
+        {
+            Readable();
+            if (colors == null || colors.Length != m_Pixels.Length) throw new ArgumentException("SetPixels needs width*height colours");
+            for (int i = 0; i < colors.Length; i++) m_Pixels[i] = colors[i];
+        }
+
+        public void SetPixels32(Color32[] colors)
+        {
+            Readable();
+            if (colors == null || colors.Length != m_Pixels.Length) throw new ArgumentException("SetPixels32 needs width*height colours");
+            Array.Copy(colors, m_Pixels, colors.Length);
+        }
+
+        /// <summary>Uploads the pixels ("GPU" side is implicit); makeNoLongerReadable drops the CPU copy.</summary>
+        public void Apply() => Apply(true, false);
+        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
+
+        internal void HostLoadPixels(int width, int height, Color32[] pixels, bool markNonReadable)
+        {
+            m_Width = width; m_Height = height; m_Pixels = pixels;
+            format = TextureFormat.RGBA32;
+            isReadable = !markNonReadable;
+        }
+    }
+}
