@@ -1,6 +1,4 @@
-using System.IO;
-using BepInEx;
-using UnityEngine;
+using Example;
 using Xunit;
 
 public class SmokeTests
@@ -8,15 +6,8 @@ public class SmokeTests
     [Fact]
     public void F8OpensTheMenuWindow()
     {
-        EngineHost.Reset();
-        Paths.ConfigPath = Directory.CreateTempSubdirectory().FullName;
-        Photon.Pun.PhotonNetwork.HostCreateRoom("Lobby", 6, 1, "76561190000000001", "Host");
-        var go = new GameObject("BepInEx_Manager");
-        go.AddComponent<CalleNo.HostMenu>();
-        EngineHost.Frames(3);
-        Input.HostTap(KeyCode.F8);
-        EngineHost.Frames(2);
-        System.Console.WriteLine(GUIHost.ScreenText());
-        Assert.True(GUIHost.Shows("by Bravinex"));
+        using var world = World.Start();
+        world.Run("key F8");
+        Assert.Contains("by Bravinex", world.Run("screen"));
     }
 }
