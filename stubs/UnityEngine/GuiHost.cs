@@ -161,7 +161,7 @@ namespace UnityEngine
                     Vector2 at = mouse;
                     foreach (var text in s_Clicks)
                     {
-                        var target = Find(down, text, d => d.Kind == "Button");
+                        var target = FindInRow(down, text) ?? Find(down, text, d => d.Kind == "Button");
                         if (target == null) continue;
                         found = true;
                         if (!target.Enabled) continue;
@@ -261,6 +261,20 @@ namespace UnityEngine
             {
                 var hit = list.FirstOrDefault(r => string.Equals(r.Text?.Trim(), text.Trim(), cmp) || string.Equals(r.ControlName, text, cmp))
                           ?? list.FirstOrDefault(r => (r.Text != null && r.Text.IndexOf(text, cmp) >= 0) || (r.ControlName != null && r.ControlName.IndexOf(text, cmp) >= 0));
+                if (hit != null) return hit;
+            }
+            return null;
+        }
+
+        /// <summary>"ROW > BUTTON": the button laid out on the row of a label or field whose text or name contains ROW.</summary>
+        static GUIDrawn FindInRow(List<GUIDrawn> records, string text)
+        {
+            int cut = text.IndexOf(" > ", StringComparison.Ordinal);
+            if (cut < 0) return null;
+            string row = text.Substring(0, cut), button = text.Substring(cut + 3);
+            foreach (var r in records.Where(r => r.Line > 0 && r.Kind != "Button" && (r.Text?.Contains(row) == true || r.ControlName?.Contains(row) == true)))
+            {
+                var hit = Find(records.Where(b => b.Line == r.Line), button, d => d.Kind == "Button");
                 if (hit != null) return hit;
             }
             return null;

@@ -183,8 +183,9 @@ namespace UnityEngine
             {
                 if (minW >= 0) w = Mathf.Max(w, minW);
                 if (maxW >= 0) w = Mathf.Min(w, maxW);
-                // Stretching fills a column; in a row a control keeps its natural width.
+                // Stretching fills a column; in a row only ExpandWidth(true) takes what is left of the row.
                 if ((expandW ?? stretchWidth) && !g.Horizontal) w = Mathf.Max(w, g.Width);
+                else if (expandW == true) w = Mathf.Max(w, g.Width - g.Cursor);
             }
             float h = fixedH >= 0 ? fixedH : height;
             if (fixedH < 0)
