@@ -43,6 +43,7 @@ namespace Example
         PlayerController syncedController;
         LevelGenerator itemsSpawnedFor;
         LevelGenerator generatedFor;
+        int answeredRpcs;
 
         World(string role, string folder, bool ownFolder)
         {
@@ -235,6 +236,8 @@ namespace Example
             avatar.steamID = steamId;
             avatar.playerName = local ? PhotonNetwork.NickName : player.NickName;
             go.name = "Player " + avatar.playerName;
+            // Another player's name tag floats above them.
+            if (!local) Obj("Name Tag", go.transform, at + Vector3.up * 2f, typeof(TMPro.TextMeshProUGUI), typeof(WorldSpaceUIPlayerName)).GetComponent<WorldSpaceUIPlayerName>().playerAvatar = avatar;
             if (!withParts) return avatar;
             Vector3 away = AssetManager.instance ? AssetManager.instance.physDisabledPosition : new Vector3(0, -1000, 0);
             GameObject head = local ? PhotonNetwork.Instantiate("PlayerDeathHead", away, Quaternion.identity)
@@ -323,6 +326,9 @@ namespace Example
             // The game's room volumes tell whether a death head lies in the truck (stand-in: within 4 m of the truck spot).
             if (avatar.playerDeathHead && avatar.playerDeathHead.roomVolumeCheck)
                 avatar.playerDeathHead.roomVolumeCheck.inTruck = (avatar.playerDeathHead.transform.position - TruckPosition).sqrMagnitude < 16f;
+            // ... and whether it lies on an extraction point (stand-in: within 2 m of one).
+            if (avatar.playerDeathHead)
+                avatar.playerDeathHead.inExtractionPoint = Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None).Any(p => (p.transform.position - to).sqrMagnitude < 4f);
             Frames(PollFrames);
             return $"{avatar.playerName} at {Where(body.position)}.";
         }
@@ -470,6 +476,7 @@ namespace Example
                 generatedFor = level;
                 HostGeneratesLevel(level);
             }
+            if (Role == "host") AnswerLateJoiner();
             if (level && level.Generated && itemsSpawnedFor != level && (!Inventory.instance || Inventory.instance.spotsFeched))
             {
                 itemsSpawnedFor = level;
@@ -480,6 +487,26 @@ namespace Example
                     foreach (GameObject item in ShopManager.instance.shopItems)
                         if (item && item.TryGetComponent(out ItemAttributes attributes)) attributes.shopItem = true;
                 }
+            }
+        }
+
+        /// <summary>A late joiner's client answers what the host sends it alone: modules ready after the module count; its spawn and
+        /// loading animation after the level completion.</summary>
+        void AnswerLateJoiner()
+        {
+            var sent = PhotonNetwork.HostSentRpcs;
+            for (answeredRpcs = Math.Min(answeredRpcs, sent.Count); answeredRpcs < sent.Count; answeredRpcs++)
+            {
+                SentRpc rpc = sent[answeredRpcs];
+                // A player's client lets go of what it holds when the host asks it to.
+                if (rpc.Method == "OverrideGrabReleaseRPC" && rpc.TargetPlayer != null) PhotonNetwork.HostReceiveRpc(rpc.TargetPlayer.ActorNumber, rpc.ViewId, rpc.Method, rpc.Args);
+                if (rpc.TargetPlayer == null || !LevelGenerator.Instance || rpc.ViewId != LevelGenerator.Instance.PhotonView.ViewID) continue;
+                int actor = rpc.TargetPlayer.ActorNumber;
+                if (rpc.Method == "ModuleAmountRPC") PhotonNetwork.HostReceiveRpc(actor, rpc.ViewId, "ModulesReadyRPC");
+                if (rpc.Method != "GenerateDone") continue;
+                PhotonNetwork.HostReceiveRpc(actor, rpc.ViewId, "PlayerSpawnedRPC");
+                PlayerAvatar avatar = SemiFunc.PlayerGetList().FirstOrDefault(a => a.photonView && a.photonView.OwnerActorNr == actor);
+                if (avatar) PhotonNetwork.HostReceiveRpc(actor, avatar.photonView.ViewID, "LoadingLevelAnimationCompletedRPC");
             }
         }
 

@@ -28,7 +28,7 @@ namespace Example
 
         void RegisterPrefabs()
         {
-            Prefab("PlayerAvatar", typeof(PhotonView), typeof(Rigidbody), typeof(PlayerAvatar), typeof(PlayerHealth), typeof(PhysGrabber))
+            Prefab("PlayerAvatar", typeof(PhotonView), typeof(Rigidbody), typeof(PlayerAvatar), typeof(PlayerHealth), typeof(PhysGrabber), typeof(PlayerAvatarEyelids))
                 .GetComponent<Rigidbody>().isKinematic = true;
             Loose("PlayerDeathHead", typeof(RoomVolumeCheck), typeof(PlayerDeathHead));
             Prefab("PlayerTumble", typeof(PhotonView), typeof(PlayerTumble));
@@ -50,6 +50,8 @@ namespace Example
             for (int i = 0; i < 3; i++) Valuable("Valuables/Surplus Valuable - " + new[] { "Small", "Medium", "Big" }[i], ValuableVolume.Type.Small, 1000 * (i + 1));
 
             Valuable("Valuables/Enemy Valuable - Small", ValuableVolume.Type.Small, 1000, typeof(EnemyValuable));
+            Loose("Items/Item Cart Medium", typeof(PhysGrabCart));
+            Loose("Items/Item Hauler", typeof(ItemValuableBox), typeof(PhysGrabObjectComponentInsideBoxChecker));
             Loose("Cosmetics/Cosmetic Box Common", typeof(CosmeticWorldObject));
             Loose("Cosmetics/Cosmetic Box Rare", typeof(CosmeticWorldObject)).GetComponent<CosmeticWorldObject>().rarity = SemiFunc.Rarity.rare;
 
@@ -81,6 +83,7 @@ namespace Example
         static GameObject Loose(string path, params Type[] types)
         {
             GameObject go = Prefab(path, new[] { typeof(PhotonView), typeof(Rigidbody), typeof(BoxCollider), typeof(PhysGrabObject), typeof(PhysGrabObjectImpactDetector) }.Concat(types).ToArray());
+            go.layer = LayerMask.NameToLayer("PhysGrabObject");
             go.GetComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
             go.GetComponent<Rigidbody>().isKinematic = true;
             return go;
@@ -277,6 +280,12 @@ namespace Example
             GameObject eyes = Obj("Main Camera", controller.transform, TruckPosition + Vector3.up * 1.6f, typeof(Camera), typeof(CameraUtils));
             eyes.tag = "MainCamera";
             local.physGrabber.playerCamera = eyes.GetComponent<Camera>();
+            // The game's low-resolution world texture, shown on screen by an image.
+            var main = Obj("Render Texture Main", null, Vector3.zero, typeof(RenderTextureMain)).GetComponent<RenderTextureMain>();
+            main.renderTexture = new RenderTexture(640, 360, 24);
+            var image = new GameObject("Render Image", typeof(RectTransform), typeof(UnityEngine.UI.RawImage));
+            image.transform.SetParent(main.transform, false);
+            image.GetComponent<UnityEngine.UI.RawImage>().texture = main.renderTexture;
         }
 
         /// <summary>The HUD's inventory row with its three spots (each with its number label and battery display).</summary>
@@ -355,6 +364,8 @@ namespace Example
             parent.SetupDone = true;
             parent.Spawn();
 
+            RoomObject("Items/Item Cart Medium", TruckPosition + new Vector3(6f, 0f, 2f));
+            RoomObject("Items/Item Hauler", TruckPosition + new Vector3(-6f, 0f, 2f));
             var items = Obj("Item Manager", null, Vector3.zero, typeof(ItemManager)).GetComponent<ItemManager>();
             for (int i = 0; i < 3; i++) items.itemVolumes.Add(Obj("Item Volume " + (i + 1), root, TruckPosition + new Vector3(-2f + 2f * i, 0.3f, -2f), typeof(ItemVolume)).GetComponent<ItemVolume>());
         }

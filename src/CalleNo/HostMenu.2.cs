@@ -136,7 +136,7 @@ public sealed partial class HostMenu : BaseUnityPlugin {
         __instance.text.fontSize = Mathf.Max(__instance.text.fontSize, 11);
     }
     private void DrawClientHud(float width, float height) {
-        if (!SemiFunc.RunIsLevel() || !PlayerAvatar.instance) return;
+        if (!WantsClientHud || !SemiFunc.RunIsLevel() || !PlayerAvatar.instance) return;
         // The height of 70 + 22 per row matches the two-column layout in DrawStatsPanel.
         if (showPersonalStats.Value) DrawPanel(statsPanel, 777105, width, height, 340, 70 + 22 * ((Upgrades.Length + 1) / 2), DrawStatsPanel);
         if (showEnemyHealthBars.Value && healthHudSupported && Event.current.type == EventType.Repaint) DrawEnemyBars(width, height);

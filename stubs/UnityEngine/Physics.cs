@@ -160,7 +160,7 @@ namespace UnityEngine
         }
 
         /// <summary>Sweeps a sphere (radius 0: a ray) and gives every hit, nearest first. A ray
-        /// ignores colliders it starts inside; a sphere reports them at distance 0.</summary>
+        /// ignores colliders it starts inside or only reaches at its end; a sphere reports them at distance 0.</summary>
         static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float radius, float maxDistance, int layerMask, QueryTriggerInteraction q)
         {
             var hits = new List<RaycastHit>();
@@ -170,7 +170,7 @@ namespace UnityEngine
             foreach (var (collider, shape) in Candidates(layerMask, q))
             {
                 if (!shape.Sweep(origin, dir, radius, maxDistance, out float distance, out bool inside)) continue;
-                if (inside && radius <= 0f) continue;
+                if (radius <= 0f && (inside || distance > maxDistance - 1e-4f)) continue;
                 hits.Add(MakeHit(collider, shape, origin, dir, radius, inside ? 0f : distance, inside));
             }
             hits.Sort((x, y) => x.distance.CompareTo(y.distance));

@@ -52,7 +52,10 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
-        public static string graphicsDeviceName => "Null Device";
+        static SystemInfo() { EngineHost.Resetting += () => graphicsDeviceName = "Null Device"; }
+
+        /// <summary>The stand-in device's name; a host may name another card (reset with the engine).</summary>
+        public static string graphicsDeviceName { get; set; } = "Null Device";
         public static string graphicsDeviceVendor => "None";
         public static int graphicsMemorySize => 0;
         /// <summary>False: texture v runs bottom to top (OpenGL convention).</summary>
