@@ -191,12 +191,16 @@ namespace Example
             player.SetCustomProperties(new Hashtable { ["bravinex.noxaraadminmenu"] = HostMenu.Version, ["noxara.team.1"] = true });
 
         /// <summary>A guest joins the room (their client then creates its avatar and reports it). Returns what happened.</summary>
+        int nextActor;
+
         public string Join(string name, string steamId, bool mod)
         {
             Room room = PhotonNetwork.CurrentRoom;
             if (room == null) return "No room: a solo run has no guests.";
-            int actor = room.Players.Keys.DefaultIfEmpty(0).Max() + 1;
+            // Photon never hands an actor number out twice in one room.
+            int actor = Math.Max(nextActor, room.Players.Keys.DefaultIfEmpty(0).Max() + 1);
             if (Role == "guest") actor = Math.Max(actor, 3);
+            nextActor = actor + 1;
             Player player = PhotonNetwork.HostAddGuest(actor, name, steamId);
             if (player == null) return name + " can't join: the room is " + (room.IsOpen ? "full." : "closed.");
             if (ulong.TryParse(steamId, out ulong id)) steamLobby.HostAddMember(id, name);

@@ -33,7 +33,7 @@ public class LobbyRunTests
         Assert.Contains("· open ·", Lobby(world));
         world.Run("click Allow friends only");
         Assert.Equal("Stranger was turned away.", world.Run("join Stranger 76561198000000009"));
-        Assert.Equal("Dana (#2) joined.", world.Run("join Dana 76561198000000004"));
+        Assert.Equal("Dana (#4) joined.", world.Run("join Dana 76561198000000004"));
         Assert.Equal("clicked 'Invite Steam friends'", world.Run("click Invite Steam friends"));
         Assert.Contains("invite:109775240000000001", SteamFriends.HostOverlays);
         world.Run("type lobby-limit 1");

@@ -147,7 +147,7 @@ public class MenuTests
         Assert.Equal("76561198000000005\tEve\n", System.IO.File.ReadAllText(bans));
         Assert.Equal("Eve (#5) joined and was removed.", world.Run("join Eve 76561198000000005"));
         world.Run("restart");
-        Assert.Equal("Eve (#5) joined and was removed.", world.Run("join Eve 76561198000000005"));
+        Assert.Equal("Eve (#6) joined and was removed.", world.Run("join Eve 76561198000000005"));
         world.Run("frames 16");
         world.Run("key F8");
         Assert.Matches(@"RECENT EVENTS\n.{11}Eve left the lobby\.\n.{11}Eve is on the ban list\.\n", world.Run("screen"));
@@ -155,7 +155,7 @@ public class MenuTests
         Assert.Contains("BAN LIST\nEve  ·  76561198000000005  [Unban]", world.Run("screen"));
         world.Run("click Unban");
         Assert.Equal("", System.IO.File.ReadAllText(bans));
-        Assert.Equal("Eve (#5) joined.", world.Run("join Eve 76561198000000005"));
+        Assert.Equal("Eve (#7) joined.", world.Run("join Eve 76561198000000005"));
     }
 
     [Fact]
