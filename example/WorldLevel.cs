@@ -268,7 +268,7 @@ namespace Example
 
             if (run) BuildRunContent(root, map);
             else if (level == runs.levelShop) BuildShop(root);
-            else if (level == runs.levelLobbyMenu) Obj("Lobby Menu", root, TruckPosition, typeof(LobbyMenuOpen));
+            else if (level == runs.levelLobbyMenu) Obj("Lobby Menu", root, TruckPosition, typeof(LobbyMenuOpen), typeof(Camera), typeof(CameraNoPlayerTarget));
 
             // The players: the local avatar and the other players' (their clients instantiate them in the new scene).
             PlayerAvatar local = SpawnAvatar(PhotonNetwork.InRoom ? PhotonNetwork.LocalPlayer : null, (Role == "guest" ? GuestSteamId : HostSteamId).ToString(), true);
@@ -277,7 +277,7 @@ namespace Example
                     SpawnAvatar(other, other.UserId, true);
             GameObject controller = Obj("Player Controller", null, TruckPosition);
             controller.AddComponent<PlayerController>().playerAvatarScript = local;
-            GameObject eyes = Obj("Main Camera", controller.transform, TruckPosition + Vector3.up * 1.6f, typeof(Camera), typeof(CameraUtils));
+            GameObject eyes = Obj("Main Camera", controller.transform, TruckPosition + Vector3.up * 1.6f, typeof(Camera), typeof(CameraUtils), typeof(CameraZoom));
             eyes.tag = "MainCamera";
             local.physGrabber.playerCamera = eyes.GetComponent<Camera>();
             // The game's low-resolution world texture, shown on screen by an image.
@@ -286,6 +286,9 @@ namespace Example
             var image = new GameObject("Render Image", typeof(RectTransform), typeof(UnityEngine.UI.RawImage));
             image.transform.SetParent(main.transform, false);
             image.GetComponent<UnityEngine.UI.RawImage>().texture = main.renderTexture;
+            var overlay = Obj("Overlay Camera", null, Vector3.zero, typeof(Camera), typeof(CameraOverlay)).GetComponent<Camera>();
+            overlay.orthographic = true;
+            overlay.targetTexture = new RenderTexture(640, 360, 24);
         }
 
         /// <summary>The HUD's inventory row with its three spots (each with its number label and battery display).</summary>
@@ -294,6 +297,15 @@ namespace Example
             var hud = new GameObject("HUD Canvas", typeof(RectTransform));
             ((RectTransform)hud.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
             hud.AddComponent<HUDCanvas>();
+            // A full-screen fade, a gradient on the left edge and an energy bar parked past that edge.
+            foreach (var (name, w, x) in new[] { ("Fade", 1920f, 0f), ("Gradient Left", 300f, -810f), ("Energy", 100f, -1000f) })
+            {
+                var plate = new GameObject(name, typeof(RectTransform), typeof(UnityEngine.UI.Image));
+                plate.transform.SetParent(hud.transform, false);
+                ((RectTransform)plate.transform).sizeDelta = new Vector2(w, w < 200f ? w : 1080f);
+                ((RectTransform)plate.transform).anchoredPosition = new Vector2(x, 0f);
+                if (w < 200f) { var bar = plate.AddComponent<SemiUI>(); bar.showPosition = new Vector2(-860f, 0f); bar.hidePosition = new Vector2(x, 0f); }
+            }
             var row = new GameObject("Inventory", typeof(RectTransform));
             row.transform.SetParent(hud.transform, false);
             for (int i = 0; i < 3; i++)
