@@ -12,7 +12,6 @@ namespace BepInEx.Configuration
 
         /// <summary>The nearest acceptable value.</summary>
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         /// <summary>The comment line written above the setting in the .cfg file.</summary>
         public abstract string ToDescriptionString();
     }
@@ -38,29 +37,8 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
         public override string ToDescriptionString() => "# Acceptable value range: From " + Text(MinValue) + " to " + Text(MaxValue);
 
         static string Text(T value) => ConfigValueText.ToText(value, typeof(T));
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null) throw new ArgumentNullException(nameof(acceptableValues));
-            if (acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
-            AcceptableValues = acceptableValues;
-        }
-
-        public virtual T[] AcceptableValues { get; }
-
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
-
-        public override string ToDescriptionString() =>
-            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => ConfigValueText.ToText(x, typeof(T))));
     }
 }

@@ -22,8 +22,5 @@ namespace BepInEx.Bootstrap
             PluginInfos[guid] = info;
             return info;
         }
-
-        /// <summary>Host: unlists a plug-in.</summary>
-        public static bool HostRemovePlugin(string guid) => PluginInfos.Remove(guid);
     }
 }

@@ -16,8 +16,6 @@ namespace BepInEx.Configuration
         readonly BepInPlugin _owner;
         bool _disableSaving;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             if (configPath == null) throw new ArgumentNullException(nameof(configPath));

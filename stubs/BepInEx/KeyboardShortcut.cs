@@ -28,12 +28,6 @@ namespace BepInEx.Configuration
         /// <summary>The main key went down this frame while every modifier is held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
 
-        /// <summary>The main key and every modifier are held.</summary>
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-
-        /// <summary>The main key went up this frame while every modifier is held.</summary>
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
-
         bool ModifiersHeld() => Modifiers.All(Input.GetKey);
 
         /// <summary>"F8" or "F8 + LeftControl", as in the .cfg file.</summary>
@@ -53,7 +47,5 @@ namespace BepInEx.Configuration
         public bool Equals(KeyboardShortcut other) => MainKey == other.MainKey && Modifiers.SequenceEqual(other.Modifiers);
         public override bool Equals(object obj) => obj is KeyboardShortcut other && Equals(other);
         public override int GetHashCode() => Modifiers.Aggregate((int)MainKey, (h, k) => h * 31 + (int)k);
-        public static bool operator ==(KeyboardShortcut a, KeyboardShortcut b) => a.Equals(b);
-        public static bool operator !=(KeyboardShortcut a, KeyboardShortcut b) => !a.Equals(b);
     }
 }

@@ -9,8 +9,6 @@ public partial class CursorManager : MonoBehaviour
     /// <summary>Seconds the cursor stays unlocked; renewed by Unlock.</summary>
     private float unlockTimer;
 
-    public float UnlockTimeLeft => unlockTimer;
-
     void Awake() => instance = this;
 
     void OnDestroy()

@@ -70,15 +70,6 @@ public partial class Enemy : MonoBehaviour
         Vision.VisionsTriggered[photonID] = 0;
     }
 
-    /// <summary>Forgets a player (by view ID).</summary>
-    public void PlayerRemoved(int photonID)
-    {
-        if (!Vision) return;
-        Vision.VisionTriggered.Remove(photonID);
-        Vision.VisionsTriggered.Remove(photonID);
-        if (TargetPlayerViewID == photonID) { TargetPlayerAvatar = null; TargetPlayerViewID = 0; }
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {

@@ -13,8 +13,6 @@ public partial class EnemySnatcher : MonoBehaviour
     public PlayerAvatar lastHitPlayer;
     public int hitsApplied;
 
-    public PlayerAvatar PlayerTarget => playerTarget;
-
     void Awake()
     {
         if (!enemy) enemy = GetComponentInParent<Enemy>();

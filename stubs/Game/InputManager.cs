@@ -60,12 +60,6 @@ public partial class InputManager : MonoBehaviour
         if (except != null) controlsExcept.UnionWith(except);
     }
 
-    public void DisableControls(float time)
-    {
-        controlsDisabledUntil = Mathf.Max(controlsDisabledUntil, Time.time + time);
-        controlsExcept.Clear();
-    }
-
     /// <summary>For <paramref name="time"/> seconds the mouse look reads as still.</summary>
     public void DisableAiming(float time) => aimingDisabledUntil = Mathf.Max(aimingDisabledUntil, Time.time + time);
 
@@ -73,7 +67,6 @@ public partial class InputManager : MonoBehaviour
     public void DisableMovement(float time) => movementDisabledUntil = Mathf.Max(movementDisabledUntil, Time.time + time);
 
     public bool ControlsDisabled => Time.time < controlsDisabledUntil;
-    public bool AimingDisabled => Time.time < aimingDisabledUntil;
     public bool MovementDisabled => Time.time < movementDisabledUntil;
 
     static bool IsMovement(InputKey key) =>
@@ -93,8 +86,6 @@ public partial class InputManager : MonoBehaviour
     public bool KeyDown(InputKey key) => Allowed(key) && Input.GetKeyDown(KeyFor(key));
 
     public bool KeyHold(InputKey key) => Allowed(key) && Input.GetKey(KeyFor(key));
-
-    public bool KeyUp(InputKey key) => Allowed(key) && Input.GetKeyUp(KeyFor(key));
 
     /// <summary>Reads an action through the live manager, or through the default key when there is none.</summary>
     public static bool Down(InputKey key) => instance ? instance.KeyDown(key) : Input.GetKeyDown(DefaultBindings()[key]);

@@ -69,27 +69,4 @@ public partial class Inventory : MonoBehaviour
 
     public bool IsItemEquipped(ItemEquippable item) =>
         item && inventorySpots.Any(spot => spot && spot.CurrentItem == item);
-
-    public bool IsSpotOccupied(int index)
-    {
-        InventorySpot spot = GetSpotByIndex(index);
-        return spot && spot.IsOccupied();
-    }
-
-    /// <summary>The lowest index whose spot exists and is empty, or -1.</summary>
-    public int GetFirstFreeInventorySpotIndex()
-    {
-        for (int i = 0; i < inventorySpots.Count; i++)
-            if (inventorySpots[i] && !inventorySpots[i].IsOccupied()) return i;
-        return -1;
-    }
-
-    /// <summary>The items in the spots, by slot index (empty slots are left out).</summary>
-    public Dictionary<int, ItemEquippable> GetEquippedItems()
-    {
-        var items = new Dictionary<int, ItemEquippable>();
-        for (int i = 0; i < inventorySpots.Count; i++)
-            if (inventorySpots[i] && inventorySpots[i].CurrentItem) items[i] = inventorySpots[i].CurrentItem;
-        return items;
-    }
 }

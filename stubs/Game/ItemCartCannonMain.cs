@@ -4,7 +4,6 @@ using UnityEngine;
 public partial class ItemCartCannonMain : MonoBehaviour
 {
     public ItemBattery itemBattery;
-    public int shotsFired;
 
     void Awake() => FindParts();
 
@@ -15,14 +14,5 @@ public partial class ItemCartCannonMain : MonoBehaviour
     {
         if (!itemBattery) itemBattery = GetComponent<ItemBattery>();
         if (itemBattery) itemBattery.usesFullBars = true;
-    }
-
-    /// <summary>Fires one shot if a bar is left, paying one bar.</summary>
-    public bool Shoot()
-    {
-        if (itemBattery && itemBattery.batteryLife <= 0f) return false;
-        shotsFired++;
-        if (itemBattery && SemiFunc.IsMasterClientOrSingleplayer()) itemBattery.RemoveFullBar(1);
-        return true;
     }
 }

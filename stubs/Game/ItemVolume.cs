@@ -3,6 +3,4 @@ using UnityEngine;
 
 public partial class ItemVolume : MonoBehaviour
 {
-    /// <summary>The item put here, if any.</summary>
-    public GameObject occupant;
 }

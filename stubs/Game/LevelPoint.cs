@@ -6,7 +6,6 @@ public partial class LevelPoint : MonoBehaviour
 {
     /// <summary>Whether the point lies in the truck.</summary>
     public bool Truck;
-    public bool inStartRoom;
     public List<LevelPoint> ConnectedPoints = new List<LevelPoint>();
 
     void Start()

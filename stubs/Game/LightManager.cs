@@ -44,16 +44,6 @@ public partial class LightManager : MonoBehaviour
         }
     }
 
-    public void AddLight(Light light)
-    {
-        if (light && !propLights.Contains(light)) propLights.Add(light);
-    }
-
-    public void AddEmission(Renderer emission)
-    {
-        if (emission && !propEmissions.Contains(emission)) propEmissions.Add(emission);
-    }
-
     /// <summary>Drops destroyed entries and switches every light and emission by its distance to the target.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateLights()

@@ -7,8 +7,6 @@ public partial class MapValuable : MonoBehaviour
     public SpriteRenderer spriteRenderer;
     /// <summary>The marker sprite for small valuables.</summary>
     public Sprite spriteSmall;
-    /// <summary>The marker sprite for big valuables.</summary>
-    public Sprite spriteBig;
     public Map map;
 
     void Awake() => FindParts();

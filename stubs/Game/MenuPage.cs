@@ -4,7 +4,6 @@ using UnityEngine;
 
 public partial class MenuPage : MonoBehaviour
 {
-    public string menuHeaderName = "";
     public bool pageActive;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -16,12 +15,5 @@ public partial class MenuPage : MonoBehaviour
     void Update()
     {
         if (pageActive && MenuCursor.instance) MenuCursor.instance.Show();
-    }
-
-    /// <summary>Closes the page.</summary>
-    public void PageStateSet(bool active)
-    {
-        pageActive = active;
-        if (!active) gameObject.SetActive(false);
     }
 }

@@ -96,13 +96,6 @@ public partial class PhysGrabber : MonoBehaviour
         grabDisableTimer = Mathf.Max(grabDisableTimer, _disableTimer);
     }
 
-    /// <summary>Asks this grabber to hold the given object for a while.</summary>
-    public void OverrideGrab(PhysGrabObject target, float time = 0.1f)
-    {
-        overrideGrabTarget = target;
-        overrideGrabTimer = Mathf.Max(overrideGrabTimer, time);
-    }
-
     /// <summary>Makes the grabber drop the object with that view ID (the owner applies it).</summary>
     public void OverrideGrabRelease(int photonViewID, float _disableTimer)
     {

@@ -11,13 +11,6 @@ public partial class PlayerExpression : MonoBehaviour
     /// <summary>How many frames the expression was animated.</summary>
     public int animatedFrames;
 
-    /// <summary>Shows an expression for a while.</summary>
-    public void SetExpression(int value, float time)
-    {
-        expression = value;
-        expressionTimer = Mathf.Max(0f, time);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()
     {

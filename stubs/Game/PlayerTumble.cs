@@ -18,13 +18,6 @@ public partial class PlayerTumble : MonoBehaviour
         if (!photonView) photonView = GetComponent<PhotonView>();
     }
 
-    /// <summary>Starts or ends a tumble; networked games tell every client.</summary>
-    public void TumbleRequest(bool _isTumbling, bool _playerInput)
-    {
-        if (SemiFunc.IsMultiplayer() && photonView) photonView.RPC("TumbleRequestRPC", RpcTarget.All, _isTumbling, _playerInput);
-        else TumbleRequestRPC(_isTumbling, _playerInput);
-    }
-
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TumbleRequestRPC(bool _isTumbling, bool _playerInput, PhotonMessageInfo _info = default)

@@ -30,7 +30,6 @@ public partial class PrefabRef<T> where T : Object
     public PrefabRef() { }
     public PrefabRef(string resourcePath) { ResourcePath = resourcePath ?? ""; }
 
-    public string PrefabName => string.IsNullOrEmpty(ResourcePath) ? "" : Path.GetFileName(ResourcePath);
     public T Prefab => IsValid() ? Resources.Load<T>(ResourcePath) : null;
     public bool IsValid() => !string.IsNullOrEmpty(ResourcePath);
 

@@ -33,7 +33,6 @@ public partial class SemiFunc
     public static bool RunIsLobby() => RunManager.instance && Current && Current == RunManager.instance.levelLobby;
     public static bool RunIsLobbyMenu() => RunManager.instance && Current && Current == RunManager.instance.levelLobbyMenu;
     public static bool RunIsArena() => RunManager.instance && Current && Current == RunManager.instance.levelArena;
-    public static bool RunIsTutorial() => RunManager.instance && Current && Current == RunManager.instance.levelTutorial;
 
     /// <summary>True in the main menu and in the lobby menu.</summary>
     public static bool MenuLevel() => RunManager.instance && Current &&
@@ -81,7 +80,6 @@ public partial class SemiFunc
     // ---- Input ----
 
     public static bool InputHold(InputKey key) => InputManager.Hold(key);
-    public static bool InputDown(InputKey key) => InputManager.Down(key);
 
     // ---- Physics ----
 

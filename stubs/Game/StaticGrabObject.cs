@@ -47,11 +47,4 @@ public partial class StaticGrabObject : MonoBehaviour
         if (!playerGrabbing.Contains(grabber)) playerGrabbing.Add(grabber);
         grabbed = true;
     }
-
-    /// <summary>A player's grabber lets go.</summary>
-    public void GrabEnded(PhysGrabber grabber)
-    {
-        playerGrabbing.Remove(grabber);
-        grabbed = playerGrabbing.Count > 0;
-    }
 }

@@ -189,24 +189,6 @@ public partial class StatsManager : MonoBehaviour
         File.WriteAllText(Path.Combine(folder, saveFileCurrent + ".es3"), text.ToString());
     }
 
-    /// <summary>Reads a save written by SaveFileSave back into the tables.</summary>
-    public bool SaveFileLoad(string saveFileName)
-    {
-        string file = Path.Combine(SaveRoot, saveFileName, saveFileName + ".es3");
-        if (!File.Exists(file)) return false;
-        foreach (var table in dictionaryOfDictionaries.Values) table?.Clear();
-        foreach (string line in File.ReadAllLines(file))
-        {
-            string[] parts = line.Split('\t');
-            if (parts.Length != 3 || !int.TryParse(parts[2], out int value)) continue;
-            if (!dictionaryOfDictionaries.TryGetValue(parts[0], out var table) || table == null)
-                dictionaryOfDictionaries[parts[0]] = table = new Dictionary<string, int>();
-            table[parts[1]] = value;
-        }
-        saveFileCurrent = saveFileName;
-        return true;
-    }
-
     /// <summary>Deletes a run's save folder.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveFileDelete(string saveFileName)

@@ -7,7 +7,6 @@ namespace ExitGames.Client.Photon
     public class Hashtable : Dictionary<object, object>
     {
         public Hashtable() { }
-        public Hashtable(int capacity) : base(capacity) { }
 
         public new object this[object key]
         {
@@ -39,11 +38,8 @@ namespace ExitGames.Client.Photon
     public struct SendOptions
     {
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
 
         public bool Reliability;
-        public byte Channel;
-        public bool Encrypt;
 
         public override string ToString() => Reliability ? "reliable" : "unreliable";
     }

@@ -25,14 +25,12 @@ namespace Photon.Pun
         public virtual void OnEnable() => PhotonNetwork.AddCallbackTarget(this);
         public virtual void OnDisable() => PhotonNetwork.RemoveCallbackTarget(this);
 
-        public virtual void OnConnectedToMaster() { }
         public virtual void OnDisconnected(DisconnectCause cause) { }
         public virtual void OnCreatedRoom() { }
         public virtual void OnJoinedRoom() { }
         public virtual void OnLeftRoom() { }
         public virtual void OnPlayerEnteredRoom(Player newPlayer) { }
         public virtual void OnPlayerLeftRoom(Player otherPlayer) { }
-        public virtual void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged) { }
         public virtual void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) { }
         public virtual void OnMasterClientSwitched(Player newMasterClient) { }
     }

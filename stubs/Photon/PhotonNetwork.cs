@@ -29,7 +29,6 @@ namespace Photon.Pun
             set => s_Offline = value;
         }
 
-        public static bool IsConnected => s_Offline || s_Connected;
         public static bool InRoom => s_Room != null;
         public static Room CurrentRoom => s_Room;
         public static Player LocalPlayer => s_Local;
@@ -51,13 +50,8 @@ namespace Photon.Pun
         public static Player[] PlayerList =>
             s_Room != null ? s_Room.Players.Values.OrderBy(p => p.ActorNumber).ToArray() : s_Offline ? new[] { s_Local } : new Player[0];
 
-        public static Player[] PlayerListOthers => PlayerList.Where(p => !p.IsLocal).ToArray();
-
         /// <summary>Server time in milliseconds (follows the engine clock here).</summary>
         public static int ServerTimestamp => unchecked((int)(long)(UnityEngine.Time.unscaledTimeAsDouble * 1000.0));
-
-        /// <summary>Server time in seconds.</summary>
-        public static double Time => (uint)ServerTimestamp / 1000.0;
 
         // ---- callbacks ----
 
@@ -96,15 +90,6 @@ namespace Photon.Pun
         {
             if (s_Room == null || !IsMasterClient) return;
             s_Room.IsOpen = _open;
-        }
-
-        /// <summary>Hands the master role to another active player of the room (master client only).</summary>
-        public static bool SetMasterClient(Player masterClientPlayer)
-        {
-            if (s_Room == null || !IsMasterClient || masterClientPlayer == null || masterClientPlayer.IsInactive ||
-                s_Room.GetPlayer(masterClientPlayer.ActorNumber) != masterClientPlayer) return false;
-            SwitchMaster(masterClientPlayer.ActorNumber);
-            return true;
         }
 
         /// <summary>Disconnects another player from the room (master client only): the player leaves the room.</summary>
@@ -201,17 +186,6 @@ namespace Photon.Pun
                 }
             }
             throw new InvalidOperationException("No free view id for owner " + ownerId);
-        }
-
-        /// <summary>Gives the view a free id owned by the local player.</summary>
-        public static bool AllocateViewID(PhotonView view)
-        {
-            if (view == null) return false;
-            int owner = LocalActorForObjects;
-            view.OwnerActorNr = owner;
-            view.CreatorActorNr = owner;
-            view.ViewID = AllocateViewID(owner);
-            return true;
         }
 
         static int LocalActorForObjects => s_Local.ActorNumber > 0 ? s_Local.ActorNumber : 1;

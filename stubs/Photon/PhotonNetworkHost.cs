@@ -80,13 +80,6 @@ namespace Photon.Pun
             return true;
         }
 
-        /// <summary>Host: makes that player of the room the master client (OnMasterClientSwitched).</summary>
-        public static void HostSetMaster(int actorNumber)
-        {
-            if (s_Room?.GetPlayer(actorNumber) == null) throw new ArgumentException("Actor " + actorNumber + " is not in the room.");
-            SwitchMaster(actorNumber);
-        }
-
         /// <summary>Host: a solo game, no room, offline mode (this client counts as master).</summary>
         public static void HostSetSolo()
         {

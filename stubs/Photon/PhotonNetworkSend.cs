@@ -21,9 +21,6 @@ namespace Photon.Pun
         /// <summary>Host: every RPC this client sent to remote players, in order.</summary>
         public static readonly List<SentRpc> HostSentRpcs = new List<SentRpc>();
 
-        /// <summary>Host: the buffered RPCs the room keeps for players who join later.</summary>
-        public static IReadOnlyList<SentRpc> HostBufferedRpcs => s_BufferedRpcs;
-
         static IEnumerable<Player> RemoteActive => s_Room == null ? Enumerable.Empty<Player>() : s_Room.Active.Where(p => !p.IsLocal);
 
         static void Record(byte code, object data, int[] targets, RaiseEventOptions options, SendOptions sendOptions) =>
@@ -333,18 +330,6 @@ namespace Photon.Pun
                 Record(PunEvent.Destroy, root.InstantiationId != 0 ? root.InstantiationId : root.ViewID,
                     RemoteActive.Select(p => p.ActorNumber).OrderBy(a => a).ToArray(), null, SendOptions.SendReliable);
             UnityEngine.Object.Destroy(targetGo);
-        }
-
-        public static void Destroy(PhotonView targetView)
-        {
-            if (targetView) Destroy(targetView.gameObject);
-        }
-
-        internal static void RecordOwnership(PhotonView view)
-        {
-            if (s_Room != null)
-                Record(PunEvent.OwnershipTransfer, new[] { view.ViewID, view.OwnerActorNr },
-                    RemoteActive.Select(p => p.ActorNumber).OrderBy(a => a).ToArray(), null, SendOptions.SendReliable);
         }
     }
 }

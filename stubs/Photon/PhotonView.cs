@@ -75,22 +75,9 @@ namespace Photon.Pun
         public void RPC(string methodName, Player targetPlayer, params object[] parameters) =>
             PhotonNetwork.SendRpc(this, methodName, null, targetPlayer, parameters);
 
-        public void TransferOwnership(Player newOwner) => TransferOwnership(newOwner != null ? newOwner.ActorNumber : 0);
-
-        public void TransferOwnership(int newOwnerId)
-        {
-            OwnerActorNr = newOwnerId;
-            PhotonNetwork.RecordOwnership(this);
-        }
-
-        /// <summary>Asks for ownership; the stand-in grants it at once.</summary>
-        public void RequestOwnership() => TransferOwnership(PhotonNetwork.LocalPlayer);
-
         public static PhotonView Find(int viewID) => PhotonNetwork.FindView(viewID);
 
         public static PhotonView Get(Component component) => component ? component.GetComponentInParent<PhotonView>(true) : null;
-
-        public static PhotonView Get(GameObject gameObj) => gameObj ? gameObj.GetComponentInParent<PhotonView>(true) : null;
 
         void Awake()
         {

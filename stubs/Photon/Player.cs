@@ -25,8 +25,6 @@ namespace Photon.Realtime
 
         public Hashtable CustomProperties { get; set; } = new Hashtable();
 
-        public object TagObject { get; set; }
-
         public bool IsLocal => ReferenceEquals(this, PhotonNetwork.LocalPlayer);
 
         public bool IsMasterClient =>

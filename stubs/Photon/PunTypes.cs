@@ -33,7 +33,6 @@ namespace Photon.Pun
             photonView = view;
         }
 
-        public int SentServerTimestamp => timeInt;
         public double SentServerTime => (uint)timeInt / 1000.0;
 
         public override string ToString() => $"[PhotonMessageInfo: Sender='{Sender}' Senttime={SentServerTime}]";
@@ -46,6 +45,5 @@ namespace Photon.Pun
         public const byte Instantiation = 202;
         public const byte CloseConnection = 203;
         public const byte Destroy = 204;
-        public const byte OwnershipTransfer = 210;
     }
 }

@@ -13,21 +13,10 @@ namespace Photon.Realtime
         MasterClient = 2
     }
 
-    public enum EventCaching : byte
-    {
-        DoNotCache = 0,
-        AddToRoomCache = 4,
-        AddToRoomCacheGlobal = 5,
-        RemoveFromRoomCache = 6,
-        RemoveFromRoomCacheForActorsLeft = 7
-    }
-
     public class RaiseEventOptions
     {
         public static readonly RaiseEventOptions Default = new RaiseEventOptions();
 
-        public EventCaching CachingOption;
-        public byte InterestGroup;
         /// <summary>When set, only these actors get the event (Receivers is ignored).</summary>
         public int[] TargetActors;
         public ReceiverGroup Receivers;
@@ -56,7 +45,6 @@ namespace Photon.Realtime
     {
         void OnPlayerEnteredRoom(Player newPlayer);
         void OnPlayerLeftRoom(Player otherPlayer);
-        void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged);
         void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps);
         void OnMasterClientSwitched(Player newMasterClient);
     }
@@ -70,7 +58,6 @@ namespace Photon.Realtime
 
     public interface IConnectionCallbacks
     {
-        void OnConnectedToMaster();
         void OnDisconnected(DisconnectCause cause);
     }
 }

@@ -32,31 +32,11 @@ namespace Photon.Realtime
 
         public int MasterClientId { get; internal set; }
 
-        public Hashtable CustomProperties { get; } = new Hashtable();
-
         /// <summary>The player with that actor number; with findMaster, 0 means the master client.</summary>
         public Player GetPlayer(int id, bool findMaster = false)
         {
             if (findMaster && id == 0) id = MasterClientId;
             return Players.TryGetValue(id, out var player) ? player : null;
-        }
-
-        /// <summary>Merges the given properties (a null value removes the key) and tells the callback targets.</summary>
-        public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedProperties = null)
-        {
-            if (propertiesToSet == null || propertiesToSet.Count == 0) return false;
-            if (expectedProperties != null)
-                foreach (var expected in expectedProperties)
-                    if (!Equals(CustomProperties[expected.Key], expected.Value)) return false;
-            var changed = new Hashtable();
-            foreach (var pair in propertiesToSet)
-            {
-                if (pair.Value == null) CustomProperties.Remove(pair.Key);
-                else CustomProperties[pair.Key] = pair.Value;
-                changed[pair.Key] = pair.Value;
-            }
-            if (this == PhotonNetwork.CurrentRoom) PhotonNetwork.DispatchInRoom(t => t.OnRoomPropertiesUpdate(changed));
-            return true;
         }
 
         internal IEnumerable<Player> Active => Players.Values.Where(p => !p.IsInactive);

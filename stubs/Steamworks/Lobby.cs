@@ -40,16 +40,6 @@ namespace Steamworks.Data
 
         Lobbies.State State => Lobbies.Get(Id);
 
-        public Friend Owner
-        {
-            get => new Friend(State?.Owner ?? default);
-            set { if (State != null && IsMember(value.Id)) State.Owner = value.Id; }
-        }
-
-        public IEnumerable<Friend> Members => State == null ? Enumerable.Empty<Friend>() : State.Members.Select(m => new Friend(m.id)).ToArray();
-
-        public int MemberCount => State?.Members.Count ?? 0;
-
         public int MaxMembers
         {
             get => State?.MaxMembers ?? 0;
@@ -67,8 +57,6 @@ namespace Steamworks.Data
             return true;
         }
 
-        public bool DeleteData(string key) => State != null && key != null && State.Data.Remove(key);
-
         public IEnumerable<KeyValuePair<string, string>> Data =>
             State == null ? Enumerable.Empty<KeyValuePair<string, string>>() : State.Data.ToArray();
 
@@ -81,24 +69,12 @@ namespace Steamworks.Data
 
         public bool SetPublic() => SetVisibility(LobbyVisibility.Public);
         public bool SetFriendsOnly() => SetVisibility(LobbyVisibility.FriendsOnly);
-        public bool SetPrivate() => SetVisibility(LobbyVisibility.Private);
-        public bool SetInvisible() => SetVisibility(LobbyVisibility.Invisible);
 
         bool SetVisibility(LobbyVisibility visibility)
         {
             if (State == null) return false;
             State.Visibility = visibility;
             return true;
-        }
-
-        /// <summary>Leaves the lobby: the local user is no longer a member; the next member owns it.</summary>
-        public void Leave()
-        {
-            var state = State;
-            if (state == null) return;
-            var me = SteamClient.SteamId;
-            state.Members.RemoveAll(m => m.id == me);
-            if (state.Owner == me) state.Owner = state.Members.Count > 0 ? state.Members[0].id : default;
         }
 
         bool IsMember(SteamId id) => State != null && State.Members.Any(m => m.id == id);
@@ -119,14 +95,6 @@ namespace Steamworks.Data
         {
             if (State != null && !IsMember(id)) State.Members.Add((id, name ?? id.ToString()));
         }
-
-        public bool HostRemoveMember(SteamId id) => State != null && State.Members.RemoveAll(m => m.id == id) > 0;
-
-        /// <summary>Host: whether the lobby accepts joins (SetJoinable).</summary>
-        public bool HostJoinable => State?.Joinable ?? false;
-
-        /// <summary>Host: the visibility last set (SetPublic / SetFriendsOnly / SetPrivate / SetInvisible).</summary>
-        public LobbyVisibility HostVisibility => State?.Visibility ?? LobbyVisibility.Private;
 
         public override string ToString() => "Lobby " + Id;
     }

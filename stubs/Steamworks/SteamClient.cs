@@ -20,9 +20,6 @@ namespace Steamworks
             IsValid = valid;
         }
 
-        /// <summary>Host: Steam isn't running (or lost its connection).</summary>
-        public static void HostSetValid(bool valid) => IsValid = valid;
-
         public static void HostReset()
         {
             IsValid = false;

@@ -16,8 +16,6 @@ namespace Steamworks
             : SteamFriends.s_Friends.TryGetValue(Id.Value, out var name) ? name
             : Lobbies.KnownName(Id) ?? Id.ToString();
 
-        public bool IsMe => SteamClient.IsValid && Id == SteamClient.SteamId;
-
         /// <summary>On the local user's friends list.</summary>
         public bool IsFriend => SteamClient.IsValid && SteamFriends.s_Friends.ContainsKey(Id.Value);
 
@@ -33,18 +31,11 @@ namespace Steamworks
         /// <summary>Host: every overlay this program opened, as "invite:&lt;lobby id&gt;" or the overlay's name.</summary>
         public static readonly List<string> HostOverlays = new List<string>();
 
-        public static IEnumerable<Friend> GetFriends() => s_Friends.Keys.Select(id => new Friend(id)).ToArray();
-
         /// <summary>Opens Steam's invite dialog for the lobby.</summary>
         public static void OpenGameInviteOverlay(SteamId lobby) => HostOverlays.Add("invite:" + lobby.Value);
 
-        /// <summary>Opens a named Steam overlay page ("Friends", "Players", ...).</summary>
-        public static void OpenOverlay(string type) => HostOverlays.Add(type);
-
         /// <summary>Host: adds someone to the local user's friends list.</summary>
         public static void HostAddFriend(SteamId id, string name) => s_Friends[id.Value] = name ?? id.ToString();
-
-        public static bool HostRemoveFriend(SteamId id) => s_Friends.Remove(id.Value);
 
         public static void HostReset()
         {

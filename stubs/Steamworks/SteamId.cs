@@ -12,11 +12,7 @@ namespace Steamworks
         /// <summary>An id that names something (not 0).</summary>
         public bool IsValid => Value != 0;
 
-        /// <summary>The account number (low 32 bits).</summary>
-        public uint AccountId => (uint)(Value & 0xFFFFFFFFUL);
-
         public static implicit operator SteamId(ulong value) => new SteamId(value);
-        public static implicit operator ulong(SteamId id) => id.Value;
 
         public bool Equals(SteamId other) => Value == other.Value;
         public override bool Equals(object obj) => obj is SteamId other && Equals(other);

@@ -10,7 +10,6 @@ namespace UnityEngine
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
     public sealed class WaitForFixedUpdate : YieldInstruction { }
@@ -25,46 +24,12 @@ namespace UnityEngine
         public virtual void Reset() { }
     }
 
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        float m_Until = -1f;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_Until < 0f) m_Until = Time.realtimeSinceStartup + waitTime;
-                if (Time.realtimeSinceStartup < m_Until) return true;
-                m_Until = -1f;
-                return false;
-            }
-        }
-        public override void Reset() => m_Until = -1f;
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
     /// <summary>A running coroutine: a stack of enumerators (nested IEnumerators run inside) and what it waits for.</summary>
     public sealed class Coroutine : YieldInstruction
     {
         internal enum Phase { Update, FixedUpdate, EndOfFrame }
 
         internal readonly MonoBehaviour m_Owner;
-        internal readonly IEnumerator m_Root;
-        internal readonly string m_MethodName;
         readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal bool m_Done;
         internal Phase m_Phase = Phase.Update;
@@ -75,17 +40,7 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_Owner = owner;
-            m_Root = routine;
-            m_MethodName = MethodNameOf(routine);
             m_Stack.Push(routine);
-        }
-
-        static string MethodNameOf(IEnumerator routine)
-        {
-            // Compiler-made iterators are named "<Method>d__N".
-            string n = routine.GetType().Name;
-            int lt = n.IndexOf('<'), gt = n.IndexOf('>');
-            return lt == 0 && gt > 1 ? n.Substring(1, gt - 1) : n;
         }
 
         internal void Stop()

@@ -38,11 +38,6 @@ namespace UnityEngine
         /// <summary>Every exception caught from a behaviour or logged with Debug.LogException.</summary>
         public static readonly List<Exception> Exceptions = new List<Exception>();
 
-        public static void Frames(int n)
-        {
-            for (int i = 0; i < n; i++) Frame();
-        }
-
         public static void Frame()
         {
             if (InFrame) throw new InvalidOperationException("EngineHost.Frame() was called from inside a frame.");

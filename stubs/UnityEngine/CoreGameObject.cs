@@ -51,7 +51,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
 
         public int layer { get; set; }
 
@@ -177,21 +176,7 @@ namespace UnityEngine
             return component != null && !(component is Object o && !o);
         }
 
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>() => m_Components.Where(c => !c.m_Destroyed).OfType<T>().ToArray();
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
-        }
-
-        public Component[] GetComponents(Type type) => m_Components.Where(c => !c.m_Destroyed && type.IsInstanceOfType(c)).ToArray();
 
         internal void CollectInChildren(Type type, bool includeInactive, List<Component> into, bool firstOnly)
         {
@@ -234,20 +219,11 @@ namespace UnityEngine
             }
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             var list = new List<Component>();
             CollectInChildren(typeof(T), includeInactive, list, true);
             return list.Count > 0 ? (T)(object)list[0] : default;
-        }
-
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            CollectInChildren(type, includeInactive, list, true);
-            return list.FirstOrDefault();
         }
 
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
@@ -265,15 +241,6 @@ namespace UnityEngine
             results.AddRange(GetComponentsInChildren<T>(includeInactive));
         }
 
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            CollectInChildren(type, includeInactive, list, false);
-            return list.ToArray();
-        }
-
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-
         public T GetComponentInParent<T>(bool includeInactive)
         {
             var list = new List<Component>();
@@ -281,27 +248,11 @@ namespace UnityEngine
             return list.Count > 0 ? (T)(object)list[0] : default;
         }
 
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            CollectInParent(type, includeInactive, list, true);
-            return list.FirstOrDefault();
-        }
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             var list = new List<Component>();
             CollectInParent(typeof(T), includeInactive, list, false);
             return list.Cast<T>().ToArray();
-        }
-
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            CollectInParent(type, includeInactive, list, false);
-            return list.ToArray();
         }
 
         // ---- finding ----
@@ -326,11 +277,5 @@ namespace UnityEngine
             }
             return live.FirstOrDefault(g => g.name == name);
         }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-
-        public static GameObject[] FindGameObjectsWithTag(string tag) =>
-            EngineHost.s_GameObjects.Where(g => IsAlive(g) && !g.isAsset && g.activeInHierarchy && g.m_Tag == tag).ToArray();
     }
 }

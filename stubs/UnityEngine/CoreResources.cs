@@ -21,9 +21,6 @@ namespace UnityEngine
             s_Assets[Key(path)] = asset;
         }
 
-        /// <summary>The registered paths and assets (for hosts that list what they set up).</summary>
-        public static IReadOnlyDictionary<string, Object> HostAssets => s_Assets;
-
         public static Object Load(string path) => Load(path, typeof(Object));
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));

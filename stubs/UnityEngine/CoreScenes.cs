@@ -16,16 +16,6 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Handle;
         public string name => SceneManager.Data(m_Handle)?.Name;
         public string path => SceneManager.Data(m_Handle)?.Path;
-        public int buildIndex => SceneManager.Data(m_Handle)?.BuildIndex ?? -1;
-        public bool isLoaded => SceneManager.Data(m_Handle)?.Loaded ?? false;
-        public bool IsValid() => SceneManager.Data(m_Handle) != null;
-        public int rootCount => GetRootGameObjects().Length;
-
-        public GameObject[] GetRootGameObjects()
-        {
-            int h = m_Handle;
-            return EngineHost.s_GameObjects.Where(g => g && g.transform.parent == null && !g.m_IsAssetRoot && g.m_Scene == h).ToArray();
-        }
 
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
         public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
@@ -77,23 +67,6 @@ namespace UnityEngine.SceneManagement
                 return s_DontDestroy.Handle;
             }
         }
-
-        public static int sceneCount => s_Scenes.Count;
-
-        public static Scene GetActiveScene() => new Scene(s_Active);
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            var data = s_Scenes.FirstOrDefault(s => s.Handle == scene.handle);
-            if (data == null) return false;
-            s_Active = data.Handle;
-            return true;
-        }
-
-        public static Scene GetSceneAt(int index) => new Scene(s_Scenes[index].Handle);
-
-        public static Scene GetSceneByName(string name) =>
-            new Scene(s_Scenes.FirstOrDefault(s => s.Name == name || s.Path == name)?.Handle ?? 0);
 
         /// <summary>Loads at the end of the current frame (at once when called outside a frame).</summary>
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);

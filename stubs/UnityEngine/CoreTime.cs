@@ -12,22 +12,14 @@ namespace UnityEngine
         static bool s_InFixed;
 
         public static float time => (float)(s_InFixed ? s_FixedTime : s_Time);
-        public static double timeAsDouble => s_InFixed ? s_FixedTime : s_Time;
         public static float unscaledTime => (float)(s_InFixed ? s_FixedUnscaled : s_Unscaled);
         public static double unscaledTimeAsDouble => s_InFixed ? s_FixedUnscaled : s_Unscaled;
         public static float deltaTime => s_InFixed ? fixedDeltaTime : s_Delta;
         public static float unscaledDeltaTime => s_InFixed ? fixedUnscaledDeltaTime : s_UnscaledDelta;
-        public static float smoothDeltaTime => deltaTime;
-        public static float fixedTime => (float)s_FixedTime;
-        public static float fixedUnscaledTime => (float)s_FixedUnscaled;
         public static float fixedDeltaTime { get; set; } = 1f / 60f;
         public static float fixedUnscaledDeltaTime => timeScale > 0f ? fixedDeltaTime / timeScale : fixedDeltaTime;
-        public static float realtimeSinceStartup => (float)s_Realtime;
-        public static double realtimeSinceStartupAsDouble => s_Realtime;
-        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoad);
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static bool inFixedTimeStep => s_InFixed;
 
         internal static void HostAdvance(float step)
         {
@@ -90,7 +82,6 @@ namespace UnityEngine
         public static string version { get; set; } = "1.0.0";
         /// <summary>Settable by the host.</summary>
         public static bool isFocused { get; set; } = true;
-        public static bool isPlaying => true;
 
         /// <summary>Every URL the program asked to open, oldest first (nothing is opened).</summary>
         public static readonly List<string> HostOpenedUrls = new List<string>();
@@ -145,14 +136,8 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => LogException(exception, null);
 
         public static void LogException(Exception exception, Object context)

@@ -280,9 +280,6 @@ namespace UnityEngine
             return null;
         }
 
-        /// <summary>The last frame's drawn record with this text (equal, else containing), or null.</summary>
-        public static GUIDrawn Find(string text) => Find(Drawn, text);
-
         /// <summary>Whether the last frame drew a record with this text (equal or containing).</summary>
         public static bool Shows(string text) => Find(Drawn, text) != null;
 
@@ -308,9 +305,6 @@ namespace UnityEngine
             Flush();
             return lines.ToArray();
         }
-
-        /// <summary>Screen() joined with new lines.</summary>
-        public static string ScreenText() => string.Join("\n", Screen());
 
         static string Describe(GUIDrawn d)
         {

@@ -43,8 +43,6 @@ namespace UnityEngine
             return GUI.TextFieldCore(GUILayoutUtility.Place(size.x, size.y, options, true), text, maxLength, style, label);
         }
 
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) =>
-            HorizontalSlider(value, leftValue, rightValue, GUI.skin.horizontalSlider, GUI.skin.horizontalSliderThumb, options);
         public static float HorizontalSlider(float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb, params GUILayoutOption[] options)
         {
             slider ??= GUIStyle.none;

@@ -41,8 +41,6 @@ namespace UnityEngine
             get => m_Text;
             set { m_Text = value ?? ""; m_Cursor = m_Select = m_Text.Length; }
         }
-        public int cursorIndex { get => m_Cursor; set => m_Cursor = Mathf.Clamp(value, 0, m_Text.Length); }
-        public int selectIndex { get => m_Select; set => m_Select = Mathf.Clamp(value, 0, m_Text.Length); }
         bool hasSelection => m_Cursor != m_Select;
 
         /// <summary>Deletes the selection, or else the character before the cursor.</summary>

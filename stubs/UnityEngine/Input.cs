@@ -12,14 +12,9 @@ namespace UnityEngine
         static Vector2 scroll;
 
         public static Vector3 mousePosition => mouse;
-        public static Vector2 mouseScrollDelta => scroll;
 
         public static bool GetKey(KeyCode key) => held.Contains(key) || down.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         /// <summary>Keys that went down this frame (for the IMGUI key passes).</summary>
         internal static KeyCode[] KeysDownThisFrame() { var a = new KeyCode[down.Count]; down.CopyTo(a); System.Array.Sort(a); return a; }
@@ -32,7 +27,6 @@ namespace UnityEngine
         /// <summary>Key released this frame.</summary>
         public static void HostRelease(KeyCode key) { if (held.Remove(key)) up.Add(key); }
         public static void HostMouse(Vector3 position) => mouse = position;
-        public static void HostScroll(Vector2 delta) => scroll = delta;
         /// <summary>Called by the frame loop at the start of a frame (nothing to do: host input set before Frame counts for it).</summary>
         public static void HostBeginFrame() { }
         /// <summary>Called by the frame loop at the end of a frame: clears the keys pressed/released this frame.</summary>

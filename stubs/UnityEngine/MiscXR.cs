@@ -8,12 +8,5 @@ namespace UnityEngine.XR
         public static bool enabled { get; set; }
         /// <summary>True when a headset is active; the host sets it (HostSetDevice).</summary>
         public static bool isDeviceActive { get; private set; }
-
-        /// <summary>Host API: a headset of this name is loaded and active (null: none).</summary>
-        public static void HostSetDevice(string deviceName)
-        {
-            isDeviceActive = !string.IsNullOrEmpty(deviceName);
-            if (isDeviceActive) enabled = true;
-        }
     }
 }

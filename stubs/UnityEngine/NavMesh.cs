@@ -330,17 +330,7 @@ namespace UnityEngine.AI
     {
         Vector3[] m_Corners = Array.Empty<Vector3>();
 
-        public Vector3[] corners => (Vector3[])m_Corners.Clone();
         public NavMeshPathStatus status { get; private set; } = NavMeshPathStatus.PathInvalid;
-
-        public int GetCornersNonAlloc(Vector3[] results)
-        {
-            int n = Math.Min(results.Length, m_Corners.Length);
-            Array.Copy(m_Corners, results, n);
-            return n;
-        }
-
-        public void ClearCorners() { m_Corners = Array.Empty<Vector3>(); status = NavMeshPathStatus.PathInvalid; }
 
         internal void Set(Vector3[] corners, NavMeshPathStatus status) { m_Corners = corners; this.status = status; }
     }

@@ -12,7 +12,6 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
         public const int AllLayers = -1;
 
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         /// <summary>What QueryTriggerInteraction.UseGlobal means: whether queries report triggers.</summary>
         public static bool queriesHitTriggers { get; set; } = true;
 
@@ -37,37 +36,15 @@ namespace UnityEngine
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction).ToArray();
 
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
         /// <summary>Fills results nearest first and returns how many were stored (at most its length).</summary>
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Store(Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction), results);
 
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-
-        // ---- SphereCast ----
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-
         /// <summary>Colliders the sphere already touches at the start are reported with distance 0.</summary>
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Store(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), results);
-
-        // ---- Overlap checks ----
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlapping(PhysicsShape.Sphere(position, radius), layerMask, queryTriggerInteraction).Count > 0;
 
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -77,23 +54,9 @@ namespace UnityEngine
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Overlapping(PhysicsShape.Box(center, orientation, halfExtents), layerMask, queryTriggerInteraction).Count > 0;
 
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents)
-            => CheckBox(center, halfExtents, Quaternion.identity);
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlapping(PhysicsShape.Sphere(position, radius), layerMask, queryTriggerInteraction).ToArray();
-
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Store(Overlapping(PhysicsShape.Sphere(position, radius), layerMask, queryTriggerInteraction), results);
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlapping(PhysicsShape.Box(center, orientation, halfExtents), layerMask, queryTriggerInteraction).ToArray();
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents)
-            => OverlapBox(center, halfExtents, Quaternion.identity);
 
         // ---- Pairs ----
         /// <summary>
@@ -108,24 +71,6 @@ namespace UnityEngine
             if (!colliderA.TryGetShape(positionA, rotationA, out var a) || !colliderB.TryGetShape(positionB, rotationB, out var b)) return false;
             return PhysicsShape.Penetration(a, b, out direction, out distance);
         }
-
-        /// <summary>The point on the collider, placed at the given pose, nearest to point (point itself when inside).</summary>
-        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
-        {
-            if (!collider || !collider.TryGetShape(position, rotation, out var shape)) return point;
-            return shape.ClosestPoint(point);
-        }
-
-        static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
-
-        /// <summary>Makes the simulation skip contacts between the two colliders (queries are not affected).</summary>
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
-        {
-            if (ignore) { ignored.Add((collider1, collider2)); ignored.Add((collider2, collider1)); }
-            else { ignored.Remove((collider1, collider2)); ignored.Remove((collider2, collider1)); }
-        }
-
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => ignored.Contains((collider1, collider2));
 
         // ---- Shared query machinery ----
         internal static bool InMask(int layer, int mask) => layer >= 0 && layer < 32 && (mask & (1 << layer)) != 0;
@@ -206,10 +151,8 @@ namespace UnityEngine
     public struct Ray
     {
         Vector3 m_Direction;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; m_Direction = direction.normalized; }
         public Vector3 origin { get; set; }
         public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
-        public Vector3 GetPoint(float distance) => origin + m_Direction * distance;
         public override string ToString() => "Origin: " + origin + ", Dir: " + m_Direction;
     }
 

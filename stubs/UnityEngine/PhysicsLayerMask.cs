@@ -26,15 +26,6 @@ namespace UnityEngine
 
         static LayerMask() => HostResetLayers();
 
-        /// <summary>Host: names a layer (null or "" clears it). A name used by another layer moves to this one.</summary>
-        public static void HostSetLayer(int layer, string name)
-        {
-            if (layer < 0 || layer > 31) throw new ArgumentOutOfRangeException(nameof(layer));
-            if (!string.IsNullOrEmpty(name))
-                for (int i = 0; i < 32; i++) if (names[i] == name) names[i] = null;
-            names[layer] = string.IsNullOrEmpty(name) ? null : name;
-        }
-
         /// <summary>Host: restores the default layer table.</summary>
         public static void HostResetLayers()
         {
@@ -49,8 +40,6 @@ namespace UnityEngine
             for (int i = 0; i < 32; i++) if (names[i] == layerName) return i;
             return -1;
         }
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
 
         /// <summary>Mask with the bit of every named layer set; unknown names add nothing.</summary>
         public static int GetMask(params string[] layerNames)

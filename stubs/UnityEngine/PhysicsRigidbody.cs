@@ -15,15 +15,13 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// A body's motion state. Position and rotation are its transform's. It moves only when the
-    /// physics step runs (Physics.Simulate, see PhysicsSimulation.cs); a body at rest there falls
-    /// asleep, and Sleep/WakeUp, setting a velocity or adding a force change that.
+    /// A body's motion state. Position and rotation are its transform's; it moves only as scripts
+    /// and the host move it. Sleep/WakeUp, setting a velocity or adding a force change its sleep state.
     /// </summary>
     public class Rigidbody : Component
     {
         Vector3 m_Velocity, m_AngularVelocity;
         bool m_Sleeping;
-        internal int restingSteps;
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -34,24 +32,11 @@ namespace UnityEngine
 
         public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public RigidbodyConstraints constraints { get; set; }
-        /// <summary>Layers this body makes no contacts with in the simulation.</summary>
+        /// <summary>Layers this body makes no contacts with.</summary>
         public LayerMask excludeLayers { get; set; }
 
-        Vector3 m_CenterOfMass;
-        bool m_CenterOfMassSet;
-
-        /// <summary>Local centre of mass: as set, else the centre of the body's solid colliders (else its origin).</summary>
-        public Vector3 centerOfMass
-        {
-            get => m_CenterOfMassSet ? m_CenterOfMass : transform.InverseTransformPoint(ColliderCenter());
-            set { m_CenterOfMass = value; m_CenterOfMassSet = true; }
-        }
-
-        public Vector3 worldCenterOfMass => m_CenterOfMassSet ? transform.TransformPoint(m_CenterOfMass) : ColliderCenter();
-
-        public void ResetCenterOfMass() => m_CenterOfMassSet = false;
+        public Vector3 worldCenterOfMass => ColliderCenter();
 
         Vector3 ColliderCenter()
         {
@@ -78,24 +63,10 @@ namespace UnityEngine
             };
         }
 
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            float step = Time.fixedDeltaTime, m = mass > 0f ? mass : 1f;
-            angularVelocity = m_AngularVelocity + mode switch
-            {
-                ForceMode.Force => torque * (step / m),
-                ForceMode.Acceleration => torque * step,
-                ForceMode.Impulse => torque / m,
-                _ => torque,
-            };
-        }
-
         public void MovePosition(Vector3 position) { this.position = position; WakeUp(); }
-        public void MoveRotation(Quaternion rot) { rotation = rot; WakeUp(); }
 
-        public void Sleep() { m_Sleeping = true; m_Velocity = Vector3.zero; m_AngularVelocity = Vector3.zero; restingSteps = 0; }
-        public void WakeUp() { m_Sleeping = false; restingSteps = 0; }
+        public void Sleep() { m_Sleeping = true; m_Velocity = Vector3.zero; m_AngularVelocity = Vector3.zero; }
+        public void WakeUp() { m_Sleeping = false; }
         public bool IsSleeping() => m_Sleeping;
     }
 }

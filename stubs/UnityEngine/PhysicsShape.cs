@@ -78,8 +78,6 @@ namespace UnityEngine
 
         public float Distance(Vector3 p) => (p - ClosestPoint(p)).magnitude;
 
-        public bool Contains(Vector3 p) => Distance(p) <= 1e-5f;
-
         /// <summary>Outward surface normal for the surface nearest to p (p inside or outside).</summary>
         public Vector3 Normal(Vector3 p)
         {

@@ -8,8 +8,6 @@ namespace UnityEngine
         /// <summary>Colliders on active objects of the loaded scenes (prefab assets excluded).</summary>
         internal static Collider[] AllColliders() => Object.FindObjectsByType<Collider>(FindObjectsSortMode.InstanceID);
 
-        internal static Rigidbody[] AllRigidbodies() => Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.InstanceID);
-
         [ModuleInitializer]
         internal static void Hook()
         {

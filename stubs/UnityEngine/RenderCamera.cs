@@ -38,7 +38,6 @@ namespace UnityEngine
         /// <summary>The first enabled camera tagged "MainCamera".</summary>
         public static Camera main => FindObjectsByType<Camera>(FindObjectsSortMode.None)
             .Where(c => c.isActiveAndEnabled && c.CompareTag("MainCamera")).OrderBy(c => c.depth).FirstOrDefault();
-        public static Camera[] allCameras => FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.isActiveAndEnabled).ToArray();
 
         // ---------------------------------------------------------------- size
 
@@ -94,50 +93,6 @@ namespace UnityEngine
             return new Vector3((clip.x / w + 1f) * 0.5f, (clip.y / w + 1f) * 0.5f, -view.z);
         }
 
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 v = WorldToViewportPoint(position);
-            Rect p = pixelRect;
-            return new Vector3(p.x + v.x * p.width, p.y + v.y * p.height, v.z);
-        }
-
-        /// <summary>The world point at viewport (x, y) and distance z in front of the camera.</summary>
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            Matrix4x4 view = worldToCameraMatrix;
-            Matrix4x4 inverse = (projectionMatrix * view).inverse;
-            float nx = position.x * 2f - 1f, ny = position.y * 2f - 1f;
-            Vector3 near = inverse.MultiplyPoint(new Vector3(nx, ny, -1f));
-            Vector3 far = inverse.MultiplyPoint(new Vector3(nx, ny, 1f));
-            float dn = -view.MultiplyPoint3x4(near).z, df = -view.MultiplyPoint3x4(far).z;
-            float t = Mathf.Abs(df - dn) < 1e-8f ? 0f : (position.z - dn) / (df - dn);
-            return near + (far - near) * t;
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-
-        public Vector3 ScreenToViewportPoint(Vector3 position)
-        {
-            Rect p = pixelRect;
-            return new Vector3(p.width > 0 ? (position.x - p.x) / p.width : 0f, p.height > 0 ? (position.y - p.y) / p.height : 0f, position.z);
-        }
-
-        public Vector3 ViewportToScreenPoint(Vector3 position)
-        {
-            Rect p = pixelRect;
-            return new Vector3(p.x + position.x * p.width, p.y + position.y * p.height, position.z);
-        }
-
-        /// <summary>A ray from the near plane through the viewport point.</summary>
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            Vector3 a = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
-            Vector3 b = ViewportToWorldPoint(new Vector3(position.x, position.y, farClipPlane));
-            return new Ray(a, b - a);
-        }
-
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
-
         // ---------------------------------------------------------------- drawing
 
         /// <summary>Draws one frame into the target: creates the target texture and executes the attached command buffers (which draw nothing here).</summary>
@@ -160,7 +115,5 @@ namespace UnityEngine
         {
             if (m_Buffers.TryGetValue(evt, out var list)) list.Remove(buffer);
         }
-
-        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => m_Buffers.TryGetValue(evt, out var list) ? list.ToArray() : new CommandBuffer[0];
     }
 }

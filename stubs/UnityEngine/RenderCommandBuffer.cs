@@ -30,19 +30,13 @@ namespace UnityEngine.Rendering
 
         public RenderTargetIdentifier(BuiltinRenderTextureType type) { Builtin = type; Texture = null; NameID = 0; }
         public RenderTargetIdentifier(Texture texture) { Builtin = BuiltinRenderTextureType.None; Texture = texture; NameID = 0; }
-        public RenderTargetIdentifier(int nameID) { Builtin = BuiltinRenderTextureType.None; Texture = null; NameID = nameID; }
-        public RenderTargetIdentifier(string name) : this(Shader.PropertyToID(name)) { }
 
         public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
         public static implicit operator RenderTargetIdentifier(Texture texture) => new RenderTargetIdentifier(texture);
-        public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
-        public static implicit operator RenderTargetIdentifier(string name) => new RenderTargetIdentifier(name);
 
         public bool Equals(RenderTargetIdentifier o) => Builtin == o.Builtin && ReferenceEquals(Texture, o.Texture) && NameID == o.NameID;
         public override bool Equals(object o) => o is RenderTargetIdentifier r && Equals(r);
         public override int GetHashCode() => HashCode.Combine(Builtin, Texture, NameID);
-        public static bool operator ==(RenderTargetIdentifier a, RenderTargetIdentifier b) => a.Equals(b);
-        public static bool operator !=(RenderTargetIdentifier a, RenderTargetIdentifier b) => !a.Equals(b);
         public override string ToString() => Texture is not null ? "Texture " + Texture.name : NameID != 0 ? "Property " + NameID : Builtin.ToString();
     }
 
@@ -61,7 +55,6 @@ namespace UnityEngine.Rendering
 
         public string name { get; set; } = "Unnamed command buffer";
         public bool HostReleased { get; private set; }
-        public IReadOnlyList<Command> Commands => m_Commands;
 
         void Add(string name, params object[] args)
         {

@@ -7,8 +7,6 @@ namespace UnityEngine
 {
     public static class ImageConversion
     {
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-
         /// <summary>Decodes a PNG (8/16-bit grey, grey+alpha, RGB, RGBA, palette; not interlaced) and resizes the texture to it. False when the data is not such an image.</summary>
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {

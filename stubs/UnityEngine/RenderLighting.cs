@@ -7,7 +7,6 @@ namespace UnityEngine
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
     public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
     public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21, Metal = 16 }
 
     public class Light : Behaviour
     {
@@ -51,20 +50,14 @@ namespace UnityEngine
     /// <summary>The machine the program runs on. There is no GPU here: the graphics device is the stand-in "Null" device, which follows the OpenGL conventions.</summary>
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
         static SystemInfo() { EngineHost.Resetting += () => graphicsDeviceName = "Null Device"; }
 
         /// <summary>The stand-in device's name; a host may name another card (reset with the engine).</summary>
         public static string graphicsDeviceName { get; set; } = "Null Device";
-        public static string graphicsDeviceVendor => "None";
         public static int graphicsMemorySize => 0;
         /// <summary>False: texture v runs bottom to top (OpenGL convention).</summary>
         public static bool graphicsUVStartsAtTop => false;
         /// <summary>False: depth runs from -1 (near) to 1 (far), OpenGL convention.</summary>
         public static bool usesReversedZBuffer => false;
-        public static int processorCount => Environment.ProcessorCount;
-        public static string operatingSystem => RuntimeInformation.OSDescription;
-        public static string deviceName => Environment.MachineName;
-        public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
     }
 }

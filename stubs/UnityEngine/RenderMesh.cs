@@ -45,19 +45,6 @@ namespace UnityEngine
         }
         public Color32[] colors32 { get => Read(m_Colors, "colors"); set { Write(); m_Colors = (Color32[])(value ?? new Color32[0]).Clone(); } }
 
-        /// <summary>Triangles of all triangle sub-meshes (set: one sub-mesh of triangles).</summary>
-        public int[] triangles
-        {
-            get
-            {
-                if (!isReadable) return Read(new int[0], "triangles");
-                var all = new List<int>();
-                foreach (var s in m_SubMeshes) if (s.topology == MeshTopology.Triangles) all.AddRange(s.indices);
-                return all.ToArray();
-            }
-            set { Write(); m_SubMeshes.Clear(); m_SubMeshes.Add(((int[])(value ?? new int[0]).Clone(), MeshTopology.Triangles)); RecalculateBounds(); }
-        }
-
         public int subMeshCount
         {
             get => m_SubMeshes.Count;
@@ -84,9 +71,6 @@ namespace UnityEngine
         }
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) =>
             SetIndices(indices?.ToArray(), topology, submesh, calculateBounds, baseVertex);
-
-        public int[] GetIndices(int submesh) => isReadable ? (int[])m_SubMeshes[submesh].indices.Clone() : Read(new int[0], "indices");
-        public MeshTopology GetTopology(int submesh) => m_SubMeshes[submesh].topology;
 
         public void RecalculateBounds()
         {

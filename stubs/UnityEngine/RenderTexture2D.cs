@@ -63,23 +63,7 @@ namespace UnityEngine
             return y * m_Width + x;
         }
 
-        public Color GetPixel(int x, int y) { Readable(); return m_Pixels.Length == 0 ? new Color(0, 0, 0, 0) : m_Pixels[Index(x, y)]; }
-        public void SetPixel(int x, int y, Color color)
-        {
-            Readable();
-            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
-            m_Pixels[y * m_Width + x] = color;
-        }
-
-        public Color[] GetPixels() { Readable(); var r = new Color[m_Pixels.Length]; for (int i = 0; i < r.Length; i++) r[i] = m_Pixels[i]; return r; }
         public Color32[] GetPixels32() { Readable(); return (Color32[])m_Pixels.Clone(); }
-
-        public void SetPixels(Color[] colors)
-        {
-            Readable();
-            if (colors == null || colors.Length != m_Pixels.Length) throw new ArgumentException("SetPixels needs width*height colours");
-            for (int i = 0; i < colors.Length; i++) m_Pixels[i] = colors[i];
-        }
 
         public void SetPixels32(Color32[] colors)
         {
