@@ -95,4 +95,20 @@ public class UltrawideTests
         Assert.StartsWith("clicked", world.Run("click Sharp HUD"));
         Assert.Equal((640, 360), (overlay.targetTexture.width, overlay.targetTexture.height));
     }
+
+    [Fact]
+    public void SwitchingTheModuleOffOnAWideScreenShowsTheSixteenByNineViewToCompare()
+    {
+        using var world = World.Start();
+        Screen.HostSetSize(2560, 1080);
+        world.Run("frames 5");
+        REPOFidelity.Settings.ModEnabled = false;
+        world.Run("frames 2");
+        Assert.Equal(16f / 9f, Camera.main.aspect, 0.001f);
+        Assert.False(REPOFidelity.Settings.UltrawideUiFix);
+        REPOFidelity.Settings.ModEnabled = true;
+        world.Run("frames 2");
+        Assert.True(REPOFidelity.Settings.UltrawideUiFix);
+        Assert.Equal(2560f / 1080f, Camera.main.aspect, 0.001f);
+    }
 }
