@@ -20,7 +20,8 @@ namespace Example
 key K                     press key K for one frame (F8, Escape, Alpha4, Keypad5, Tab...)
 hold K / release K        hold a key down / let it go (one frame each; W A S D walk)
 click TEXT                click the control drawn with that text (else containing it); 2 frames:
-                          the click lands in the first, the action it queued runs in the second
+                          the click lands in the first, the action it queued runs in the second;
+                          ROW > TEXT: that button on the row of a label, field or button ROW (SMAA > Off)
 type NAME TEXT            type into the text field with that control name (money-add, lobby-limit...); 1 frame
 slide TEXT VALUE          set the slider with that label; 2 frames
 drag ID DX DY             drag the window with that id (777103 menu, 777104 team HUD, 777105 stats, 777106 map); 2 frames
@@ -196,6 +197,8 @@ join ... rpc are each followed by 16 frames (a quarter second: one host poll of 
                 $"cosmetic boxes {Object.FindObjectsByType<CosmeticWorldObject>(FindObjectsSortMode.None).Length} · clowns {Object.FindObjectsByType<ClownTrap>(FindObjectsSortMode.None).Length}");
             SentEvent sent = PhotonNetwork.HostSentEvents.LastOrDefault(e => e.Code < 200);
             if (sent != null) s.AppendLine("Last event sent: " + sent);
+            if (Camera.main && Camera.main.TryGetComponent(out UnityEngine.Rendering.PostProcessing.PostProcessLayer layer))
+                s.AppendLine("Game camera anti-aliasing: " + layer.antialiasingMode);
             s.Append($"Cursor {Cursor.lockState}{(Cursor.visible ? ", visible" : ", hidden")} · menu window {(GUIHost.Drawn.Any(d => d.Kind == "Window" && d.Window == 777103) ? "open" : "closed")}");
             return s.ToString();
         }

@@ -279,6 +279,8 @@ namespace Example
             controller.AddComponent<PlayerController>().playerAvatarScript = local;
             GameObject eyes = Obj("Main Camera", controller.transform, TruckPosition + Vector3.up * 1.6f, typeof(Camera), typeof(CameraUtils), typeof(CameraZoom));
             eyes.tag = "MainCamera";
+            // The game's camera draws with the post-processing stack; the game's own anti-aliasing is SMAA.
+            eyes.AddComponent<UnityEngine.Rendering.PostProcessing.PostProcessLayer>().antialiasingMode = UnityEngine.Rendering.PostProcessing.PostProcessLayer.Antialiasing.SubpixelMorphologicalAntialiasing;
             local.physGrabber.playerCamera = eyes.GetComponent<Camera>();
             // The game's low-resolution world texture, shown on screen by an image.
             var main = Obj("Render Texture Main", null, Vector3.zero, typeof(RenderTextureMain)).GetComponent<RenderTextureMain>();

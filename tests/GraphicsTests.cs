@@ -42,6 +42,11 @@ public class GraphicsTests
         foreach (string s in new[] { "Preset = Low", "Upscaler = DLSS", "Anti-aliasing = FXAA", "Vertical FOV = 90", "Ultrawide UI fix = false", "Sharp HUD = true" })
             Assert.Contains(s, Cfg(world));
         Assert.Equal(25f, QualitySettings.shadowDistance);
+        Assert.Contains("anti-aliasing: FastApproximateAntialiasing", world.Run("state"));
+        world.Run("click SMAA > Off");
+        Assert.Contains("anti-aliasing: None", world.Run("state"));
+        world.Run("click SMAA > Auto");
+        Assert.Contains("anti-aliasing: SubpixelMorphologicalAntialiasing", world.Run("state"));
 
         world.Run("click Auto-tune this PC");
         world.Run("frames 60");
@@ -162,6 +167,10 @@ public class GraphicsTests
                 world.Run("click FSR");
                 Assert.False(NeuralPass.Active);
                 Assert.Equal(0, NGXBridge_HostFeatureCount());
+                // A working size the bridge refuses: the feature is not created and the pass says so.
+                REPOFidelity.Settings.NeuralMaxRatio = 1f;
+                world.Run("click DLSS");
+                Assert.Equal("unavailable (pass disabled, see the log)", NeuralPass.Describe());
             }
         }
         finally

@@ -62,7 +62,10 @@ public class LobbyRunTests
     [Fact]
     public void LateJoinerIsSynchronisedAndSpawned()
     {
-        using var world = Open("LOBBY");
+        using var world = Open("RUN");
+        world.Run("click Open next extraction");
+        world.Run("haul 700");
+        world.Run("click LOBBY");
         world.Run("click Allow mid-run joins");
         Assert.Equal("Lena (#2) joined with the mod; late join in progress.", world.Run("join Lena 76561198000000007 mod"));
         Assert.Contains("· closed ·", Lobby(world));
@@ -73,7 +76,7 @@ public class LobbyRunTests
         Assert.Contains("· open ·", Lobby(world));
         var toLena = PhotonNetwork.HostSentRpcs.Where(r => r.TargetPlayer?.ActorNumber == 2).Select(r => r.Method).ToList();
         foreach (string stage in new[] { "UpdateLevelRPC", "AllPlayerSpawnedRPC", "ModuleConnectionSetRPC", "ModuleAmountRPC", "NavMeshSetupRPC",
-                     "ReceiveSyncData", "StartRoundRPC", "GenerateDone", "LoadingLevelAnimationCompletedRPC" })
+                     "ReceiveSyncData", "StartRoundRPC", "GenerateDone", "LoadingLevelAnimationCompletedRPC", "ExtractionPointActivateRPC", "StateSetRPC", "HaulGoalSetRPC" })
             Assert.Contains(stage, toLena);
         Assert.True(toLena.IndexOf("UpdateLevelRPC") < toLena.IndexOf("AllPlayerSpawnedRPC"));
         world.Run("click HISTORY");

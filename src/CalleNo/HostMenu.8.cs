@@ -111,9 +111,9 @@ public sealed partial class HostMenu : BaseUnityPlugin
         if (!round.extractionPointActive || !point || !point.photonView)
             return;
         round.photonView.RPC("ExtractionPointActivateRPC", target, point.photonView.ViewID);
-        // A pending state change takes precedence over the current state, unless it is Idle, so a
+        // A pending state change takes precedence over the current state, unless none is pending, so a
         // point that is about to become active is shown as active.
-        var visibleState = point.stateSetTo == ExtractionPoint.State.Idle
+        var visibleState = point.stateSetTo == ExtractionPoint.State.None
             ? point.currentState : point.stateSetTo;
         if (visibleState != ExtractionPoint.State.Active)
             return;

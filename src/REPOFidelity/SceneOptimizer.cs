@@ -1,11 +1,13 @@
 using UnityEngine;
+using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.SceneManagement;
 
 namespace REPOFidelity
 {
     /// <summary>
-    /// Applies the preset to the scene: the engine's shadow distance once a change or a level load
-    /// has happened, and the shadows of short-lived lights as the patches meet them.
+    /// Applies the preset to the scene: the engine's shadow distance and the game camera's
+    /// anti-aliasing once a change or a level load has happened, and the shadows of short-lived
+    /// lights as the patches meet them.
     /// </summary>
     internal static class SceneOptimizer
     {
@@ -13,6 +15,9 @@ namespace REPOFidelity
         private static bool _applied;
         /// <summary>The game's own shadow distance, found before the first apply.</summary>
         private static float _vanillaShadowDistance;
+        /// <summary>The game camera's post-processing layer and the anti-aliasing the game gave it.</summary>
+        private static PostProcessLayer _layer;
+        private static PostProcessLayer.Antialiasing _vanillaAntialiasing;
 
         /// <summary>How many lights have had their shadows turned off, for the log and the tests.</summary>
         internal static int CulledShadows { get; private set; }
@@ -62,6 +67,7 @@ namespace REPOFidelity
 
         private static void Apply()
         {
+            ApplyAntialiasing();
             if (!Settings.ModEnabled)
             {
                 // Turning the module off puts back the value found before the first apply.
@@ -78,6 +84,26 @@ namespace REPOFidelity
             }
             QualitySettings.shadowDistance = Settings.ResolvedShadowDistance;
             Plugin.Log.LogDebug($"Scene settings for {Settings.EffectivePreset}: shadow distance {QualitySettings.shadowDistance:F0} m");
+        }
+
+        /// <summary>
+        /// SMAA and FXAA select those modes on the game camera's layer and Off none; Auto, or the
+        /// module turned off, gives back the game's own choice.
+        /// </summary>
+        private static void ApplyAntialiasing()
+        {
+            Camera camera = Camera.main;
+            PostProcessLayer layer = camera != null ? camera.GetComponent<PostProcessLayer>() : null;
+            if (layer == null) return;
+            if (layer != _layer)
+            {
+                _layer = layer;
+                _vanillaAntialiasing = layer.antialiasingMode;
+            }
+            AAMode mode = Settings.ModEnabled ? Settings.AntiAliasingMode : AAMode.Auto;
+            layer.antialiasingMode = mode == AAMode.SMAA ? PostProcessLayer.Antialiasing.SubpixelMorphologicalAntialiasing
+                : mode == AAMode.FXAA ? PostProcessLayer.Antialiasing.FastApproximateAntialiasing
+                : mode == AAMode.Off ? PostProcessLayer.Antialiasing.None : _vanillaAntialiasing;
         }
     }
 }

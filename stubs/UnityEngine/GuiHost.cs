@@ -266,13 +266,13 @@ namespace UnityEngine
             return null;
         }
 
-        /// <summary>"ROW > BUTTON": the button laid out on the row of a label or field whose text or name contains ROW.</summary>
+        /// <summary>"ROW > BUTTON": the button laid out on the row of a label or field whose text or name contains ROW, or of a button with that text.</summary>
         static GUIDrawn FindInRow(List<GUIDrawn> records, string text)
         {
             int cut = text.IndexOf(" > ", StringComparison.Ordinal);
             if (cut < 0) return null;
             string row = text.Substring(0, cut), button = text.Substring(cut + 3);
-            foreach (var r in records.Where(r => r.Line > 0 && r.Kind != "Button" && (r.Text?.Contains(row) == true || r.ControlName?.Contains(row) == true)))
+            foreach (var r in records.Where(r => r.Line > 0 && (r.Kind != "Button" || r.Text == row) && (r.Text?.Contains(row) == true || r.ControlName?.Contains(row) == true)))
             {
                 var hit = Find(records.Where(b => b.Line == r.Line), button, d => d.Kind == "Button");
                 if (hit != null) return hit;

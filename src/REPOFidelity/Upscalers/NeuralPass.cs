@@ -66,7 +66,8 @@ namespace REPOFidelity.Upscalers
         /// <summary>What the pass is doing, for the overlay.</summary>
         internal static string Describe()
         {
-            if (_renderer != null) return $"neural {_renderer.WorkingWidth}x{_renderer.WorkingHeight}";
+            if (_renderer != null)
+                return _renderer.Disabled ? "unavailable (pass disabled, see the log)" : $"neural {_renderer.WorkingWidth}x{_renderer.WorkingHeight}";
             if (!ModeWanted) return "off";
             if (!NeuralSupport.IsSupportedGpu(SystemInfo.graphicsDeviceName)) return "GPU not supported";
             return NeuralRenderer.Ready ? "waiting for the game camera" : "unavailable (" + NeuralRenderer.Reason + ")";

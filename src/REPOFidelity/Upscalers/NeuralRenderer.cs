@@ -47,6 +47,7 @@ namespace REPOFidelity.Upscalers
         internal static bool Ready => _ready;
         internal static string Reason => _reason;
 
+        internal bool Disabled => _disabled;
         internal int WorkingWidth => _renderWidth;
         internal int WorkingHeight => _renderHeight;
 
