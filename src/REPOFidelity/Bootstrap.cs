@@ -13,14 +13,13 @@ namespace REPOFidelity
         internal const string Version = "1.0.0";
 
         /// <summary>
-        /// Binds the settings to <paramref name="config"/>. <paramref name="standalone"/> is true when
-        /// the module is its own plug-in, false inside the admin menu (which names the sections
-        /// "Graphics"). From here on a changed setting refreshes the ultrawide fixes at once, not
-        /// only after the first level, and reaches the scene on the next frame.
+        /// Binds the settings to <paramref name="config"/>. From here on a changed setting refreshes
+        /// the ultrawide fixes at once, not only after the first level, and reaches the scene on the
+        /// next frame.
         /// </summary>
         internal static void InitSettings(ConfigFile config, bool standalone)
         {
-            Settings.Bind(config, standalone);
+            Settings.Bind(config);
             SceneOptimizer.Hook();
             UltrawideSettingsWatcher.Register();
         }
@@ -28,8 +27,7 @@ namespace REPOFidelity
         /// <summary>Logs the module's start line with the settings it starts with.</summary>
         internal static void LogBanner(bool standalone)
         {
-            string host = standalone ? "standalone" : "inside the admin menu";
-            Plugin.Log.LogInfo($"REPOFidelity {Version} running {host}: "
+            Plugin.Log.LogInfo($"REPOFidelity {Version} running inside the admin menu: "
                 + (Settings.ModEnabled ? "enabled" : "disabled")
                 + $", preset {Settings.Preset} ({Settings.EffectivePreset}), upscaler {Settings.UpscaleModeSetting}, AA {Settings.AntiAliasingMode}");
         }

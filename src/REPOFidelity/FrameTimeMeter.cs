@@ -27,7 +27,6 @@ namespace REPOFidelity
         /// <summary>Adds the time since <paramref name="t0"/> and one call to the bucket.</summary>
         internal static void End(int bucket, long t0)
         {
-            if (bucket < 0 || bucket >= BucketCount) return;
             _ticks[bucket] += Stopwatch.GetTimestamp() - t0;
             _calls[bucket]++;
         }

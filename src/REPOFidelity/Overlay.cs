@@ -20,9 +20,6 @@ namespace REPOFidelity
         private static float _elapsed;
         private static int _frames;
 
-        /// <summary>The lines drawn now; empty while the overlay is off.</summary>
-        internal static IReadOnlyList<string> Lines => _lines;
-
         /// <summary>
         /// Runs once a frame from the plug-in's LateUpdate. Every <see cref="Interval"/> seconds of
         /// unscaled time it composes the lines from the frames since the last time, and starts a new

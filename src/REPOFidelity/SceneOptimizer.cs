@@ -14,9 +14,6 @@ namespace REPOFidelity
         /// <summary>The game's own shadow distance, found before the first apply.</summary>
         private static float _vanillaShadowDistance;
 
-        /// <summary>How many lights have had their shadows turned off, for the log and the tests.</summary>
-        internal static int CulledShadows { get; private set; }
-
         /// <summary>Turns off the shadows of an explosion's flash light.</summary>
         internal static void CullExplosionLightShadow(Light light) => CullShadow(light);
 
@@ -28,7 +25,6 @@ namespace REPOFidelity
             // A missing or destroyed light, or one without shadows, is left alone.
             if (light == null || light.shadows == LightShadows.None) return;
             light.shadows = LightShadows.None;
-            CulledShadows++;
         }
 
         /// <summary>

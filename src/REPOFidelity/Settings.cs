@@ -7,8 +7,7 @@ using UnityEngine;
 namespace REPOFidelity
 {
     /// <summary>
-    /// Overall quality level. Auto resolves to what auto-tune chose, or failing that to a guess from
-    /// the graphics card's memory.
+    /// Overall quality level. Auto resolves to what auto-tune chose, or failing that to Medium.
     /// </summary>
     internal enum QualityPreset
     {
@@ -180,7 +179,7 @@ namespace REPOFidelity
 
         /// <summary>
         /// The preset in effect: the stored one, or for Auto what auto-tune chose, or failing that
-        /// the hardware guess.
+        /// Medium.
         /// </summary>
         internal static QualityPreset EffectivePreset
         {
@@ -189,23 +188,7 @@ namespace REPOFidelity
                 QualityPreset preset = Preset;
                 if (preset != QualityPreset.Auto) return preset;
                 QualityPreset tuned = AutoTunedPreset;
-                return tuned != QualityPreset.Auto ? tuned : HardwarePreset;
-            }
-        }
-
-        /// <summary>
-        /// A guess from the graphics card's memory: 12 GB and more Ultra, 8 GB High, 4 GB Medium,
-        /// less Low. An unknown size (0) gives Medium.
-        /// </summary>
-        internal static QualityPreset HardwarePreset
-        {
-            get
-            {
-                int megabytes = SystemInfo.graphicsMemorySize;
-                if (megabytes <= 0) return QualityPreset.Medium;
-                if (megabytes >= 12288) return QualityPreset.Ultra;
-                if (megabytes >= 8192) return QualityPreset.High;
-                return megabytes >= 4096 ? QualityPreset.Medium : QualityPreset.Low;
+                return tuned != QualityPreset.Auto ? tuned : QualityPreset.Medium;
             }
         }
 
@@ -249,17 +232,16 @@ namespace REPOFidelity
         // ---------- Binding ----------
 
         /// <summary>
-        /// Binds every stored setting to the config file. Integrated in the admin menu the entries
-        /// go under "Graphics" sections; as its own plug-in under "General" and "Neural". Binding
-        /// again (a new config) moves every setting to the new file.
+        /// Binds every stored setting to the config file, under "Graphics" sections. Binding again
+        /// (a new config) moves every setting to the new file.
         /// </summary>
-        internal static void Bind(ConfigFile config, bool standalone)
+        internal static void Bind(ConfigFile config)
         {
-            string main = standalone ? "General" : "Graphics";
-            string neural = standalone ? "Neural" : "Graphics - Neural";
+            string main = "Graphics";
+            string neural = "Graphics - Neural";
 
             _modEnabled.Bind(config, main, "Enabled", "Turns the graphics module on. Off gives the game's own rendering.");
-            _preset.Bind(config, main, "Preset", "Quality preset. Auto uses the auto-tune result, or a guess from the graphics card.");
+            _preset.Bind(config, main, "Preset", "Quality preset. Auto uses the auto-tune result, or Medium.");
             _autoTunedPreset.Bind(config, main, "Auto-tuned preset", "The preset auto-tune chose last (Auto: not tuned yet).");
             _upscaleMode.Bind(config, main, "Upscaler", "Upscaler. Auto and DLSS use neural rendering on a supported GPU.");
             _aaMode.Bind(config, main, "Anti-aliasing", "Anti-aliasing mode.");

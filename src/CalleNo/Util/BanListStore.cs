@@ -38,34 +38,10 @@ namespace CalleNo.Util
             var lines = new List<string>(entries.Count);
             foreach (var entry in entries)
                 lines.Add(entry.Key + "\t" + Flatten(entry.Value));
-            StoreFile.Replace(path, lines);
+            File.WriteAllLines(path, lines);
         }
 
         static string Flatten(string text) =>
             (text ?? "").Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' ');
-    }
-
-    internal static class StoreFile
-    {
-        /// <summary>
-        /// Written aside, then moved over the old file, so a failed write leaves the old list.
-        /// </summary>
-        public static void Replace(string path, IEnumerable<string> lines)
-        {
-            string folder = Path.GetDirectoryName(Path.GetFullPath(path));
-            Directory.CreateDirectory(folder);
-            string aside = path + ".tmp";
-            try
-            {
-                File.WriteAllLines(aside, lines);
-                File.Move(aside, path, true);
-            }
-            catch
-            {
-                // The half-written copy is dropped; the old file is untouched.
-                try { File.Delete(aside); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-                throw;
-            }
-        }
     }
 }

@@ -27,14 +27,14 @@ namespace CalleNo.Util
         }
 
         /// <summary>
-        /// Replaces the file whole, written aside and then moved over the old one.
+        /// Replaces the file whole.
         /// </summary>
         public static void Write(string path, IReadOnlyDictionary<string, int> entries)
         {
             var lines = new List<string>(entries.Count);
             foreach (var entry in entries)
                 lines.Add(entry.Key + "\t" + entry.Value.ToString(CultureInfo.InvariantCulture));
-            StoreFile.Replace(path, lines);
+            File.WriteAllLines(path, lines);
         }
 
         /// <summary>

@@ -27,25 +27,12 @@ namespace CalleNo.Util
         /// </summary>
         public static string Copy(string fromRoot, string name, string toRoot)
         {
-            // Only a plain folder name is accepted, so a copy cannot reach outside either root.
-            if (string.IsNullOrEmpty(name) || name == "." || name == ".." ||
-                name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 ||
-                name.IndexOf(Path.DirectorySeparatorChar) >= 0 || name.IndexOf(Path.AltDirectorySeparatorChar) >= 0)
-                throw new ArgumentException("Invalid run name: " + name, nameof(name));
             string source = Path.Combine(fromRoot, name);
-            if (!Directory.Exists(source)) throw new DirectoryNotFoundException("No saved run " + name + ".");
             Directory.CreateDirectory(toRoot);
             string stored = FreeName(toRoot, name);
             string target = Path.Combine(toRoot, stored);
             Directory.CreateDirectory(target);
-            try { CopyFolder(source, target, name, stored); }
-            catch
-            {
-                // The folder was made by this call, so a half copy is removed rather than left as
-                // a broken run.
-                try { Directory.Delete(target, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-                throw;
-            }
+            CopyFolder(source, target, name, stored);
             return stored;
         }
 

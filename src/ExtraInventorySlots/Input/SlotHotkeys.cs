@@ -1,4 +1,3 @@
-using System;
 using ExtraInventorySlots.Configuration;
 using UnityEngine;
 
@@ -34,16 +33,7 @@ internal static class SlotHotkeys
             return;
         }
 
-        try
-        {
-            spot.HandleInput();
-        }
-        catch (Exception ex)
-        {
-            // Logged, never thrown: a throw here would break the spot's Update for good.
-            Plugin.Log.LogWarning($"Slot {SlotSettings.SlotLabel(spot.inventorySpotIndex)} could not handle its key. " +
-                $"{ex.GetType().Name}: {ex.Message}");
-        }
+        spot.HandleInput();
     }
 
     /// <summary>

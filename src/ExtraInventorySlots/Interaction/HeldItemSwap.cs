@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using ExtraInventorySlots.Configuration;
 using ExtraInventorySlots.Input;
@@ -58,36 +57,28 @@ internal static class HeldItemSwap
             return true;
         }
 
-        try
+        int ownerViewId = grabber!.photonView != null ? grabber.photonView.ViewID : -1;
+
+        // The hand lets go first. The held item goes into the slot anyway, and with the hand
+        // empty the stow-on-switch option sees nothing to stow, so it cannot move the held item
+        // into some other free slot or hold back the unequip below.
+        grabber.ReleaseObject();
+        stored.RequestUnequip();
+
+        if (SlotIsFree(spot))
         {
-            int ownerViewId = grabber!.photonView != null ? grabber.photonView.ViewID : -1;
-
-            // The hand lets go first. The held item goes into the slot anyway, and with the hand
-            // empty the stow-on-switch option sees nothing to stow, so it cannot move the held item
-            // into some other free slot or hold back the unequip below.
-            grabber.ReleaseObject();
-            stored.RequestUnequip();
-
-            if (SlotIsFree(spot))
-            {
-                held.RequestEquip(slotIndex, ownerViewId);
-            }
-            else if (Plugin.Instance != null)
-            {
-                Plugin.Instance.StartCoroutine(EquipWhenFree(spot, held, slotIndex, ownerViewId,
-                    Time.time + SlotFreeTimeout));
-            }
-            else
-            {
-                // No object to wait on. The host handles one player's requests in the order sent,
-                // so the unequip still comes before this equip.
-                held.RequestEquip(slotIndex, ownerViewId);
-            }
+            held.RequestEquip(slotIndex, ownerViewId);
         }
-        catch (Exception ex)
+        else if (Plugin.Instance != null)
         {
-            Plugin.Log.LogWarning($"Swapping the held item into slot {SlotSettings.SlotLabel(slotIndex)} failed. " +
-                $"{ex.GetType().Name}: {ex.Message}");
+            Plugin.Instance.StartCoroutine(EquipWhenFree(spot, held, slotIndex, ownerViewId,
+                Time.time + SlotFreeTimeout));
+        }
+        else
+        {
+            // No object to wait on. The host handles one player's requests in the order sent,
+            // so the unequip still comes before this equip.
+            held.RequestEquip(slotIndex, ownerViewId);
         }
 
         return false;

@@ -11,8 +11,6 @@ namespace ExtraInventorySlots.Slots;
 /// </summary>
 internal static class SlotBatteryBinder
 {
-    private static bool _reportedMissingDisplay;
-
     /// <summary>
     /// Binds an extra spot to the battery display among its own children, so it never drives another
     /// slot's display, then refreshes it. placeNeedle is the first bind (before the spot's Start):
@@ -29,7 +27,6 @@ internal static class SlotBatteryBinder
         BatteryVisualLogic? display = OwnDisplay(spot);
         if (display == null)
         {
-            ReportMissingDisplay(spot);
             return;
         }
 
@@ -96,7 +93,6 @@ internal static class SlotBatteryBinder
         spot.batteryVisualLogic = display;
         if (display == null)
         {
-            ReportMissingDisplay(spot);
             return;
         }
 
@@ -170,18 +166,5 @@ internal static class SlotBatteryBinder
         display.transform.position = spot.transform.TransformPoint(offset);
         display.transform.localRotation = templateDisplay.transform.localRotation;
         display.transform.localScale = templateDisplay.transform.localScale;
-    }
-
-    private static void ReportMissingDisplay(InventorySpot spot)
-    {
-        // Once per session: a row without a display to copy stays that way.
-        if (_reportedMissingDisplay)
-        {
-            return;
-        }
-
-        _reportedMissingDisplay = true;
-        Plugin.Log.LogWarning($"{spot.name} has no battery display of its own and none could be copied, " +
-            "so extra slots show no battery charge.");
     }
 }
