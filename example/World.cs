@@ -32,7 +32,6 @@ namespace Example
         public string Role { get; }
         /// <summary>The folder holding the loader's config folder (config/) and the game's save folder (save/).</summary>
         public string Folder { get; }
-        public HostMenu Menu => pluginObject ? pluginObject.GetComponent<HostMenu>() : null;
         public Commands Commands { get; }
 
         readonly bool ownFolder;
