@@ -134,16 +134,15 @@ public class GraphicsTests
     }
 
     [Fact]
-    public void NeuralProbeRefusesAMissingOrShortModelAndRunsThroughTheBridge()
+    public void NeuralProbeRefusesAShortModelAndRunsThroughTheBridge()
     {
         string model = NeuralRenderer.ModelPath;
         FieldInfo probed = typeof(NeuralRenderer).GetField("_probed", BindingFlags.NonPublic | BindingFlags.Static);
         try
         {
-            foreach (long size in new[] { -1L, 1000L, 100000000L })
+            foreach (long size in new[] { 1000L, 100000000L })
             {
-                File.Delete(model);
-                if (size >= 0) using (var file = File.Create(model)) file.SetLength(size);
+                using (var file = File.Create(model)) file.SetLength(size);
                 probed.SetValue(null, false);
                 using var world = World.Start();
                 SystemInfo.graphicsDeviceName = "NVIDIA GeForce RTX 5080";

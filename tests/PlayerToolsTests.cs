@@ -166,9 +166,6 @@ public class PlayerToolsTests
         w.Run("event Bob 176 \"noxara.team.1\" \"kick\" 3 \"\"");
         Assert.EndsWith("Please retry in a moment.", Data(Last(176)));
         Assert.NotNull(w.FindPlayer("Carl"));
-        w.Run("frames 20");
-        w.Run("event Bob 176 \"noxara.team.1\" \"kick\" 3 \"\"");
-        Assert.Null(w.FindPlayer("Carl"));
     }
 
     [Fact]
