@@ -19,9 +19,6 @@ namespace REPOFidelity
         private static PostProcessLayer _layer;
         private static PostProcessLayer.Antialiasing _vanillaAntialiasing;
 
-        /// <summary>How many lights have had their shadows turned off, for the log and the tests.</summary>
-        internal static int CulledShadows { get; private set; }
-
         /// <summary>Turns off the shadows of an explosion's flash light.</summary>
         internal static void CullExplosionLightShadow(Light light) => CullShadow(light);
 
@@ -33,7 +30,6 @@ namespace REPOFidelity
             // A missing or destroyed light, or one without shadows, is left alone.
             if (light == null || light.shadows == LightShadows.None) return;
             light.shadows = LightShadows.None;
-            CulledShadows++;
         }
 
         /// <summary>
