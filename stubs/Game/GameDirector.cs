@@ -8,9 +8,7 @@ public partial class GameDirector : MonoBehaviour
     {
         Load,
         Start,
-        Main,
-        Outro,
-        End
+        Main
     }
 
     public static GameDirector instance;

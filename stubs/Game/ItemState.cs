@@ -2,7 +2,5 @@
 public enum ItemState
 {
     Idle = 0,
-    Equipping = 1,
     Held = 2,
-    Unequipping = 3,
 }

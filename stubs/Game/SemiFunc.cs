@@ -10,8 +10,7 @@ public partial class SemiFunc
 
     public enum itemType
     {
-        drone, orb, cart, item_upgrade, player_upgrade, power_crystal, grenade, melee, healthPack,
-        mine, pocket_cart, tracking_gun, pocket_rocket, gravity_gun, item_gun, tool
+        drone, item_upgrade, player_upgrade, healthPack, tracking_gun, pocket_rocket, gravity_gun, item_gun
     }
 
     // ---- Network role ----

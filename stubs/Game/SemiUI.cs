@@ -44,18 +44,6 @@ public partial class SemiUI : MonoBehaviour
         hidePositionCurrent = hidePosition;
     }
 
-    /// <summary>Keeps the element shown for a while.</summary>
-    public void Show(float time = 0.1f)
-    {
-        showTimer = Mathf.Max(showTimer, time);
-    }
-
-    /// <summary>Hides the element now.</summary>
-    public void Hide()
-    {
-        showTimer = 0f;
-    }
-
     /// <summary>Slides the element toward its shown or hidden position (after the subclass's own Update).</summary>
     void LateUpdate()
     {

@@ -6,7 +6,7 @@ public partial class SpectateCamera : MonoBehaviour
 {
     public static SpectateCamera instance;
 
-    public enum State { Normal, Death, Head }
+    public enum State { Normal, Death }
 
     public State currentState = State.Normal;
     /// <summary>The player being watched.</summary>

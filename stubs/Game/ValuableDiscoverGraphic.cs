@@ -4,7 +4,7 @@ using UnityEngine;
 
 public partial class ValuableDiscoverGraphic : MonoBehaviour
 {
-    public enum State { Discover, Reminder, Bad }
+    public enum State { Discover, Reminder }
 
     public State state;
     /// <summary>The object the frame is drawn around.</summary>

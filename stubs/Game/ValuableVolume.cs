@@ -4,7 +4,7 @@ using UnityEngine;
 public partial class ValuableVolume : MonoBehaviour
 {
     /// <summary>Size classes, smallest first.</summary>
-    public enum Type { Tiny, Small, Medium, Big, Wide, Tall, VeryTall }
+    public enum Type { Tiny, Small, Medium, Big, Wide, Tall }
 
     public Type VolumeType = Type.Small;
 }

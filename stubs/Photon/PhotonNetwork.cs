@@ -44,8 +44,6 @@ namespace Photon.Pun
 
         public static bool IsMasterClient => s_Offline || (s_Room != null && s_Room.MasterClientId == s_Local.ActorNumber);
 
-        public static Player MasterClient => s_Room != null ? s_Room.GetPlayer(s_Room.MasterClientId) : s_Offline ? s_Local : null;
-
         /// <summary>Everyone in the room (inactive players too), ordered by actor number.</summary>
         public static Player[] PlayerList =>
             s_Room != null ? s_Room.Players.Values.OrderBy(p => p.ActorNumber).ToArray() : s_Offline ? new[] { s_Local } : new Player[0];

@@ -46,15 +46,6 @@ namespace Photon.Pun
             }
         }
 
-        public Player Controller
-        {
-            get
-            {
-                var room = PhotonNetwork.CurrentRoom;
-                return room != null ? room.GetPlayer(ControllerActorNr) : PhotonNetwork.OfflineMode ? PhotonNetwork.LocalPlayer : null;
-            }
-        }
-
         /// <summary>Controlled by the local client (always, in offline mode).</summary>
         public bool IsMine => PhotonNetwork.InRoom ? ControllerActorNr == PhotonNetwork.LocalPlayer.ActorNumber : PhotonNetwork.OfflineMode;
 

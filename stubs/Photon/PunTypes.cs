@@ -15,7 +15,6 @@ namespace Photon.Pun
         MasterClient = 2,
         AllBuffered = 3,
         OthersBuffered = 4,
-        AllViaServer = 5,
         AllBufferedViaServer = 6
     }
 
@@ -41,7 +40,6 @@ namespace Photon.Pun
     /// <summary>The event codes PUN itself uses (as recorded in PhotonNetwork.HostSentEvents).</summary>
     public static class PunEvent
     {
-        public const byte RPC = 200;
         public const byte Instantiation = 202;
         public const byte CloseConnection = 203;
         public const byte Destroy = 204;

@@ -25,15 +25,7 @@ namespace Photon.Realtime
     public enum DisconnectCause
     {
         None,
-        ExceptionOnConnect,
-        Exception,
-        ServerTimeout,
-        ClientTimeout,
-        DisconnectByServerLogic,
-        DisconnectByClientLogic,
-        MaxCcuReached,
-        InvalidRegion,
-        AuthenticationTicketExpired
+        DisconnectByClientLogic
     }
 
     public interface IOnEventCallback

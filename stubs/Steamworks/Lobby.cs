@@ -30,7 +30,7 @@ namespace Steamworks
 
 namespace Steamworks.Data
 {
-    public enum LobbyVisibility { Public, FriendsOnly, Private, Invisible }
+    public enum LobbyVisibility { Public, FriendsOnly }
 
     public struct Lobby
     {

@@ -21,8 +21,6 @@ namespace UnityEngine
             s_Assets[Key(path)] = asset;
         }
 
-        public static Object Load(string path) => Load(path, typeof(Object));
-
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
 
         public static Object Load(string path, Type systemTypeInstance)

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
+    public enum LoadSceneMode { Single = 0 }
 
     public struct Scene : IEquatable<Scene>
     {
@@ -15,7 +15,6 @@ namespace UnityEngine.SceneManagement
 
         public int handle => m_Handle;
         public string name => SceneManager.Data(m_Handle)?.Name;
-        public string path => SceneManager.Data(m_Handle)?.Path;
 
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
         public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;

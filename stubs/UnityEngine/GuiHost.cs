@@ -280,9 +280,6 @@ namespace UnityEngine
             return null;
         }
 
-        /// <summary>Whether the last frame drew a record with this text (equal or containing).</summary>
-        public static bool Shows(string text) => Find(Drawn, text) != null;
-
         /// <summary>
         /// The last frame's drawing as text lines: window titles as "== title ==", labels as their text, buttons as
         /// [text] (disabled ones as [text] (disabled)), toggles as [x]/[ ] text, fields as name: value, sliders as

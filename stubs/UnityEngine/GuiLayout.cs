@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public sealed class GUILayoutOption
     {
-        internal enum Type { FixedWidth, FixedHeight, MinWidth, MaxWidth, MinHeight, MaxHeight, StretchWidth, StretchHeight }
+        internal enum Type { FixedWidth, FixedHeight, MinWidth, MinHeight, StretchWidth, StretchHeight }
         internal readonly Type type;
         internal readonly float value;
         internal GUILayoutOption(Type type, float value) { this.type = type; this.value = value; }

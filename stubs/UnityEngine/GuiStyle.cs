@@ -1,8 +1,8 @@
 // Stand-in for the Unity engine: IMGUI styles (GUIStyle, GUIStyleState, RectOffset, GUIContent, GUISkin) and their enums.
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter }
+    public enum FontStyle { Normal, Bold, BoldAndItalic }
 
     public class RectOffset
     {

@@ -29,12 +29,6 @@ namespace UnityEngine
 
         void Sort() => m_Keys.Sort((a, b) => a.time.CompareTo(b.time));
 
-        public Keyframe[] keys
-        {
-            get => m_Keys.ToArray();
-            set { m_Keys.Clear(); if (value != null) m_Keys.AddRange(value); Sort(); }
-        }
-
         public float Evaluate(float time)
         {
             if (m_Keys.Count == 0) return 0f;

@@ -18,16 +18,6 @@ namespace UnityEngine
 
         public Vector3 ClosestPoint(Vector3 position) => TryGetShape(out var shape) ? shape.ClosestPoint(position) : position;
 
-        /// <summary>Casts the ray against this collider only; a ray starting inside it does not hit.</summary>
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            if (!this || !enabled || !TryGetShape(out var shape)) return false;
-            if (!shape.Sweep(ray.origin, ray.direction, 0f, maxDistance, out float distance, out bool inside) || inside) return false;
-            hitInfo = Physics.MakeHit(this, shape, ray.origin, ray.direction, 0f, distance, false);
-            return true;
-        }
-
         internal bool TryGetShape(out PhysicsShape shape) => TryGetShape(transform.position, transform.rotation, out shape);
 
         /// <summary>The collider's world shape were its transform at this pose (scale kept).</summary>

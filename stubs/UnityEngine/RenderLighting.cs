@@ -4,16 +4,15 @@ using System.Runtime.InteropServices;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
+    public enum LightType { Spot = 0, Point = 2 }
+    public enum LightShadows { None = 0 }
+    public enum FogMode { ExponentialSquared = 3 }
 
     public class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; } = LightShadows.None;
     }
 
@@ -54,7 +53,6 @@ namespace UnityEngine
 
         /// <summary>The stand-in device's name; a host may name another card (reset with the engine).</summary>
         public static string graphicsDeviceName { get; set; } = "Null Device";
-        public static int graphicsMemorySize => 0;
         /// <summary>False: texture v runs bottom to top (OpenGL convention).</summary>
         public static bool graphicsUVStartsAtTop => false;
         /// <summary>False: depth runs from -1 (near) to 1 (far), OpenGL convention.</summary>

@@ -8,7 +8,6 @@ namespace UnityEngine
     public class Shader : Object
     {
         static readonly Dictionary<string, Shader> s_Shaders = new Dictionary<string, Shader>(StringComparer.Ordinal);
-        static readonly string[] Common = { "_Color", "_MainTex" };
 
         internal readonly HashSet<string> m_Properties = new HashSet<string>(StringComparer.Ordinal);
 
@@ -63,8 +62,6 @@ namespace UnityEngine
             m_Shader = shader;
             name = "";
         }
-
-        public Shader shader { get => m_Shader; set => m_Shader = value; }
 
         /// <summary>Whether the shader declares the property (or a value was set on this material).</summary>
         public bool HasProperty(string name) =>

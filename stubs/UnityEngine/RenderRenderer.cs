@@ -7,17 +7,6 @@ namespace UnityEngine
     {
         Mesh m_Mesh;
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
-        /// <summary>The filter's own mesh (a copy of the shared one is made the first time).</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh && !m_Owned) { var copy = new Mesh { name = m_Mesh.name + " Instance" }; copy.CopyFrom(m_Mesh); m_Mesh = copy; m_Owned = true; }
-                return m_Mesh;
-            }
-            set { m_Mesh = value; m_Owned = true; }
-        }
-        bool m_Owned;
     }
 
     public class Renderer : Component
@@ -42,22 +31,6 @@ namespace UnityEngine
         public Bounds localBounds
         {
             get { var mesh = RenderedMesh; return mesh ? mesh.bounds : new Bounds(Vector3.zero, Vector3.zero); }
-        }
-
-        /// <summary>World-space box around the rendered mesh (a point at the transform when there is none).</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                var mesh = RenderedMesh;
-                if (!mesh) return new Bounds(transform.position, Vector3.zero);
-                Bounds local = mesh.bounds;
-                Matrix4x4 m = localToWorldMatrix;
-                Bounds world = new Bounds(m.MultiplyPoint3x4(local.min), Vector3.zero);
-                for (int c = 0; c < 8; c++)
-                    world.Encapsulate(m.MultiplyPoint3x4(new Vector3((c & 1) == 0 ? local.min.x : local.max.x, (c & 2) == 0 ? local.min.y : local.max.y, (c & 4) == 0 ? local.min.z : local.max.z)));
-                return world;
-            }
         }
     }
 
