@@ -25,13 +25,14 @@ type NAME TEXT            type into the text field with that control name (money
 slide TEXT VALUE          set the slider with that label; 2 frames
 drag ID DX DY             drag the window with that id (777103 menu, 777104 team HUD, 777105 stats, 777106 map); 2 frames
 screen                    what the GUI drew in the last frame
-state                     players, money, extraction, inventory, objects, lobby, cursor
+state                     players, money, extraction, inventory, objects, enemies, lobby, cursor
 join NAME STEAMID [mod]   a guest joins (mod: they run the plug-in)
 leave NAME                a guest leaves
 hurt NAME N / kill NAME   the game hurts / kills a player or an enemy (a dead enemy drops an orb)
+attack ENEMY NAME kick|punch|zap  an enemy (the Snatcher) targets a player and hits them
 move NAME X Y Z           a player (a dead one's head) or an object moves there
 grab NAME OBJECT          a player grabs an object or an extraction button; drop NAME lets go
-use NAME                  a player uses the item they hold (gun, health pack, upgrade)
+use NAME                  a player uses the item they hold (gun, revolver, drone on/off, health pack, upgrade)
 haul N                    loot worth N is brought into the active extraction point
 level next|shop|lobby|arena    the level changes (runs until the new level is generated)
 event FROM CODE ARGS...   a remote player's network event reaches this client
@@ -80,6 +81,7 @@ join ... rpc are each followed by 16 frames (a quarter second: one host poll of 
                         var to = new Vector3(Float(words, 2), Float(words, 3), Float(words, 4));
                         return world.FindAvatar(Word(words, 1)) is PlayerAvatar mover && mover ? world.Move(mover, to) : world.Move(Thing(words[1]), to);
                     case "use": return world.Use(Avatar(words));
+                    case "attack": return world.Attack(Enemy(words[1]), world.FindAvatar(Word(words, 2)) ?? throw new ArgumentException("No player called " + words[2] + "."), Word(words, 3).ToLowerInvariant());
                     case "grab": return world.Grab(Avatar(words), Unquote(rest.Substring(words[1].Length).Trim()));
                     case "drop": return world.Drop(Avatar(words));
                     case "haul": return world.Haul(Int(words, 1));
@@ -163,7 +165,8 @@ join ... rpc are each followed by 16 frames (a quarter second: one host poll of 
                 Player owner = avatar.photonView ? avatar.photonView.Owner : null;
                 PlayerHealth health = avatar.playerHealth;
                 PhysGrabObject grabbed = avatar.physGrabber && avatar.physGrabber.grabbed ? avatar.physGrabber.grabbedPhysGrabObject : null;
-                string held = grabbed ? " · holds " + World.Name(grabbed.gameObject) + (grabbed.TryGetComponent(out ItemBattery battery) ? $" (battery {battery.batteryLife:0}%)" : "") : "";
+                string held = grabbed ? " · holds " + World.Name(grabbed.gameObject) + (grabbed.TryGetComponent(out ItemBattery battery) ? $" (battery {battery.batteryLife:0}%" +
+                    (grabbed.TryGetComponent(out ItemGunRevolver revolver) ? revolver.roundLoaded ? ", round loaded" : ", chamber empty" : "") + ")" : "") : "";
                 string head = avatar.deadSet && avatar.playerDeathHead ? " · head at " + World.Where(avatar.playerDeathHead.transform.position) + (avatar.playerDeathHead.inExtractionPoint ? " in extraction" : "") +
                     (avatar.playerDeathHead.roomVolumeCheck && avatar.playerDeathHead.roomVolumeCheck.inTruck ? " in truck" : "") : "";
                 string slots = string.Join(", ", Object.FindObjectsByType<ItemEquippable>(FindObjectsSortMode.None)
@@ -171,7 +174,7 @@ join ... rpc are each followed by 16 frames (a quarter second: one host poll of 
                 if (slots.Length > 0) held += " · slots " + slots;
                 s.AppendLine($"  {avatar.playerName}{(owner != null ? " #" + owner.ActorNumber : "")}{(avatar.isLocal ? " (you)" : "")}: " +
                     (!avatar.spawned ? "not spawned" : avatar.deadSet ? "dead" : "alive") + $" · health {(health ? health.health : 0)}/{(health ? health.maxHealth : 0)}" +
-                    $" · at {World.Where(avatar.transform.position)}{held}{head}{Upgrades(avatar.steamID)}");
+                    $" · at {World.Where(avatar.transform.position)}{(avatar.tumble && avatar.tumble.isTumbling ? " · tumbling" : "")}{held}{head}{Upgrades(avatar.steamID)}");
             }
             if (room != null)
                 foreach (Player p in room.Players.Values.Where(p => !avatars.Any(a => a.photonView && a.photonView.Owner == p)))
@@ -194,6 +197,9 @@ join ... rpc are each followed by 16 frames (a quarter second: one host poll of 
             s.AppendLine($"Objects: valuables {valuables.Length} (${valuables.Sum(v => v.dollarValueCurrent):N0}, {valuables.Count(v => v.discovered)} discovered) · " +
                 $"items {Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).Length} · enemies {Object.FindObjectsByType<EnemyParent>(FindObjectsSortMode.None).Count(e => e.Spawned)} · " +
                 $"cosmetic boxes {Object.FindObjectsByType<CosmeticWorldObject>(FindObjectsSortMode.None).Length} · clowns {Object.FindObjectsByType<ClownTrap>(FindObjectsSortMode.None).Length}");
+            foreach (EnemyParent enemy in Object.FindObjectsByType<EnemyParent>(FindObjectsSortMode.None).Where(e => e.Spawned && e.Enemy))
+                s.AppendLine($"  {enemy.enemyName} at {World.Where(enemy.Enemy.transform.position)}" +
+                    (enemy.firstSpawnPoint ? " · spawned at " + World.Where(enemy.firstSpawnPoint.transform.position) : "") + $" · target {(enemy.Enemy.TargetPlayerAvatar ? enemy.Enemy.TargetPlayerAvatar.playerName : "none")}");
             SentEvent sent = PhotonNetwork.HostSentEvents.LastOrDefault(e => e.Code < 200);
             if (sent != null) s.AppendLine("Last event sent: " + sent);
             s.Append($"Cursor {Cursor.lockState}{(Cursor.visible ? ", visible" : ", hidden")} · menu window {(GUIHost.Drawn.Any(d => d.Kind == "Window" && d.Window == 777103) ? "open" : "closed")}");

@@ -297,15 +297,37 @@ namespace Example
             PlayerHealth health = avatar.playerHealth;
             int before = PhotonNetwork.HostSentRpcs.Count;
             health.HurtOther(damage, avatar.transform.position, false);
-            bool sent = PhotonNetwork.HostSentRpcs.Skip(before).Any(r => r.Method == "HurtOtherRPC" && r.ViewId == health.photonView.ViewID);
-            if (sent && !avatar.photonView.IsMine)
+            OwnerTakesHurt(avatar, before);
+            Frames(PollFrames);
+            return $"{avatar.playerName}: health {health.health}/{health.maxHealth}" + (avatar.deadSet ? ", dead." : ".");
+        }
+
+        /// <summary>A remote player's own client applies the damage sent to it since <paramref name="before"/> and reports back.</summary>
+        void OwnerTakesHurt(PlayerAvatar avatar, int before)
+        {
+            PlayerHealth health = avatar.playerHealth;
+            foreach (SentRpc hurt in PhotonNetwork.HostSentRpcs.Skip(before).Where(r => r.Method == "HurtOtherRPC" && r.ViewId == health.photonView.ViewID).ToArray())
             {
-                int left = Mathf.Max(0, health.health - damage);
+                if (avatar.photonView.IsMine) continue;
+                int left = Mathf.Max(0, health.health - (int)hurt.Args[0]);
                 PhotonNetwork.HostReceiveRpc(ActorOf(avatar), avatar.photonView.ViewID, "UpdateHealthRPC", left, health.maxHealth, false, true);
                 if (left == 0) PhotonNetwork.HostReceiveRpc(ActorOf(avatar), avatar.photonView.ViewID, "PlayerDeathRPC", -1);
             }
+        }
+
+        /// <summary>An enemy goes for a player: a snatcher makes them its target, then hits them with a kick, a punch or its zap.</summary>
+        public string Attack(EnemyParent enemy, PlayerAvatar avatar, string hit)
+        {
+            EnemySnatcher snatcher = enemy.GetComponentInChildren<EnemySnatcher>();
+            if (!snatcher) return enemy.enemyName + " doesn't attack that way.";
+            int before = PhotonNetwork.HostSentRpcs.Count;
+            snatcher.SetPlayerTarget(avatar);
+            if (hit == "kick") snatcher.BackKickHitApply(avatar);
+            else if (hit == "punch") snatcher.FrontPunchHitApply(avatar);
+            else snatcher.DeathZapPlayerApply(avatar);
+            OwnerTakesHurt(avatar, before);
             Frames(PollFrames);
-            return $"{avatar.playerName}: health {health.health}/{health.maxHealth}" + (avatar.deadSet ? ", dead." : ".");
+            return $"{enemy.enemyName} went for {avatar.playerName} ({hit}): health {avatar.playerHealth.health}/{avatar.playerHealth.maxHealth}" + (avatar.deadSet ? ", dead." : ".");
         }
 
         /// <summary>The player dies (their own client reports it for a remote player).</summary>

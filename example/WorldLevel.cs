@@ -18,7 +18,7 @@ namespace Example
     {
         public static readonly Vector3 TruckPosition = new Vector3(0f, 0f, -16f);
 
-        Item gunItem, packItem, upgradeItem;
+        Item gunItem, packItem, upgradeItem, droneItem, revolverItem;
         LevelValuables valuablePreset;
         EnemySetup duckSetup, gnomeSetup;
         GameObject mapMarker;
@@ -38,6 +38,11 @@ namespace Example
             packItem = MakeItem("Item Health Pack Small", SemiFunc.itemType.healthPack, typeof(ItemEquippable), typeof(ItemToggle), typeof(Light), typeof(ItemHealthPack));
             packItem.prefab.Prefab.GetComponent<ItemHealthPack>().healAmount = 25;
             upgradeItem = MakeItem("Item Upgrade Player Health", SemiFunc.itemType.player_upgrade, typeof(ItemToggle), typeof(ItemUpgrade));
+            // A drone whose battery drains while it is switched on, and a revolver that loads one round per bar.
+            droneItem = MakeItem("Item Drone Feather", SemiFunc.itemType.drone, typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemBattery));
+            droneItem.prefab.Prefab.GetComponent<ItemBattery>().batteryDrainRate = 10f;
+            revolverItem = MakeItem("Item Revolver", SemiFunc.itemType.item_gun, typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemBattery), typeof(ItemGun), typeof(ItemGunRevolver));
+            revolverItem.prefab.Prefab.GetComponent<ItemBattery>().usesFullBars = true;
 
             valuablePreset = ScriptableObject.CreateInstance<LevelValuables>();
             valuablePreset.name = "Valuables - Generic";
@@ -59,6 +64,7 @@ namespace Example
             Prefab("Enemies/Enemy - Gnome Director", typeof(PhotonView), typeof(EnemyGnomeDirector));
             Enemy("Enemies/Enemy - Gnome", "Gnome", typeof(EnemyGnome));
             gnomeSetup = Setup("Enemy - Gnome", "Enemies/Enemy - Gnome Director", "Enemies/Enemy - Gnome");
+            Enemy("Enemies/Enemy - Snatcher", "Snatcher", typeof(EnemySnatcher));
 
             mapMarker = EngineHost.NewPrefab("Map Valuable", typeof(SpriteRenderer), typeof(MapValuable));
             var marker = mapMarker.GetComponent<MapValuable>();
@@ -145,6 +151,8 @@ namespace Example
             stats.ItemAdd(gunItem.itemName, gunItem.itemName + "/1");
             stats.ItemAdd(packItem.itemName, packItem.itemName + "/1");
             stats.ItemAdd(upgradeItem.itemName, upgradeItem.itemName + "/1");
+            stats.ItemAdd(droneItem.itemName, droneItem.itemName + "/1");
+            stats.ItemAdd(revolverItem.itemName, revolverItem.itemName + "/1");
             Manager<PunManager>(game, true);
             Manager<NetworkManager>(game, true);
             if (Role != "solo") Manager<SteamLobbyManager>(game).currentLobby = steamLobby;
@@ -233,8 +241,10 @@ namespace Example
                 Obj("Wall " + i, root, alongX ? new Vector3(0f, 2f, side) : new Vector3(side, 2f, 0f), typeof(BoxCollider))
                     .GetComponent<BoxCollider>().size = alongX ? new Vector3(40f, 4f, 1f) : new Vector3(1f, 4f, 40f);
             }
-            NavMesh.HostSetTriangles(new[] { new Vector3(-20f, 0f, -20f), new Vector3(20f, 0f, -20f), new Vector3(20f, 0f, 20f), new Vector3(-20f, 0f, 20f) },
-                new[] { 0, 2, 1, 0, 3, 2 });
+            // The nav mesh also covers a balcony above the start room that no stairs lead up to.
+            NavMesh.HostSetTriangles(new[] { new Vector3(-20f, 0f, -20f), new Vector3(20f, 0f, -20f), new Vector3(20f, 0f, 20f), new Vector3(-20f, 0f, 20f),
+                    new Vector3(-8f, 3f, -8f), new Vector3(-4f, 3f, -8f), new Vector3(-4f, 3f, -4f), new Vector3(-8f, 3f, -4f) },
+                new[] { 0, 2, 1, 0, 3, 2, 4, 6, 5, 4, 7, 6 });
             for (int x = 0; x < 2; x++)
                 for (int y = 0; y < 2; y++)
                 {
@@ -261,6 +271,7 @@ namespace Example
                 first ??= point;
             }
             previous.Connect(first);
+            Obj("Level Point Balcony", root, new Vector3(-6f, 3f, -6f), typeof(LevelPoint)).GetComponent<LevelPoint>().Connect(first);
 
             var map = Obj("Map", root, new Vector3(0f, -50f, 0f), typeof(Map)).GetComponent<Map>();
             map.ValuableObject = mapMarker;
@@ -373,6 +384,9 @@ namespace Example
             enemies.enemiesDifficulty2.Add(gnomeSetup);
             GameObject duck = RoomObject("Enemies/Enemy - Duck", new Vector3(8f, 0f, 8f));
             var parent = duck.GetComponent<EnemyParent>();
+            parent.SetupDone = true;
+            parent.Spawn();
+            parent = RoomObject("Enemies/Enemy - Snatcher", new Vector3(-8f, 0f, 8f)).GetComponent<EnemyParent>();
             parent.SetupDone = true;
             parent.Spawn();
 

@@ -48,13 +48,19 @@ public class OptionsTests
         Assert.Contains("West #12: Active, current, haul $0/2,000, button lit 'Extraction quota not met'", w.Run("state"));
         Run(w, "move Host -11 0 6", "grab Host Clown");
         Assert.Contains("Extraction quota has not been met.", w.Run("screen"));
-        Run(w, "haul 2500", "frames 60", "drop Host");
+        Run(w, "haul 2500", "frames 200", "drop Host");
         string state = w.Run("state");
+        Assert.Contains("clowns 1", state);
         Assert.Contains("West #12: Active, current, haul $2,500/2,000, button lit 'Confirm extraction'", state);
         Assert.Contains("Last event sent: event 175 -> [2] [bravinex.repo.noxaraadminmenu, 12, 3]", state);
         Run(w, "grab Host Clown", "click History");
         Assert.Contains("West #12: Complete", w.Run("state"));
         Assert.Contains("Host confirmed the extraction with the clown.", w.Run("screen"));
+        // Any other clown's trap still goes off when touched.
+        Run(w, "click Spawns", "click Load catalog", "click Valuables", "click Valuable Manor Clown", "grab Host Clown", "frames 100");
+        Assert.Contains("clowns 1", w.Run("state"));
+        Run(w, "frames 100");
+        Assert.Contains("clowns 0", w.Run("state"));
     }
 
     [Fact]
@@ -119,25 +125,17 @@ public class OptionsTests
         Assert.Contains("holds Item Gun Handgun (battery 83%)", w.Run("state"));
         Run(w, "click Infinite Ammo", "use Host", "use Host");
         Assert.Contains("holds Item Gun Handgun (battery 100%)", w.Run("state"));
-        var revolver = Object.FindObjectOfType<ItemGun>().gameObject.AddComponent<ItemGunRevolver>();
-        revolver.TriggerPull();
-        Assert.True(revolver.roundLoaded);
-        Run(w, "click Infinite Ammo");
-        revolver.TriggerPull();
-        Assert.False(revolver.roundLoaded);
+        Run(w, "grab Host Revolver", "use Host");
+        Assert.Contains("holds Item Revolver (battery 100%, round loaded)", w.Run("state"));
+        Run(w, "click Infinite Ammo", "click Unlimited item energy", "use Host");
+        Assert.Contains("holds Item Revolver (battery 100%, chamber empty)", w.Run("state"));
+        Run(w, "frames 60");
+        Assert.Contains("holds Item Revolver (battery 83%, round loaded)", w.Run("state"));
 
-        var batteries = new[] { SemiFunc.itemType.drone, SemiFunc.itemType.tracking_gun }.Select(type =>
-        {
-            var battery = new GameObject("Item " + type, typeof(ItemAttributes), typeof(ItemBattery)).GetComponent<ItemBattery>();
-            battery.GetComponent<ItemAttributes>().item = ScriptableObject.CreateInstance<Item>();
-            battery.GetComponent<ItemAttributes>().item.itemType = type;
-            battery.batteryActive = true;
-            battery.batteryDrainRate = 60f;
-            return battery;
-        }).ToArray();
-        Run(w, "click Unlimited item energy", "frames 30");
-        Assert.Equal(100f, batteries[0].batteryLife);
-        Assert.True(batteries[1].batteryLife < 80f);
+        Run(w, "grab Host Drone", "use Host", "frames 60");
+        Assert.Contains("holds Item Drone Feather (battery 100%)", w.Run("state"));
+        Run(w, "click Unlimited item energy", "frames 60");
+        Assert.Contains("holds Item Drone Feather (battery 90%)", w.Run("state"));
     }
 
     [Fact]

@@ -24,6 +24,7 @@ public class PlayerToolsTests
     static SentEvent Last(byte code) => PhotonNetwork.HostSentEvents.LastOrDefault(e => e.Code == code);
     static string Data(SentEvent e) => string.Join("|", (object[])e.Data);
     static int Hp(World w, string name) => w.FindAvatar(name).playerHealth.health;
+    static string State(World w, string start) => w.Run("state").Split('\n').Single(l => l.Trim().StartsWith(start)).Trim();
     static int Level(string table, string id) => StatsManager.instance.dictionaryOfDictionaries[table].GetValueOrDefault(id);
 
     [Fact]
@@ -42,17 +43,21 @@ public class PlayerToolsTests
         w.Run("frames 200");
         Assert.Equal(100, Hp(w, "Carl"));
 
+        w.Run("attack Snatcher Carl kick");
+        Assert.EndsWith("· tumbling", State(w, "Carl #3"));
+        Assert.EndsWith("· target Carl", State(w, "Snatcher"));
+        w.Run("frames 80");
         w.Run("click Block host-side tumble");
-        PlayerTumble tumble = w.FindAvatar("Carl").tumble;
-        int view = tumble.photonView.ViewID;
-        w.Run($"rpc Carl {view} TumbleRequestRPC true false");
-        w.Run($"rpc Carl {view} TumbleStunTimeRPC 2.0");
-        Assert.False(tumble.isTumbling);
-        w.Run($"rpc Carl {view} TumbleRequestRPC true true");
-        Assert.True(tumble.isTumbling);
+        w.Run("attack Snatcher Carl punch");
+        Assert.DoesNotContain("tumbling", State(w, "Carl #3"));
+        w.Run($"rpc Carl {w.FindAvatar("Carl").tumble.photonView.ViewID} TumbleRequestRPC true true");
+        Assert.EndsWith("· tumbling", State(w, "Carl #3"));
 
         w.Run("click Enemies ignore");
         Assert.Contains(Carl, EnemyDirector.instance.debugNoVision);
+        Assert.EndsWith("· target none", State(w, "Snatcher"));
+        w.Run("attack Snatcher Carl zap");
+        Assert.EndsWith("· target none", State(w, "Snatcher"));
         w.Run("click Enemies ignore");
         Assert.DoesNotContain(Carl, EnemyDirector.instance.debugNoVision);
 

@@ -111,7 +111,7 @@ public class SettingsHudTests
         Assert.True(Label("MINIMAP   /   45 m", 777106));
         int marks = GUIHost.Drawn.Count(d => d.Window == 777106 && d.Kind == "Fill");
         w.Run("click Enemies");
-        Assert.Equal(marks - 2, GUIHost.Drawn.Count(d => d.Window == 777106 && d.Kind == "Fill"));
+        Assert.Equal(marks - 4, GUIHost.Drawn.Count(d => d.Window == 777106 && d.Kind == "Fill"));
         w.Run("type bar-distance 3"); w.Run("click bar-distance > Apply");
         Assert.False(Label("Duck"));
 

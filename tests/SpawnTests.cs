@@ -39,12 +39,12 @@ public class SpawnTests
             EnemyDirector.instance.enemiesDifficulty3.Add(EnemyDirector.instance.enemiesDifficulty1[0]);
         });
         string s = w.Run("screen");
-        Assert.Contains("17 results · Page 1/2", s);
+        Assert.Contains("19 results · Page 1/2", s);
         Assert.Contains("[Crate 15]", s);
         Assert.DoesNotContain("Item Gun Handgun", s);
         w.Run("click Next");
         s = w.Run("screen");
-        Assert.Contains("17 results · Page 2/2", s);
+        Assert.Contains("19 results · Page 2/2", s);
         Assert.Contains("[Item Gun Handgun]\n[Item Health Pack Small]", s);
         Assert.Contains("[Previous]", s);
         Assert.DoesNotContain("[Next]", s);
@@ -157,8 +157,11 @@ public class SpawnTests
         Assert.Contains("The previous monster group is still spawning.", w.Run("screen"));
         w.Frames(60);
         Assert.Contains("Duck: 2/2 active.", w.Run("screen"));
-        var ducks = All<EnemyParent>().Where(e => e.Spawned && e.enemyName == "Duck" && e.firstSpawnPoint).Select(e => World.Where(e.firstSpawnPoint.transform.position)).ToArray();
-        Assert.Equal(new[] { "(0.0, 0.0, -8.0)", "(-8.0, 0.0, -2.0)" }, ducks.OrderByDescending(p => p));
+        // The balcony point (-6, 3, -6) lies nearer than the second one but no path leads up there.
+        string state = w.Run("state");
+        Assert.Contains("spawned at (0.0, 0.0, -8.0)", state);
+        Assert.Contains("spawned at (-8.0, 0.0, -2.0)", state);
+        Assert.DoesNotContain("spawned at (-6.0, 3.0, -6.0)", state);
         w.Run("click Gnome");
         w.Frames(60);
         Assert.Contains("Gnome: 2/2 active.", w.Run("screen"));

@@ -16,36 +16,38 @@ public partial class ClownTrap : Trap
     public int noseTouches;
 
     float armedTime;
+    /// <summary>Time.time when the fuse was lit (-1 while unlit).</summary>
+    float fuseTime = -1f;
+    PhysGrabObjectGrabArea nose;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Start()
     {
         armedTime = 0f;
+        nose = GetComponent<PhysGrabObjectGrabArea>();
     }
 
-    /// <summary>Someone pressed the clown's nose: the trap starts.</summary>
+    /// <summary>Someone pressed the clown's nose (it honks).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TouchNose()
     {
         noseTouches++;
-        if (!exploded && !trapActive) TrapStart();
     }
 
     void Update()
     {
         if (exploded) return;
-        if (!trapActive)
+        // A hand on the nose, or the timer running out, lights the fuse: the trap starts, and the clown explodes
+        // explodeSeconds later.
+        if (fuseTime < 0f && ((nose && nose.GetLatestGrabber()) || (triggerOnTimer && (armedTime += Time.deltaTime) >= timerSeconds)))
         {
-            if (!triggerOnTimer || trapTriggered) return;
-            armedTime += Time.deltaTime;
-            if (armedTime >= timerSeconds) TrapStart();
-            return;
+            fuseTime = Time.time;
+            TrapStart();
         }
-        if (Time.time - trapStartTime >= explodeSeconds)
-        {
-            TrapEnd();
-            TrapStop();
-        }
+        if (fuseTime < 0f || Time.time - fuseTime < explodeSeconds) return;
+        fuseTime = -1f;
+        TrapEnd();
+        TrapStop();
     }
 
     /// <summary>The end of the trap: the clown explodes and is removed.</summary>

@@ -1,5 +1,6 @@
 // Stand-in for the game's EnemySnatcher (the "pony"): an enemy that locks onto one player and attacks it with kicks, punches and a zap.
 using System.Runtime.CompilerServices;
+using Photon.Pun;
 using UnityEngine;
 
 public partial class EnemySnatcher : MonoBehaviour
@@ -16,6 +17,14 @@ public partial class EnemySnatcher : MonoBehaviour
     void Awake()
     {
         if (!enemy) enemy = GetComponentInParent<Enemy>();
+    }
+
+    /// <summary>The host checks each frame whether the hunted player is lost; the hunt (the enemy's chase) then ends.</summary>
+    void Update()
+    {
+        if (!playerTarget || !SemiFunc.IsMasterClientOrSingleplayer() || !PlayerTargetLost()) return;
+        playerTarget = null;
+        if (enemy) enemy.CurrentState = EnemyState.ChaseEnd;
     }
 
     /// <summary>Makes <paramref name="_player"/> the hunted player.</summary>
@@ -56,5 +65,7 @@ public partial class EnemySnatcher : MonoBehaviour
         lastHitPlayer = player;
         hitsApplied++;
         player.playerHealth.HurtOther(damage, transform.position, false);
+        // The blow knocks the player over for a second.
+        if (player.tumble && player.tumble.photonView) player.tumble.photonView.RPC("TumbleStunTimeRPC", RpcTarget.All, 1f);
     }
 }

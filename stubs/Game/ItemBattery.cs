@@ -17,6 +17,7 @@ public partial class ItemBattery : MonoBehaviour
     public float batteryDrainRate = 1f;
     public ItemAttributes itemAttributes;
     public PhotonView photonView;
+    ItemToggle itemToggle;
 
     void Awake() => FindParts();
 
@@ -27,6 +28,7 @@ public partial class ItemBattery : MonoBehaviour
     {
         if (!itemAttributes) itemAttributes = GetComponent<ItemAttributes>();
         if (!photonView) photonView = GetComponent<PhotonView>();
+        if (!itemToggle) itemToggle = GetComponent<ItemToggle>();
         batteryLifeInt = BarsFor(batteryLife);
     }
 
@@ -36,6 +38,8 @@ public partial class ItemBattery : MonoBehaviour
     public void Update()
     {
         batteryLife = Mathf.Clamp(batteryLife, 0f, 100f);
+        // An item that spends no whole bars (a drone) is active while its user has it switched on.
+        if (itemToggle && !usesFullBars) batteryActive = itemToggle.toggleState;
         if (batteryActive && batteryLife > 0f) DrainContinuous(batteryDrainRate);
         batteryLifeInt = BarsFor(batteryLife);
     }

@@ -8,8 +8,11 @@ public partial class ItemGunRevolver : MonoBehaviour
     public ItemToggle itemToggle;
     /// <summary>Whether a round sits in the chamber.</summary>
     public bool roundLoaded = true;
+    /// <summary>Seconds an empty chamber takes to reload.</summary>
+    public float reloadSeconds = 1f;
 
     bool prevToggleState;
+    float emptyTime;
 
     void Awake() => FindParts();
 
@@ -24,10 +27,11 @@ public partial class ItemGunRevolver : MonoBehaviour
 
     void Update()
     {
-        // An empty chamber reloads from the battery: one bar buys one round.
+        // An empty chamber reloads from the battery after reloadSeconds: one bar buys one round.
         if (!roundLoaded && itemGun && itemGun.itemBattery && itemGun.itemBattery.batteryLife > 0f
-            && SemiFunc.IsMasterClientOrSingleplayer())
+            && SemiFunc.IsMasterClientOrSingleplayer() && (emptyTime += Time.deltaTime) >= reloadSeconds)
         {
+            emptyTime = 0f;
             itemGun.itemBattery.RemoveFullBar(1);
             roundLoaded = true;
         }
