@@ -25,14 +25,17 @@ type NAME TEXT            type into the text field with that control name (money
 slide TEXT VALUE          set the slider with that label; 2 frames
 drag ID DX DY             drag the window with that id (777103 menu, 777104 team HUD, 777105 stats, 777106 map); 2 frames
 screen                    what the GUI drew in the last frame
-state                     players, money, extraction, inventory, objects, lobby, cursor
+state                     players, money, extraction, inventory, objects, shop, hauler, graphics, lobby, cursor
 join NAME STEAMID [mod]   a guest joins (mod: they run the plug-in)
 leave NAME                a guest leaves
 hurt NAME N / kill NAME   the game hurts / kills a player or an enemy (a dead enemy drops an orb)
 move NAME X Y Z           a player (a dead one's head) or an object moves there
 grab NAME OBJECT          a player grabs an object or an extraction button; drop NAME lets go
 use NAME                  a player uses the item they hold (gun, health pack, upgrade)
+hit OBJECT                a hurt collider hits an object (knocking it out of the hands holding it)
+explode X Y Z             something explodes there (the game's explosion effect and its flash)
 haul N                    loot worth N is brought into the active extraction point
+buy ITEM                  in the shop the team buys a shelf item at its price
 level next|shop|lobby|arena    the level changes (runs until the new level is generated)
 event FROM CODE ARGS...   a remote player's network event reaches this client
 rpc FROM TARGET METHOD ARGS...  a remote player's RPC (TARGET: NetworkManager, LevelGenerator, RoundDirector,
@@ -79,10 +82,13 @@ join ... rpc are each followed by 16 frames (a quarter second: one host poll of 
                     case "move":
                         var to = new Vector3(Float(words, 2), Float(words, 3), Float(words, 4));
                         return world.FindAvatar(Word(words, 1)) is PlayerAvatar mover && mover ? world.Move(mover, to) : world.Move(Thing(words[1]), to);
+                    case "hit": return world.Hit(Thing(words[1]));
+                    case "explode": return world.Explode(new Vector3(Float(words, 1), Float(words, 2), Float(words, 3)));
                     case "use": return world.Use(Avatar(words));
                     case "grab": return world.Grab(Avatar(words), Unquote(rest.Substring(words[1].Length).Trim()));
                     case "drop": return world.Drop(Avatar(words));
                     case "haul": return world.Haul(Int(words, 1));
+                    case "buy": return world.Buy(Unquote(rest));
                     case "level": return world.ChangeLevel(Word(words, 1).ToLowerInvariant());
                     case "event": return Event(words);
                     case "rpc": return Rpc(words);
@@ -194,6 +200,18 @@ join ... rpc are each followed by 16 frames (a quarter second: one host poll of 
             s.AppendLine($"Objects: valuables {valuables.Length} (${valuables.Sum(v => v.dollarValueCurrent):N0}, {valuables.Count(v => v.discovered)} discovered) · " +
                 $"items {Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).Length} · enemies {Object.FindObjectsByType<EnemyParent>(FindObjectsSortMode.None).Count(e => e.Spawned)} · " +
                 $"cosmetic boxes {Object.FindObjectsByType<CosmeticWorldObject>(FindObjectsSortMode.None).Length} · clowns {Object.FindObjectsByType<ClownTrap>(FindObjectsSortMode.None).Length}");
+            if (SemiFunc.RunIsShop() && ShopManager.instance)
+                s.AppendLine("Shop: " + string.Join(" · ", ShopManager.instance.shopItems.Where(i => i).Select(i => $"{ItemName(i)} ${i.GetComponent<ItemAttributes>().value:N0}")));
+            ItemValuableBox hauler = Object.FindObjectsByType<ItemValuableBox>(FindObjectsSortMode.None).FirstOrDefault();
+            PhysGrabCart cart = Object.FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None).FirstOrDefault();
+            if (hauler && cart)
+                s.AppendLine($"Hauler: {(hauler.contents.Count > 0 ? string.Join(", ", hauler.contents.Select(v => World.Name(v.gameObject))) : "empty")} · cart mass {cart.rb.mass:0.0}" +
+                    (cart.itemsInCart.Count > 0 ? " carrying " + string.Join(", ", cart.itemsInCart.Select(i => World.Name(i.gameObject))) : ""));
+            GraphicsManager graphics = GraphicsManager.instance;
+            GameObject screen = Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None).Select(p => p.haulGoalScreen).FirstOrDefault(g => g);
+            s.AppendLine($"Graphics: shadow distance {QualitySettings.shadowDistance:0} m · lights casting shadows {Object.FindObjectsByType<Light>(FindObjectsSortMode.None).Count(l => l.shadows != LightShadows.None)}" +
+                $" · render size {(graphics ? graphics.renderWidth + "x" + graphics.renderHeight : "none")} · extraction screen offset {(screen ? $"{screen.transform.localPosition.z:0.000} m" : "none")}" +
+                $" · cosmetic updates skipped {Skipped<PlayerAvatarEyelids>(c => c.animatedFrame) + Skipped<PlayerExpression>(c => c.animatedFrame) + Skipped<PlayerAvatarOverchargeVisuals>(c => c.animatedFrame) + Skipped<AnimNoise>(c => c.animatedFrame) + Skipped<FlashlightLightAim>(c => c.animatedFrame) + Skipped<FlashlightTilt>(c => c.animatedFrame)}");
             SentEvent sent = PhotonNetwork.HostSentEvents.LastOrDefault(e => e.Code < 200);
             if (sent != null) s.AppendLine("Last event sent: " + sent);
             s.Append($"Cursor {Cursor.lockState}{(Cursor.visible ? ", visible" : ", hidden")} · menu window {(GUIHost.Drawn.Any(d => d.Kind == "Window" && d.Window == 777103) ? "open" : "closed")}");
@@ -208,6 +226,10 @@ join ... rpc are each followed by 16 frames (a quarter second: one host poll of 
                 .Select(t => t.Key.Substring("playerUpgrade".Length) + " " + t.Value[steamId]).ToArray();
             return levels.Length == 0 ? "" : " · upgrades " + string.Join(", ", levels);
         }
+
+        /// <summary>How many cosmetic parts of that kind did not animate in the last frame.</summary>
+        static int Skipped<T>(Func<T, int> animatedFrame) where T : Object =>
+            Object.FindObjectsByType<T>(FindObjectsSortMode.None).Count(c => animatedFrame(c) != Time.frameCount);
 
         static string ItemName(GameObject item) =>
             item.TryGetComponent(out ItemAttributes attributes) && attributes.item ? attributes.item.itemName : World.Name(item);

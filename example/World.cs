@@ -345,6 +345,24 @@ namespace Example
             return $"{Name(thing.gameObject)} at {Where(thing.transform.position)}.";
         }
 
+        /// <summary>A hurt collider (a trap's or an enemy's blow) hits an object; a hit knocks a held object out of the hands.</summary>
+        public string Hit(PhysGrabObject thing)
+        {
+            var hurt = Obj("Hurt Collider", null, thing.transform.position + Vector3.up * 0.5f, typeof(HurtCollider)).GetComponent<HurtCollider>();
+            hurt.PhysObjectHurt(thing);
+            Object.Destroy(hurt.gameObject);
+            Frames(PollFrames);
+            return Name(thing.gameObject) + " was hit" + (thing.playerGrabbing.Count > 0 ? " and is still held." : ".");
+        }
+
+        /// <summary>Something explodes there (a grenade, a barrel): the game's explosion effect with its shadow-casting flash.</summary>
+        public string Explode(Vector3 at)
+        {
+            Obj("Explosion", null, at, typeof(Light), typeof(ParticlePrefabExplosion)).GetComponent<Light>().shadows = LightShadows.Hard;
+            Frames(PollFrames);
+            return "An explosion at " + Where(at) + ".";
+        }
+
         /// <summary>A player uses the item they hold (flips its use toggle; the item acts on the host).</summary>
         public string Use(PlayerAvatar avatar)
         {
@@ -429,6 +447,23 @@ namespace Example
             return $"Haul at the active extraction: ${point.haulCurrent:N0} / ${point.haulGoal:N0} ({point.currentState}).";
         }
 
+        /// <summary>In the shop the team buys a shelf item: its price comes off the money and the run counts the item as purchased.</summary>
+        public string Buy(string what)
+        {
+            ShopManager shop = ShopManager.instance;
+            GameObject item = shop ? shop.shopItems.FirstOrDefault(i => i && i.name.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0) : null;
+            if (!item) return "No shop item called " + what + ".";
+            var attributes = item.GetComponent<ItemAttributes>();
+            if (attributes.value > shop.totalCurrency) return $"The team can't afford {Name(item)} (${attributes.value:N0}).";
+            shop.totalCurrency -= attributes.value;
+            PunManager.instance.SetRunStatSet("currency", shop.totalCurrency);
+            StatsManager.instance.ItemAdd(attributes.item.itemName, attributes.item.itemName + "/" + (StatsManager.instance.items.Count + 1));
+            shop.shopItems.Remove(item);
+            Object.Destroy(item);
+            Frames(PollFrames);
+            return $"Bought {Name(item)} for ${attributes.value:N0}.";
+        }
+
         /// <summary>The level changes: next (a finished run level leads to the shop, other levels to the next run level), shop, lobby or arena.</summary>
         public string ChangeLevel(string where)
         {
@@ -481,6 +516,9 @@ namespace Example
                 HostGeneratesLevel(level);
             }
             if (Role == "host") AnswerLateJoiner();
+            // While the local player is dead the game watches through the spectate camera.
+            if (local && local.deadSet && !SpectateCamera.instance) Obj("Spectate Camera", null, local.transform.position, typeof(SpectateCamera)).GetComponent<SpectateCamera>().PlayerSwitch();
+            if (SpectateCamera.instance && !(local && local.deadSet)) Object.Destroy(SpectateCamera.instance.gameObject);
             if (level && level.Generated && itemsSpawnedFor != level && (!Inventory.instance || Inventory.instance.spotsFeched))
             {
                 itemsSpawnedFor = level;
@@ -533,17 +571,22 @@ namespace Example
             PhotonNetwork.HostReceiveRpc(1, view, "GenerateDone");
         }
 
-        /// <summary>The team's items (StatsManager's item instances) are unloaded from the truck and named, as each level starts.</summary>
+        /// <summary>The truck is unloaded as each level starts: the items of ItemManager's purchased list (worked out on the host),
+        /// each named after one of the team's item instances (StatsManager's) of its kind.</summary>
         void SpawnTeamItems()
         {
             StatsManager stats = StatsManager.instance;
+            if (Role == "guest") ItemManager.instance.GetPurchasedItems();
+            var names = stats.items.ToList();
             int slot = 0;
-            foreach (var entry in stats.items.ToArray())
+            foreach (Item item in ItemManager.instance.purchasedItems.ToArray())
             {
-                if (!stats.itemDictionary.TryGetValue(entry.Value, out Item item) || item.prefab == null) continue;
+                if (item.prefab == null) continue;
                 GameObject spawned = RoomObject(item.prefab.ResourcePath, TruckPosition + new Vector3(-2f + 2f * (slot % 3), 0.3f, -2f - slot / 3));
                 slot++;
-                if (!spawned) continue;
+                var entry = names.FirstOrDefault(n => n.Value == item.itemName);
+                if (!spawned || entry.Key == null) continue;
+                names.Remove(entry);
                 var attributes = spawned.GetComponent<ItemAttributes>();
                 if (Role == "guest") PhotonNetwork.HostReceiveRpc(1, PunManager.instance.photonView.ViewID, "SetItemNameRPC", entry.Key, attributes.photonView.ViewID);
                 else PunManager.instance.SetItemName(entry.Key, attributes, attributes.photonView.ViewID);

@@ -18,7 +18,7 @@ namespace Example
     {
         public static readonly Vector3 TruckPosition = new Vector3(0f, 0f, -16f);
 
-        Item gunItem, packItem, upgradeItem;
+        Item gunItem, packItem, upgradeItem, crystalItem;
         LevelValuables valuablePreset;
         EnemySetup duckSetup, gnomeSetup;
         GameObject mapMarker;
@@ -30,14 +30,19 @@ namespace Example
         {
             Prefab("PlayerAvatar", typeof(PhotonView), typeof(Rigidbody), typeof(PlayerAvatar), typeof(PlayerHealth), typeof(PhysGrabber), typeof(PlayerAvatarEyelids))
                 .GetComponent<Rigidbody>().isKinematic = true;
+            // The avatar model's cosmetic parts (face, glow, sway, flashlight).
+            Obj("Visuals", Resources.Load<GameObject>("PlayerAvatar").transform, Vector3.zero, typeof(PlayerExpression), typeof(PlayerAvatarOverchargeVisuals),
+                typeof(AnimNoise), typeof(FlashlightLightAim), typeof(FlashlightTilt));
             Loose("PlayerDeathHead", typeof(RoomVolumeCheck), typeof(PlayerDeathHead));
             Prefab("PlayerTumble", typeof(PhotonView), typeof(PlayerTumble));
 
-            gunItem = MakeItem("Item Gun Handgun", SemiFunc.itemType.item_gun, typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemBattery), typeof(ItemGun));
+            gunItem = MakeItem("Item Gun Handgun", SemiFunc.itemType.item_gun, typeof(ItemEquippable), typeof(ItemToggle), typeof(ItemBattery), typeof(ItemGun), typeof(Light), typeof(ItemLight));
             gunItem.prefab.Prefab.GetComponent<ItemBattery>().usesFullBars = true;
+            gunItem.prefab.Prefab.GetComponent<Light>().shadows = LightShadows.Soft;
             packItem = MakeItem("Item Health Pack Small", SemiFunc.itemType.healthPack, typeof(ItemEquippable), typeof(ItemToggle), typeof(Light), typeof(ItemHealthPack));
             packItem.prefab.Prefab.GetComponent<ItemHealthPack>().healAmount = 25;
             upgradeItem = MakeItem("Item Upgrade Player Health", SemiFunc.itemType.player_upgrade, typeof(ItemToggle), typeof(ItemUpgrade));
+            crystalItem = MakeItem("Item Power Crystal", SemiFunc.itemType.power_crystal);
 
             valuablePreset = ScriptableObject.CreateInstance<LevelValuables>();
             valuablePreset.name = "Valuables - Generic";
@@ -152,6 +157,7 @@ namespace Example
             Manager<CursorManager>(game);
             Manager<MenuCursor>(game);
             Manager<GameDirector>(game);
+            Manager<GraphicsManager>(game);
             var assets = Manager<AssetManager>(game);
             assets.surplusValuableSmall = Resources.Load<GameObject>("Valuables/Surplus Valuable - Small");
             assets.surplusValuableMedium = Resources.Load<GameObject>("Valuables/Surplus Valuable - Medium");
@@ -261,6 +267,13 @@ namespace Example
                 first ??= point;
             }
             previous.Connect(first);
+
+            // A few lamps the light manager switches by distance; run levels are foggy (the fog ends 20 m out).
+            var lights = Obj("Light Manager", root, Vector3.zero, typeof(LightManager)).GetComponent<LightManager>();
+            foreach (Vector3 at in new[] { new Vector3(-10f, 3f, -10f), new Vector3(10f, 3f, 10f), new Vector3(0f, 3f, 18f) })
+                lights.propLights.Add(Obj("Lamp " + Where(at), root, at, typeof(Light)).GetComponent<Light>());
+            RenderSettings.fog = run;
+            RenderSettings.fogEndDistance = run ? 20f : 300f;
 
             var map = Obj("Map", root, new Vector3(0f, -50f, 0f), typeof(Map)).GetComponent<Map>();
             map.ValuableObject = mapMarker;
@@ -390,6 +403,7 @@ namespace Example
             Obj("Ramp", go.transform, at + new Vector3(0f, 0f, -2f));
             Obj("Platform", go.transform, at);
             Obj("Tube", go.transform, at + Vector3.up * 2f);
+            GameObject screen = Obj("Haul Goal Screen", go.transform, at + Vector3.up * 2.5f);
             GameObject button = Obj("Button", go.transform, at + new Vector3(-1.5f, 1f, 0f), typeof(MeshFilter), typeof(MeshRenderer));
             button.GetComponent<MeshFilter>().sharedMesh = Box(new Vector3(0.2f, 0.2f, 0.2f));
             button.GetComponent<MeshRenderer>().sharedMaterial = buttonOff;
@@ -403,6 +417,7 @@ namespace Example
             point.ramp = go.transform.Find("Ramp");
             point.platform = go.transform.Find("Platform");
             point.extractionTube = go.transform.Find("Tube");
+            point.haulGoalScreen = screen;
             point.button = button.GetComponent<MeshRenderer>();
             point.buttonLight = light;
             point.buttonGrabObject = grab.GetComponent<StaticGrabObject>();
@@ -417,9 +432,10 @@ namespace Example
             shop.potentialItems.Add(gunItem);
             shop.potentialItemUpgrades.Add(upgradeItem);
             shop.potentialItemHealthPacks.Add(packItem);
+            shop.potentialItemConsumables.Add(crystalItem);
             shop.itemSpawnTargetAmount = 4;
             shop.itemUpgradesAmount = 1;
-            shop.itemConsumablesAmount = 0;
+            shop.itemConsumablesAmount = 1;
             shop.itemHealthPacksAmount = 1;
             for (int i = 0; i < 8; i++) shop.itemVolumes.Add(Obj("Shelf " + (i + 1), root, new Vector3(-7f + 2f * i, 0.5f, 6f)).transform);
         }

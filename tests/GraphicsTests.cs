@@ -88,28 +88,28 @@ public class GraphicsTests
     }
 
     [Fact]
-    public void CpuPatchesCacheEnemyLookupsSkipIdlePropsAndThrottleFarAvatars()
+    public void CpuAndGraphicsPatchesRunWhereTheGameRunsThem()
     {
         using var world = World.Start();
-        // The enemy's nearest object is cached for 0.25 s.
+        // The roaming duck turns to the nearest object, looked up once per 0.25 s.
         Enemy enemy = World.FindEnemy("Duck").Enemy;
         Vector3 at = enemy.CenterTransform.position;
+        world.Run($"move Diamond {at.x + 1} {at.y} {at.z}");
+        Assert.Equal(at + Vector3.right, enemy.LookAtPoint);
         var diamond = Object.FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None).First(p => p.name.Contains("Diamond"));
-        diamond.Teleport(at + Vector3.right, Quaternion.identity);
-        world.Frames(1);
-        Assert.Equal(at + Vector3.right, SemiFunc.EnemyGetNearestPhysObject(enemy));
         diamond.Teleport(at + Vector3.left, Quaternion.identity);
-        world.Frames(5);
-        Assert.Equal(at + Vector3.right, SemiFunc.EnemyGetNearestPhysObject(enemy));
-        world.Frames(12);
-        Assert.Equal(at + Vector3.left, SemiFunc.EnemyGetNearestPhysObject(enemy));
+        world.Frames(1);
+        Assert.Equal(at + Vector3.right, enemy.LookAtPoint);
+        world.Frames(15);
+        Assert.Equal(at + Vector3.left, enemy.LookAtPoint);
 
-        // A gun out of a slot is a loose body; once it rests asleep its updates are skipped, an awake prop's are not.
+        // A gun taken out of a slot is force-grabbed; dropped, it rests asleep and its updates are skipped, an awake prop's are not.
         world.Run("grab me Gun");
         world.Run("key Alpha1");
         world.Run("key Alpha1");
+        Assert.Contains("holds Item Gun Handgun", world.Run("state"));
+        world.Run("drop me");
         var gun = Object.FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None).First(p => p.name.Contains("Gun"));
-        Assert.False(gun.rb.isKinematic);
         gun.rb.Sleep();
         gun.OverrideIndestructible(1f);
         diamond.OverrideIndestructible(1f);
@@ -117,20 +117,27 @@ public class GraphicsTests
         Assert.Equal(1f, gun.overrideIndestructibleTimer);
         Assert.True(diamond.overrideIndestructibleTimer < 0.6f);
 
-        // With fog, avatars beyond 1.1 x the fog end skip their cosmetic updates.
+        // The player's grab ray discovers an orb in view; a far avatar beyond 1.1 x the fog end skips its cosmetic updates;
+        // the explosion's flash and the gun's light lose their shadows; the game's render size is left alone.
+        world.Run("kill Duck");
+        world.Run("move \"Enemy Valuable\" -3 1.6 -9");
         world.Run("join Guest 76561198000000002 mod");
-        var far = world.FindAvatar("Guest").GetComponent<PlayerAvatarEyelids>();
-        var near = world.FindAvatar("me").GetComponent<PlayerAvatarEyelids>();
-        RenderSettings.fog = true;
-        RenderSettings.fogEndDistance = 10f;
         world.Run("move Guest 10 0 12");
-        int farFrames = far.animatedFrames, nearFrames = near.animatedFrames;
-        world.Frames(10);
-        Assert.Equal(farFrames, far.animatedFrames);
-        Assert.Equal(nearFrames + 10, near.animatedFrames);
-        RenderSettings.fog = false;
-        world.Frames(10);
-        Assert.Equal(farFrames + 10, far.animatedFrames);
+        world.Run("explode 0 1 -8");
+        string state = world.Run("state");
+        Assert.Contains("3 discovered", state);
+        Assert.Contains("Graphics: shadow distance 45 m · lights casting shadows 0 · render size 0x0 · extraction screen offset -0.002 m · cosmetic updates skipped 6", state);
+
+        // Off: the game's own shadow distance, lights, render size and avatar updates; the spectate camera still caps shadows.
+        SetCfg(world, "Enabled = true", "Enabled = false");
+        world.Run("explode 0 1 -8");
+        Assert.Contains("Graphics: shadow distance 150 m · lights casting shadows 1 · render size 960x540 · extraction screen offset -0.002 m · cosmetic updates skipped 0", world.Run("state"));
+        world.Run("kill me");
+        Assert.Contains("Graphics: shadow distance 45 m", world.Run("state"));
+        SetCfg(world, "Extraction point flicker fix = true", "Extraction point flicker fix = false");
+        world.Run("level next");
+        world.Run("level next");
+        Assert.Contains("extraction screen offset 0.000 m", world.Run("state"));
     }
 
     [Fact]

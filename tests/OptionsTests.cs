@@ -156,46 +156,39 @@ public class OptionsTests
         Assert.Contains("Host #1 (you): alive · health 90/100", state);
         Assert.Contains("Alice #2: alive · health 44/100", state);
 
-        StatsManager.instance.itemsPurchased["Item Gun Handgun"] = 3;
-        w.Run("level shop");
-        ShopManager shop = ShopManager.instance;
-        Assert.Equal(8, shop.shopItems.Count);
-        Assert.Equal(4, shop.itemSpawnTargetAmount);
-        Assert.Equal(50f, shop.UpgradeValueGet(100f, null));
-        Assert.Equal(1f, shop.CrystalValueGet(0.5f));
+        Run(w, "level shop", "click Run", "type money-set 100", "click Set balance > Apply");
+        Assert.Equal(8, ShopManager.instance.shopItems.Count);
+        Assert.Equal(4, ShopManager.instance.itemSpawnTargetAmount);
+        Assert.Contains("Shop: Item Upgrade Player Health $8 · Item Upgrade Player Health $8 · Item Power Crystal $5 · Item Power Crystal $5 · Item Health Pack Small $5", w.Run("state"));
+        Run(w, "buy Gun", "buy Gun");
+        Assert.Contains("Money $80 (shop $80)", w.Run("state"));
         w.Run("level next");
-        Assert.Equal(3, ItemManager.instance.purchasedItems.Count(i => i.itemName == "Item Gun Handgun"));
+        Assert.Equal(3, Object.FindObjectsByType<ItemGun>(FindObjectsSortMode.None).Length);
     }
 
     [Fact]
     public void HaulerCartAndStickyGuns()
     {
         using var w = Options();
-        var box = Object.FindObjectOfType<ItemValuableBox>();
-        var vase = GameObject.Find("Valuable Vase Small(Clone)").GetComponent<PhysGrabObject>();
-        Assert.False(box.boxChecker.MatchesValuableTypeFilter(vase));
+        Run(w, "move Vase -6 0.2 -14");
+        Assert.Contains("Hauler: empty", w.Run("state"));
         Run(w, "click Hauler", "frames 70");
-        Assert.True(box.boxChecker.MatchesValuableTypeFilter(vase));
-        Assert.True(box.Accepts(1200f, ValuableVolume.Type.Big));
+        Assert.Contains("Hauler: Valuable Vase Small ·", w.Run("state"));
         Run(w, "click Hauler", "frames 20");
-        Assert.Equal(1000f, box.valueLimit);
+        Assert.Contains("Hauler: empty", w.Run("state"));
 
         var cart = Object.FindObjectOfType<PhysGrabCart>();
-        Run(w, "move Diamond 6 0.3 -14", "click Loaded cart", "grab Host Cart");
+        Run(w, "move Diamond 6 0.3 -14", "grab Host Cart");
+        Assert.Contains("cart mass 4.0 carrying Valuable Diamond", w.Run("state"));
+        w.Run("click Loaded cart");
+        Assert.Contains("cart mass 6.0 carrying Valuable Diamond", w.Run("state"));
         var diamond = GameObject.Find("Valuable Diamond(Clone)").GetComponent<PhysGrabObject>();
-        Assert.Equal(4f + 2f * diamond.rb.mass, cart.rb.mass);
         diamond.rb.isKinematic = cart.rb.isKinematic = false;
         for (int i = 0; i < 5; i++) { cart.rb.velocity = new Vector3(0.5f, 0f, 0f); w.Frames(1); }
         Assert.InRange(diamond.rb.velocity.x, 0.3f, 0.5f);
 
-        Run(w, "grab Host Gun");
-        var gun = Object.FindObjectOfType<ItemGun>().GetComponent<PhysGrabObject>();
-        var hurt = new GameObject("Hurt", typeof(HurtCollider)).GetComponent<HurtCollider>();
-        hurt.PhysObjectHurt(gun);
-        Assert.Empty(gun.playerGrabbing);
-        Run(w, "grab Host Gun", "click Sticky guns");
-        hurt.PhysObjectHurt(gun);
-        Assert.Single(gun.playerGrabbing);
+        Assert.Equal("Item Gun Handgun was hit.", Run(w, "grab Host Gun", "hit Gun").Split('\n')[1]);
+        Assert.Equal("Item Gun Handgun was hit and is still held.", Run(w, "grab Host Gun", "click Sticky guns", "hit Gun").Split('\n')[2]);
     }
 
     [Fact]

@@ -39,12 +39,12 @@ public class SpawnTests
             EnemyDirector.instance.enemiesDifficulty3.Add(EnemyDirector.instance.enemiesDifficulty1[0]);
         });
         string s = w.Run("screen");
-        Assert.Contains("17 results · Page 1/2", s);
+        Assert.Contains("18 results · Page 1/2", s);
         Assert.Contains("[Crate 15]", s);
         Assert.DoesNotContain("Item Gun Handgun", s);
         w.Run("click Next");
         s = w.Run("screen");
-        Assert.Contains("17 results · Page 2/2", s);
+        Assert.Contains("18 results · Page 2/2", s);
         Assert.Contains("[Item Gun Handgun]\n[Item Health Pack Small]", s);
         Assert.Contains("[Previous]", s);
         Assert.DoesNotContain("[Next]", s);

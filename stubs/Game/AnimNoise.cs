@@ -12,9 +12,13 @@ public partial class AnimNoise : MonoBehaviour
     Quaternion restRotation;
     bool rested;
 
+    /// <summary>The last frame it animated.</summary>
+    public int animatedFrame;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
+        animatedFrame = Time.frameCount;
         if (!rested) { restRotation = transform.localRotation; rested = true; }
         float t = Time.time * speed * Mathf.PI * 2f;
         var sway = new Vector3(Mathf.Sin(t), Mathf.Sin(t * 1.3f + 1f), Mathf.Sin(t * 0.7f + 2f)) * amplitude;

@@ -20,6 +20,8 @@ public partial class Enemy : MonoBehaviour
 
     public PlayerAvatar TargetPlayerAvatar;
     public int TargetPlayerViewID;
+    /// <summary>Where the nearest loose object is that a roaming enemy turns to (zero when none is within 3 m).</summary>
+    public Vector3 LookAtPoint;
 
     /// <summary>Seconds spent in the current state.</summary>
     public float StateTimer;
@@ -79,6 +81,9 @@ public partial class Enemy : MonoBehaviour
         {
             case EnemyState.Spawn:
                 CurrentState = EnemyState.Roaming;
+                break;
+            case EnemyState.Roaming:
+                LookAtPoint = SemiFunc.EnemyGetNearestPhysObject(this);
                 break;
             case EnemyState.ChaseBegin:
                 // The pending target becomes the chased one.

@@ -9,9 +9,13 @@ public partial class FlashlightLightAim : MonoBehaviour
     /// <summary>How quickly the beam catches up, per second.</summary>
     public float followSpeed = 10f;
 
+    /// <summary>The last frame it animated.</summary>
+    public int animatedFrame;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
+        animatedFrame = Time.frameCount;
         if (!aimTarget) return;
         transform.rotation = Quaternion.Slerp(transform.rotation, aimTarget.rotation, Mathf.Clamp01(followSpeed * Time.deltaTime));
     }

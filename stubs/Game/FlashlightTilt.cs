@@ -10,9 +10,13 @@ public partial class FlashlightTilt : MonoBehaviour
     public float tiltFactor = 0.5f;
     public float followSpeed = 8f;
 
+    /// <summary>The last frame it animated.</summary>
+    public int animatedFrame;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
+        animatedFrame = Time.frameCount;
         if (!pitchSource) return;
         float pitch = Mathf.DeltaAngle(0f, pitchSource.eulerAngles.x) * tiltFactor;
         Quaternion wanted = Quaternion.Euler(pitch, 0f, 0f);

@@ -23,7 +23,7 @@ public partial class GraphicsManager : MonoBehaviour
 
     void Update()
     {
-        if (Screen.width == seenWidth && Screen.height == seenHeight && renderScale == seenScale) return;
+        if (renderWidth > 0 && Screen.width == seenWidth && Screen.height == seenHeight && renderScale == seenScale) return;
         seenWidth = Screen.width;
         seenHeight = Screen.height;
         seenScale = renderScale;

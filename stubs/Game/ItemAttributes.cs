@@ -24,6 +24,19 @@ public partial class ItemAttributes : MonoBehaviour
     {
         if (!photonView) photonView = GetComponent<PhotonView>();
         CopyFromItem();
+        if (SemiFunc.RunIsShop() && SemiFunc.IsMasterClientOrSingleplayer() && ShopManager.instance && item) GetValue();
+    }
+
+    /// <summary>On the master in the shop: the item's price from the shop's rules for its kind (sent to everyone).</summary>
+    void GetValue()
+    {
+        ShopManager shop = ShopManager.instance;
+        float price = item.value;
+        if (itemType == SemiFunc.itemType.player_upgrade) price = shop.UpgradeValueGet(price, item);
+        else if (itemType == SemiFunc.itemType.healthPack) price = shop.HealthPackValueGet(price);
+        else if (itemType == SemiFunc.itemType.power_crystal) price = shop.CrystalValueGet(price);
+        value = Mathf.CeilToInt(price);
+        if (SemiFunc.IsMultiplayer() && photonView) photonView.RPC("GetValueRPC", RpcTarget.Others, value);
     }
 
     void CopyFromItem()

@@ -151,6 +151,13 @@ public partial class ItemEquippable : MonoBehaviour
                 transform.rotation = body.rotation;
             }
             SetPhysical(true);
+            // Taken out of the local player's slot, the item goes into their hand.
+            PhysGrabObject held = GetComponent<PhysGrabObject>();
+            if (held && owner && owner == PlayerAvatar.instance && owner.physGrabber)
+            {
+                held.Teleport(transform.position, transform.rotation);
+                owner.physGrabber.ForceGrabPhysObject(held);
+            }
         }
     }
 

@@ -1,4 +1,5 @@
 // Stand-in for the game: ItemValuableBox, the hauler's box, which only takes valuables up to a value and a size.
+using System.Collections.Generic;
 using UnityEngine;
 
 public partial class ItemValuableBox : MonoBehaviour
@@ -8,6 +9,8 @@ public partial class ItemValuableBox : MonoBehaviour
     /// <summary>The largest valuable size the box takes.</summary>
     public ValuableVolume.Type typeLimit;
     public PhysGrabObjectComponentInsideBoxChecker boxChecker;
+    /// <summary>The valuables the box holds (those lying within half a metre that it takes), as of the last physics step.</summary>
+    public List<ValuableObject> contents = new List<ValuableObject>();
 
     void Awake() => FindParts();
 
@@ -19,6 +22,12 @@ public partial class ItemValuableBox : MonoBehaviour
         if (!boxChecker) boxChecker = GetComponentInChildren<PhysGrabObjectComponentInsideBoxChecker>(true);
     }
 
-    /// <summary>Whether a valuable of this value and size fits the box's limits.</summary>
-    public bool Accepts(float value, ValuableVolume.Type type) => value <= valueLimit && (int)type <= (int)typeLimit;
+    void FixedUpdate()
+    {
+        contents.Clear();
+        foreach (ValuableObject valuable in FindObjectsByType<ValuableObject>(FindObjectsSortMode.None))
+            if ((valuable.transform.position - transform.position).sqrMagnitude <= 0.25f && boxChecker &&
+                boxChecker.MatchesValuableTypeFilter(valuable.physGrabObject) && valuable.dollarValueCurrent <= valueLimit)
+                contents.Add(valuable);
+    }
 }

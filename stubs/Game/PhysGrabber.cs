@@ -54,6 +54,8 @@ public partial class PhysGrabber : MonoBehaviour
         if (grabbed && (!grabbedPhysGrabObject || grabbedPhysGrabObject.dead || (playerAvatar && playerAvatar.deadSet)))
             ReleaseObject(-1, 0.1f);
         if (overrideGrabTarget && !grabbed && grabDisableTimer <= 0f) StartGrabbingPhysObject(default, overrideGrabTarget);
+        // The local player's grab ray runs every frame (grabbing is the menu's or the world's doing here).
+        if (instance == this) RayCheck(false);
     }
 
     /// <summary>Casts the grab ray from the camera; when grabbing, takes hold of the object it hits.</summary>

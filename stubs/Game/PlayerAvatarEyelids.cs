@@ -9,13 +9,13 @@ public partial class PlayerAvatarEyelids : MonoBehaviour
     public float openTime = 3f;
     public float closedTime = 0.15f;
     public float blinkTimer = 3f;
-    /// <summary>How many frames the eyelids were animated.</summary>
-    public int animatedFrames;
+    /// <summary>The last frame the eyelids were animated.</summary>
+    public int animatedFrame;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()
     {
-        animatedFrames++;
+        animatedFrame = Time.frameCount;
         blinkTimer -= Time.deltaTime;
         if (blinkTimer > 0f) return;
         eyesClosed = !eyesClosed;

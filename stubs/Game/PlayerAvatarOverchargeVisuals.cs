@@ -9,13 +9,13 @@ public partial class PlayerAvatarOverchargeVisuals : MonoBehaviour
     public float overchargeShown;
     /// <summary>How fast the shown level follows the target, per second.</summary>
     public float followSpeed = 2f;
-    /// <summary>How many frames the glow was animated.</summary>
-    public int animatedFrames;
+    /// <summary>The last frame the glow was animated.</summary>
+    public int animatedFrame;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()
     {
-        animatedFrames++;
+        animatedFrame = Time.frameCount;
         overchargeShown = Mathf.MoveTowards(overchargeShown, Mathf.Clamp01(overchargeTarget), followSpeed * Time.deltaTime);
     }
 }

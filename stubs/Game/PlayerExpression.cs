@@ -8,13 +8,13 @@ public partial class PlayerExpression : MonoBehaviour
     public int expression;
     /// <summary>Seconds until the face returns to neutral.</summary>
     public float expressionTimer;
-    /// <summary>How many frames the expression was animated.</summary>
-    public int animatedFrames;
+    /// <summary>The last frame the expression was animated.</summary>
+    public int animatedFrame;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()
     {
-        animatedFrames++;
+        animatedFrame = Time.frameCount;
         if (expressionTimer <= 0f) return;
         expressionTimer -= Time.deltaTime;
         if (expressionTimer <= 0f) { expressionTimer = 0f; expression = 0; }
