@@ -200,7 +200,7 @@ join ... rpc are each followed by 16 frames (a quarter second: one host poll of 
             s.AppendLine($"Objects: valuables {valuables.Length} (${valuables.Sum(v => v.dollarValueCurrent):N0}, {valuables.Count(v => v.discovered)} discovered) · " +
                 $"items {Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).Length} · enemies {Object.FindObjectsByType<EnemyParent>(FindObjectsSortMode.None).Count(e => e.Spawned)} · " +
                 $"cosmetic boxes {Object.FindObjectsByType<CosmeticWorldObject>(FindObjectsSortMode.None).Length} · clowns {Object.FindObjectsByType<ClownTrap>(FindObjectsSortMode.None).Length}");
-            if (SemiFunc.RunIsShop() && ShopManager.instance)
+            if (SemiFunc.RunIsShop() && ShopManager.instance && ShopManager.instance.shopItems.Any(i => i))
                 s.AppendLine("Shop: " + string.Join(" · ", ShopManager.instance.shopItems.Where(i => i).Select(i => $"{ItemName(i)} ${i.GetComponent<ItemAttributes>().value:N0}")));
             ItemValuableBox hauler = Object.FindObjectsByType<ItemValuableBox>(FindObjectsSortMode.None).FirstOrDefault();
             PhysGrabCart cart = Object.FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None).FirstOrDefault();
