@@ -10,7 +10,7 @@ public partial class SemiFunc
 
     public enum itemType
     {
-        drone, item_upgrade, player_upgrade, healthPack, tracking_gun, pocket_rocket, gravity_gun, item_gun
+        drone, item_upgrade, player_upgrade, power_crystal, healthPack, tracking_gun, pocket_rocket, gravity_gun, item_gun
     }
 
     // ---- Network role ----

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 namespace UnityEngine
 {
     public enum LightType { Spot = 0, Point = 2 }
-    public enum LightShadows { None = 0 }
+    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
     public enum FogMode { ExponentialSquared = 3 }
 
     public class Light : Behaviour
