@@ -4,8 +4,11 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
+using BepInEx.Configuration;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -25,7 +28,7 @@ type NAME TEXT            type into the text field with that control name (money
 slide TEXT VALUE          set the slider with that label; 2 frames
 drag ID DX DY             drag the window with that id (777103 menu, 777104 team HUD, 777105 stats, 777106 map); 2 frames
 screen                    what the GUI drew in the last frame
-state                     players, money, extraction, inventory, objects, lobby, cursor
+state                     players, money, extraction, inventory, objects, lobby, view, cursor
 join NAME STEAMID [mod]   a guest joins (mod: they run the plug-in)
 leave NAME                a guest leaves
 hurt NAME N / kill NAME   the game hurts / kills a player or an enemy (a dead enemy drops an orb)
@@ -38,10 +41,14 @@ event FROM CODE ARGS...   a remote player's network event reaches this client
 rpc FROM TARGET METHOD ARGS...  a remote player's RPC (TARGET: NetworkManager, LevelGenerator, RoundDirector,
                           PunManager, ValuableDirector, RunManager, a player's name, an object's name or a view id)
                           ARGS: 12, 1.5, true, ""text"", (x,y,z), @NAME (the view id of a player's avatar or an object)
+config SECTION KEY VALUE  the configuration manager sets a plug-in setting from its text (config Graphics Show overlay true)
+display W H               the game window's size changes
+gpu NAME                  the graphics device the engine reports (gpu NVIDIA GeForce RTX 5080)
+deletesave NAME           the game deletes a saved run, as its menu's Delete does
 plugin ID NAME            list another plug-in with the loader and restart the menu
 restart                   destroy and re-add the plug-in (same config folder)
 quit                      end (standard input ending does too)
-join ... rpc are each followed by 16 frames (a quarter second: one host poll of the menu).";
+join ... deletesave are each followed by 16 frames (a quarter second: one host poll of the menu).";
 
         readonly World world;
 
@@ -86,6 +93,10 @@ join ... rpc are each followed by 16 frames (a quarter second: one host poll of 
                     case "level": return world.ChangeLevel(Word(words, 1).ToLowerInvariant());
                     case "event": return Event(words);
                     case "rpc": return Rpc(words);
+                    case "config": return Config(words);
+                    case "display": Screen.HostSetSize(Int(words, 1), Int(words, 2)); world.Frames(World.PollFrames); return $"Display {Screen.width}x{Screen.height}.";
+                    case "gpu": SystemInfo.graphicsDeviceName = Unquote(rest); world.Frames(World.PollFrames); return "GPU: " + SystemInfo.graphicsDeviceName + ".";
+                    case "deletesave": return DeleteSave(Word(words, 1));
                     case "plugin": world.ListPlugin(Word(words, 1), Unquote(rest.Substring(words[1].Length).Trim())); return "Listed " + Word(words, 1) + "; menu restarted.";
                     case "restart": world.RestartPlugin(); return "Menu restarted.";
                     default: return "Unknown command '" + verb + "'. Type help.";
@@ -126,6 +137,22 @@ join ... rpc are each followed by 16 frames (a quarter second: one host poll of 
             return $"rpc {method} from #{from} on {view.gameObject.name} (view {view.ViewID}): " + (taken ? "handled." : "no method took it.");
         }
 
+        /// <summary>The configuration manager sets the plug-in's entry by section and key, reading the value as the config file does.</summary>
+        string Config(List<string> words)
+        {
+            ConfigEntryBase entry = world.Menu.Config[Word(words, 1), Unquote(string.Join(" ", words.Skip(2).Take(words.Count - 3)))];
+            entry.SetSerializedValue(Word(words, words.Count - 1));
+            world.Frames(World.PollFrames);
+            return entry.Definition + " = " + entry.GetSerializedValue();
+        }
+
+        string DeleteSave(string name)
+        {
+            StatsManager.instance.SaveFileDelete(name);
+            world.Frames(World.PollFrames);
+            return "Save " + name + (Directory.Exists(Path.Combine(Application.persistentDataPath, "saves", name)) ? " kept." : " deleted.");
+        }
+
         PhotonView ViewOf(string target)
         {
             if (int.TryParse(target, out int id)) return PhotonView.Find(id);
@@ -156,6 +183,9 @@ join ... rpc are each followed by 16 frames (a quarter second: one host poll of 
             Room room = PhotonNetwork.CurrentRoom;
             if (room != null)
                 s.AppendLine($"Lobby {room.PlayerCount}/{room.MaxPlayers} · {(room.IsOpen ? "open" : "closed")} · {(room.IsVisible ? "listed" : "unlisted")} · master #{room.MasterClientId}");
+            Steamworks.Data.Lobby steam = SteamLobbyManager.instance ? SteamLobbyManager.instance.currentLobby : default;
+            if (steam.Id.IsValid)
+                s.AppendLine($"Steam lobby {(steam.HostJoinable ? "joinable" : "not joinable")} · {steam.HostVisibility} · invite dialogs {Steamworks.SteamFriends.HostOverlays.Count(o => o.StartsWith("invite:"))}");
             s.AppendLine("Players:");
             var avatars = SemiFunc.PlayerGetList();
             foreach (PlayerAvatar avatar in avatars)
@@ -196,9 +226,16 @@ join ... rpc are each followed by 16 frames (a quarter second: one host poll of 
                 $"cosmetic boxes {Object.FindObjectsByType<CosmeticWorldObject>(FindObjectsSortMode.None).Length} · clowns {Object.FindObjectsByType<ClownTrap>(FindObjectsSortMode.None).Length}");
             SentEvent sent = PhotonNetwork.HostSentEvents.LastOrDefault(e => e.Code < 200);
             if (sent != null) s.AppendLine("Last event sent: " + sent);
+            Camera eyes = Camera.main;
+            RenderTexture texture = RenderTextureMain.instance ? RenderTextureMain.instance.renderTexture : null;
+            s.AppendLine($"View {Screen.width}x{Screen.height}" + (eyes ? $" · camera fov {eyes.fieldOfView:0.##} aspect {eyes.aspect:0.###}" : "") +
+                (texture ? $" · world texture {texture.width}x{texture.height}" : "") + $" · GPU {SystemInfo.graphicsDeviceName} · neural features {NGXBridge_HostFeatureCount()}, evaluations {NGXBridge_HostEvals()}");
             s.Append($"Cursor {Cursor.lockState}{(Cursor.visible ? ", visible" : ", hidden")} · menu window {(GUIHost.Drawn.Any(d => d.Kind == "Window" && d.Window == 777103) ? "open" : "closed")}");
             return s.ToString();
         }
+
+        [DllImport("NGXBridge")] static extern int NGXBridge_HostFeatureCount();
+        [DllImport("NGXBridge")] static extern long NGXBridge_HostEvals();
 
         static string Upgrades(string steamId)
         {

@@ -148,6 +148,9 @@ namespace Example
             Manager<PunManager>(game, true);
             Manager<NetworkManager>(game, true);
             if (Role != "solo") Manager<SteamLobbyManager>(game).currentLobby = steamLobby;
+            // The lobby is public, as the room and the Steam lobby start: offered to random matchmaking and listed.
+            GameManager.instance.connectRandom = Role != "solo";
+            if (Role != "solo") SteamLobbyManager.instance.privateLobby = false;
             Manager<InputManager>(game);
             Manager<CursorManager>(game);
             Manager<MenuCursor>(game);
@@ -282,7 +285,7 @@ namespace Example
             local.physGrabber.playerCamera = eyes.GetComponent<Camera>();
             // The game's low-resolution world texture, shown on screen by an image.
             var main = Obj("Render Texture Main", null, Vector3.zero, typeof(RenderTextureMain)).GetComponent<RenderTextureMain>();
-            main.renderTexture = new RenderTexture(640, 360, 24);
+            main.cameras = new[] { eyes.GetComponent<Camera>() };
             var image = new GameObject("Render Image", typeof(RectTransform), typeof(UnityEngine.UI.RawImage));
             image.transform.SetParent(main.transform, false);
             image.GetComponent<UnityEngine.UI.RawImage>().texture = main.renderTexture;

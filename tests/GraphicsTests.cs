@@ -12,13 +12,6 @@ public class GraphicsTests
 {
     static string Cfg(World w) => File.ReadAllText(Path.Combine(w.Folder, "config", "bravinex.repo.noxaraadminmenu.cfg"));
 
-    static void SetCfg(World w, string from, string to)
-    {
-        string path = Path.Combine(w.Folder, "config", "bravinex.repo.noxaraadminmenu.cfg");
-        File.WriteAllText(path, File.ReadAllText(path).Replace(from, to));
-        w.Run("restart");
-    }
-
     [DllImport("NGXBridge")] static extern int NGXBridge_HostFeatureCount();
 
     [Fact]
@@ -62,13 +55,11 @@ public class GraphicsTests
         using var world = World.Start();
         world.Run("frames 5");
         RenderTexture texture = RenderTextureMain.instance.renderTexture;
-        Screen.HostSetSize(1440, 1080);
-        world.Run("frames 5");
+        world.Run("display 1440 1080");
         Assert.True(UltrawideCanvasFix.UnderlayActive);
         Assert.Equal((640, 480), (texture.width, texture.height));
         Assert.Equal(Vector2.one, Object.FindObjectsByType<UnityEngine.UI.RawImage>(FindObjectsSortMode.None).First(i => i.texture == texture).rectTransform.anchorMax);
-        Screen.HostSetSize(1920, 1080);
-        world.Run("frames 5");
+        world.Run("display 1920 1080");
         Assert.False(UltrawideCanvasFix.UnderlayActive);
         Assert.Equal((640, 360), (texture.width, texture.height));
     }
@@ -79,8 +70,7 @@ public class GraphicsTests
         using var world = World.Start();
         world.Run("frames 20");
         Assert.DoesNotContain("REPOFidelity", world.Run("screen"));
-        SetCfg(world, "Show overlay = false", "Show overlay = true");
-        world.Run("frames 20");
+        Assert.Equal("Graphics.Show overlay = true", world.Run("config Graphics Show overlay true"));
         string screen = world.Run("screen");
         Assert.Contains("REPOFidelity  60 fps  16.7 ms", screen);
         Assert.Contains("Preset Auto (Medium)  shadows 45 m", screen);
@@ -146,8 +136,7 @@ public class GraphicsTests
                 if (size >= 0) using (var file = File.Create(model)) file.SetLength(size);
                 probed.SetValue(null, false);
                 using var world = World.Start();
-                SystemInfo.graphicsDeviceName = "NVIDIA GeForce RTX 5080";
-                world.Run("frames 5");
+                world.Run("gpu NVIDIA GeForce RTX 5080");
                 if (size < 100000000L)
                 {
                     Assert.False(NeuralPass.Active);
@@ -156,7 +145,9 @@ public class GraphicsTests
                 }
                 Assert.True(NeuralRenderer.Ready);
                 Assert.Equal("neural 480x270", NeuralPass.Describe());
-                Assert.Equal(1, NGXBridge_HostFeatureCount());
+                // The world camera renders into the texture each frame and the pass evaluates it.
+                Assert.Contains("neural features 1, evaluations 16", world.Run("state"));
+                Assert.Contains("neural features 1, evaluations 17", world.Run("frames 1") + world.Run("state"));
                 world.Run("key F8");
                 world.Run("click Settings");
                 world.Run("click FSR");

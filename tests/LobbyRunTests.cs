@@ -5,7 +5,6 @@ using System.Reflection.Emit;
 using Example;
 using HarmonyLib;
 using Photon.Pun;
-using Steamworks;
 using Xunit;
 
 public class LobbyRunTests
@@ -21,6 +20,7 @@ public class LobbyRunTests
 
     static string Screen(World w) => w.Run("screen");
     static string Lobby(World w) => w.Run("state").Split('\n')[1];
+    static string Steam(World w) => w.Run("state").Split('\n')[2];
 
     [Fact]
     public void LobbyAccessLockFriendsInviteAndLimit()
@@ -28,14 +28,19 @@ public class LobbyRunTests
         using var world = Open("LOBBY", "lobby");
         world.Run("click Lock joins");
         Assert.Contains("Joins locked.", Screen(world));
+        Assert.Equal("Steam lobby not joinable · Public · invite dialogs 0", Steam(world));
         Assert.Equal("Late can't join: the room is closed.", world.Run("join Late 76561198000000011"));
         world.Run("click Allow joins");
         Assert.Contains("· open ·", Lobby(world));
         world.Run("click Allow friends only");
+        Assert.Contains("· open · unlisted ·", Lobby(world));
+        Assert.Equal("Steam lobby joinable · FriendsOnly · invite dialogs 0", Steam(world));
         Assert.Equal("Stranger was turned away.", world.Run("join Stranger 76561198000000009"));
         Assert.Equal("Dana (#4) joined.", world.Run("join Dana 76561198000000004"));
         Assert.Equal("clicked 'Invite Steam friends'", world.Run("click Invite Steam friends"));
-        Assert.Contains("invite:109775240000000001", SteamFriends.HostOverlays);
+        world.Run("click Allow friends only");
+        Assert.Contains("· open · listed ·", Lobby(world));
+        Assert.Equal("Steam lobby joinable · Public · invite dialogs 1", Steam(world));
         world.Run("type lobby-limit 1");
         Assert.Equal("'Maximum players > Apply' is disabled", world.Run("click Maximum players > Apply"));
         world.Run("type lobby-limit 3");

@@ -138,12 +138,10 @@ public class SettingsHudTests
         Assert.Contains(run + "_2  [Back up]", w.Run("screen"));
         w.Run("click Protect saves");
         Assert.Contains("Protect saves against deletion = true", Cfg(w));
-        StatsManager.instance.SaveFileDelete(run); w.Run("frames 1");
-        Assert.True(Directory.Exists(Path.Combine(saves, run)));
+        Assert.Equal("Save " + run + " kept.", w.Run("deletesave " + run));
         Assert.Contains("Save protection kept " + run + ".", w.Run("screen"));
         w.Run("click Protect saves");
-        StatsManager.instance.SaveFileDelete(run);
-        Assert.False(Directory.Exists(Path.Combine(saves, run)));
+        Assert.Equal("Save " + run + " deleted.", w.Run("deletesave " + run));
     }
 
     [Fact]

@@ -14,10 +14,8 @@ public class UltrawideTests
         Camera eyes = Camera.main;
         Assert.Equal(70f, eyes.fieldOfView);
         // On 4:3 the vertical view widens so the horizontal view stays that of 16:9.
-        Screen.HostSetSize(1440, 1080);
-        world.Run("frames 5");
+        Assert.Contains("View 1440x1080 · camera fov 86.07 aspect 1.333 · world texture 640x480", world.Run("display 1440 1080") + world.Run("state"));
         Assert.Equal(86.07f, CameraZoom.Instance.playerZoomDefault, 0.01f);
-        Assert.Equal(86.07f, eyes.fieldOfView, 0.01f);
         // The HUD camera shows the 16:9 width too, and the cursor's 16:9 band is mapped onto the whole height.
         Assert.Equal(20f / 3f, CameraOverlay.instance.overlayCamera.orthographicSize, 0.001f);
         Assert.Equal(4f / 3f, Hud<Image>("Fade").transform.localScale.y, 0.001f);
@@ -41,8 +39,8 @@ public class UltrawideTests
         Assert.Equal(86.07f, CameraZoom.Instance.playerZoomDefault, 0.01f);
 
         // On 2560x1080 the menu camera keeps its own view at the screen's aspect, and the menu fog comes nearer.
-        Screen.HostSetSize(2560, 1080);
-        world.Run("frames 40");
+        world.Run("display 2560 1080");
+        world.Run("frames 24");
         Assert.Equal(60f, menu.fieldOfView);
         Assert.Equal(2560f / 1080f, menu.aspect, 0.001f);
         Assert.Equal(180f, RenderSettings.fogEndDistance, 0.01f);
@@ -91,7 +89,8 @@ public class UltrawideTests
         Assert.False(Hud<Image>("Energy").canvasRenderer.cull);
         Assert.StartsWith("clicked", world.Run("click Real ultrawide UI"));
         Assert.Equal(960f, SemiFunc.UIWorldToCanvasPosition(ahead).x, 0.1f);
-        Assert.Equal(0.5f + (wide - 0.5f) * 0.75f, frame.RendererBoundsInScreenSpace().xMin, 0.001f);
+        // The world is drawn at 16:9 again and the frame stays on the object.
+        Assert.Equal(wide, frame.RendererBoundsInScreenSpace().xMin, 0.001f);
         Assert.StartsWith("clicked", world.Run("click Sharp HUD"));
         Assert.Equal((640, 360), (overlay.targetTexture.width, overlay.targetTexture.height));
     }
@@ -100,15 +99,12 @@ public class UltrawideTests
     public void SwitchingTheModuleOffOnAWideScreenShowsTheSixteenByNineViewToCompare()
     {
         using var world = World.Start();
-        Screen.HostSetSize(2560, 1080);
-        world.Run("frames 5");
-        REPOFidelity.Settings.ModEnabled = false;
-        world.Run("frames 2");
-        Assert.Equal(16f / 9f, Camera.main.aspect, 0.001f);
+        world.Run("display 2560 1080");
+        Assert.Equal("Graphics.Enabled = false", world.Run("config Graphics Enabled false"));
+        Assert.Contains("View 2560x1080 · camera fov 70 aspect 1.778 · world texture 640x360", world.Run("state"));
         Assert.False(REPOFidelity.Settings.UltrawideUiFix);
-        REPOFidelity.Settings.ModEnabled = true;
-        world.Run("frames 2");
+        world.Run("config Graphics Enabled true");
         Assert.True(REPOFidelity.Settings.UltrawideUiFix);
-        Assert.Equal(2560f / 1080f, Camera.main.aspect, 0.001f);
+        Assert.Contains("View 2560x1080 · camera fov 70 aspect 2.369 · world texture 853x360", world.Run("state"));
     }
 }

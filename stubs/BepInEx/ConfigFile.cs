@@ -34,6 +34,12 @@ namespace BepInEx.Configuration
         /// <summary>Raised after any bound setting changed.</summary>
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
+        /// <summary>The bound setting with that section and key (KeyNotFoundException when there is none).</summary>
+        public ConfigEntryBase this[string section, string key]
+        {
+            get { lock (_ioLock) return _entries[new ConfigDefinition(section, key)]; }
+        }
+
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>
             Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
 

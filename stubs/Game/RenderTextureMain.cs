@@ -15,6 +15,13 @@ public partial class RenderTextureMain : MonoBehaviour
     void Awake()
     {
         instance = this;
+        renderTexture = new RenderTexture(640, 360, 24);
+    }
+
+    /// <summary>The listed cameras draw into the world texture.</summary>
+    void Start()
+    {
+        foreach (Camera camera in cameras) camera.targetTexture = renderTexture;
     }
 
     void OnDestroy()

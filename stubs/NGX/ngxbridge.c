@@ -146,6 +146,13 @@ EXPORT int64_t NGXBridge_HostEvalCount(void *handle, int resets) {
     return f ? (resets ? f->resets : f->evals) : -1;
 }
 
+/* Evaluations of all live features. */
+EXPORT int64_t NGXBridge_HostEvals(void) {
+    int64_t n = 0;
+    for (Feature *f = features; f; f = f->next) n += f->evals;
+    return n;
+}
+
 EXPORT float NGXBridge_HostGain(void) { return gain; }
 
 EXPORT int64_t NGXBridge_HostCacheClears(void) { return cacheClears; }

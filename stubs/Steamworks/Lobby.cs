@@ -81,6 +81,10 @@ namespace Steamworks.Data
 
         // ---- host ----
 
+        /// <summary>Host: whether the lobby takes joins, and who may see it.</summary>
+        public bool HostJoinable => State != null && State.Joinable;
+        public LobbyVisibility HostVisibility => State?.Visibility ?? LobbyVisibility.Private;
+
         /// <summary>Host: a lobby with that id, owned by owner (who is its first member).</summary>
         public static Lobby HostCreate(SteamId id, SteamId owner, string ownerName = null, int maxMembers = 6)
         {

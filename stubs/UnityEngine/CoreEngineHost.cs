@@ -11,7 +11,7 @@ namespace UnityEngine
     /// <summary>
     /// Drives the stand-in engine for a host program or a test: one call to Frame() is one frame of the player loop.
     /// Order: Input.HostBeginFrame, time advances by FrameStep, Start (behaviours that existed when the frame began),
-    /// FixedUpdate + WaitForFixedUpdate coroutines, Update, coroutines, LateUpdate, OnGUI (GUIHost.RunPasses),
+    /// FixedUpdate + WaitForFixedUpdate coroutines, Update, coroutines, LateUpdate, enabled cameras render, OnGUI (GUIHost.RunPasses),
     /// WaitForEndOfFrame coroutines, pending Destroys, pending scene loads, Input.HostEndFrame.
     /// </summary>
     public static class EngineHost
@@ -81,6 +81,9 @@ namespace UnityEngine
 
                 foreach (var mb in behaviours)
                     if (Runs(mb) && mb.m_Started) Send(mb, "LateUpdate");
+
+                // The engine then draws every enabled camera, lowest depth first.
+                foreach (var camera in Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.isActiveAndEnabled).OrderBy(c => c.depth)) camera.Render();
 
                 GUIHost.RunPasses(() =>
                 {
