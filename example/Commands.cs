@@ -1,6 +1,7 @@
 // The example host's commands: one line in, its text out. What a player does (keys, clicks, typing), what the host
 // reads (screen, state), and what other people and the game do (guests join and leave, players get hurt, die, move
-// and grab, the haul rises, the level changes, remote players' events and RPCs arrive).
+// and grab, the haul rises, the level changes, remote players' events and RPCs arrive, the configuration manager
+// changes a setting, the window is resized, the GPU is named, a save is deleted).
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -283,7 +283,7 @@ namespace Example
             GameObject eyes = Obj("Main Camera", controller.transform, TruckPosition + Vector3.up * 1.6f, typeof(Camera), typeof(CameraUtils), typeof(CameraZoom));
             eyes.tag = "MainCamera";
             local.physGrabber.playerCamera = eyes.GetComponent<Camera>();
-            // The game's low-resolution world texture, shown on screen by an image.
+            // The game's low-resolution world texture, drawn by the game camera and shown on screen by an image.
             var main = Obj("Render Texture Main", null, Vector3.zero, typeof(RenderTextureMain)).GetComponent<RenderTextureMain>();
             main.cameras = new[] { eyes.GetComponent<Camera>() };
             var image = new GameObject("Render Image", typeof(RectTransform), typeof(UnityEngine.UI.RawImage));
