@@ -149,9 +149,11 @@ join ... deletesave are each followed by 16 frames (a quarter second: one host p
 
         string DeleteSave(string name)
         {
+            string folder = Path.Combine(Application.persistentDataPath, "saves", name);
+            if (!Directory.Exists(folder)) return "No saved run called " + name + ".";
             StatsManager.instance.SaveFileDelete(name);
             world.Frames(World.PollFrames);
-            return "Save " + name + (Directory.Exists(Path.Combine(Application.persistentDataPath, "saves", name)) ? " kept." : " deleted.");
+            return "Save " + name + (Directory.Exists(folder) ? " kept." : " deleted.");
         }
 
         PhotonView ViewOf(string target)
