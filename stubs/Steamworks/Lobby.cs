@@ -30,7 +30,7 @@ namespace Steamworks
 
 namespace Steamworks.Data
 {
-    public enum LobbyVisibility { Public, FriendsOnly }
+    public enum LobbyVisibility { Public, FriendsOnly, Private }
 
     public struct Lobby
     {
@@ -80,6 +80,10 @@ namespace Steamworks.Data
         bool IsMember(SteamId id) => State != null && State.Members.Any(m => m.id == id);
 
         // ---- host ----
+
+        /// <summary>Host: whether the lobby takes joins, and who may see it.</summary>
+        public bool HostJoinable => State != null && State.Joinable;
+        public LobbyVisibility HostVisibility => State?.Visibility ?? LobbyVisibility.Private;
 
         /// <summary>Host: a lobby with that id, owned by owner (who is its first member).</summary>
         public static Lobby HostCreate(SteamId id, SteamId owner, string ownerName = null, int maxMembers = 6)
