@@ -13,8 +13,7 @@ namespace BepInEx.Logging
         Warning = 4,
         Message = 8,
         Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
+        Debug = 32
     }
 
     public class LogEventArgs : EventArgs

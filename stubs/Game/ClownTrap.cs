@@ -12,8 +12,6 @@ public partial class ClownTrap : Trap
     public float explodeSeconds = 3f;
     /// <summary>Set once the clown has blown up.</summary>
     public bool exploded;
-    /// <summary>How many times the nose was pressed.</summary>
-    public int noseTouches;
 
     float armedTime;
     /// <summary>Time.time when the fuse was lit (-1 while unlit).</summary>
@@ -31,7 +29,6 @@ public partial class ClownTrap : Trap
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TouchNose()
     {
-        noseTouches++;
     }
 
     void Update()

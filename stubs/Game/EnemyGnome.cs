@@ -3,6 +3,4 @@ using UnityEngine;
 
 public partial class EnemyGnome : MonoBehaviour
 {
-    /// <summary>The director this gnome was set up with.</summary>
-    public EnemyGnomeDirector director;
 }

@@ -25,6 +25,5 @@ public partial class EnemyGnomeDirector : MonoBehaviour
     {
         if (!_gnome) return;
         if (!gnomes.Contains(_gnome)) gnomes.Add(_gnome);
-        _gnome.director = this;
     }
 }

@@ -10,9 +10,6 @@ public partial class EnemySnatcher : MonoBehaviour
     private PlayerAvatar playerTarget;
     public int backKickDamage = 20;
     public int frontPunchDamage = 30;
-    /// <summary>The last player a hit was applied to (host-facing record).</summary>
-    public PlayerAvatar lastHitPlayer;
-    public int hitsApplied;
 
     void Awake()
     {
@@ -62,8 +59,6 @@ public partial class EnemySnatcher : MonoBehaviour
     void Hit(PlayerAvatar player, int damage)
     {
         if (!player || player.deadSet || !player.playerHealth) return;
-        lastHitPlayer = player;
-        hitsApplied++;
         player.playerHealth.HurtOther(damage, transform.position, false);
         // The blow knocks the player over for a second.
         if (player.tumble && player.tumble.photonView) player.tumble.photonView.RPC("TumbleStunTimeRPC", RpcTarget.All, 1f);

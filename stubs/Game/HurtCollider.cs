@@ -6,8 +6,6 @@ public partial class HurtCollider : MonoBehaviour
 {
     /// <summary>Impulse given to a hit object, away from the collider.</summary>
     public float physHitForce = 5f;
-    /// <summary>How many objects this collider has hit.</summary>
-    public int physHits;
 
     /// <summary>
     /// Hits a physics object: it is pushed away, and knocked out of the hands holding it unless that is
@@ -17,7 +15,6 @@ public partial class HurtCollider : MonoBehaviour
     public void PhysObjectHurt(PhysGrabObject physGrabObject)
     {
         if (!physGrabObject || physGrabObject.dead) return;
-        physHits++;
         if (physGrabObject.overrideKnockOutOfGrabDisableTimer <= 0f)
         {
             int view = physGrabObject.photonView ? physGrabObject.photonView.ViewID : -1;

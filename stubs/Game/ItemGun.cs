@@ -12,7 +12,6 @@ public partial class ItemGun : MonoBehaviour
     public float batteryDrain = 10f;
     public bool batteryDrainFullBar = true;
     public float shootCooldown = 0.5f;
-    public int shotsFired;
 
     float shootCooldownTimer;
     bool prevToggleState;
@@ -44,7 +43,6 @@ public partial class ItemGun : MonoBehaviour
     /// <summary>The shot itself, without paying for it.</summary>
     public void ShotEffect()
     {
-        shotsFired++;
     }
 
     public void Shoot()

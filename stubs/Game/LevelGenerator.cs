@@ -36,8 +36,6 @@ public partial class LevelGenerator : MonoBehaviour
     public int ModulesSpawned;
     /// <summary>Set by the level start (AllPlayerSpawnedRPC).</summary>
     public bool AllPlayersReady;
-    public bool PrefabsLoaded;
-    public bool NavMeshReady;
     /// <summary>Host: the players that reported their modules ready, and their spawn.</summary>
     public HashSet<int> ModulesReadyPlayers = new HashSet<int>();
     public HashSet<int> PlayersSpawned = new HashSet<int>();
@@ -89,7 +87,6 @@ public partial class LevelGenerator : MonoBehaviour
 
     void PrefabsLoad()
     {
-        PrefabsLoaded = true;
     }
 
     IEnumerable<Module> Modules() =>
@@ -167,7 +164,6 @@ public partial class LevelGenerator : MonoBehaviour
     [PunRPC]
     public void NavMeshSetupRPC()
     {
-        NavMeshReady = true;
     }
 
     /// <summary>Places every player that has not spawned yet on the level's spawn points, one point each in turn.</summary>

@@ -9,9 +9,6 @@ public partial class MenuCursor : MonoBehaviour
     /// <summary>A host reset of the engine forgets the live one.</summary>
     static MenuCursor() => UnityEngine.EngineHost.Resetting += () => instance = null;
 
-    /// <summary>Whether the pointer is drawn this frame.</summary>
-    public bool showing;
-
     float showTimer;
     float overrideHideTimer;
 
@@ -29,7 +26,6 @@ public partial class MenuCursor : MonoBehaviour
     {
         if (overrideHideTimer > 0f) overrideHideTimer -= Time.unscaledDeltaTime;
         if (showTimer > 0f) showTimer -= Time.unscaledDeltaTime;
-        showing = showTimer > 0f && overrideHideTimer <= 0f;
     }
 
     /// <summary>Keeps the pointer shown for a moment; menus call it every frame they are open.</summary>
@@ -37,13 +33,11 @@ public partial class MenuCursor : MonoBehaviour
     public void Show()
     {
         showTimer = 0.1f;
-        showing = overrideHideTimer <= 0f;
     }
 
     /// <summary>Keeps the pointer hidden for <paramref name="_time"/> seconds, whatever shows it.</summary>
     public void OverrideHide(float _time)
     {
         overrideHideTimer = Mathf.Max(overrideHideTimer, _time);
-        showing = false;
     }
 }

@@ -13,14 +13,6 @@ public partial class Module : MonoBehaviour
     public bool mega;
     /// <summary>The start room.</summary>
     public bool StartRoom;
-
-    public bool ConnectingTop;
-    public bool ConnectingBottom;
-    public bool ConnectingRight;
-    public bool ConnectingLeft;
-    public bool First;
-    /// <summary>Connections of a big tile: two per side.</summary>
-    public bool[] megaConnections = new bool[8];
     /// <summary>True once this client applied the module's connections.</summary>
     public bool SetupDone;
 
@@ -47,11 +39,6 @@ public partial class Module : MonoBehaviour
     [PunRPC]
     public void ModuleConnectionSetRPC(bool _top, bool _bottom, bool _right, bool _left, bool _first)
     {
-        ConnectingTop = _top;
-        ConnectingBottom = _bottom;
-        ConnectingRight = _right;
-        ConnectingLeft = _left;
-        First = _first;
         Applied();
     }
 
@@ -71,12 +58,6 @@ public partial class Module : MonoBehaviour
     public void ModuleConnectionSetMegaRPC(bool _topRight, bool _topLeft, bool _rightTop, bool _rightBot, bool _botRight,
         bool _botLeft, bool _leftTop, bool _leftBot, bool _first)
     {
-        megaConnections = new[] { _topRight, _topLeft, _rightTop, _rightBot, _botRight, _botLeft, _leftTop, _leftBot };
-        ConnectingTop = _topRight || _topLeft;
-        ConnectingRight = _rightTop || _rightBot;
-        ConnectingBottom = _botRight || _botLeft;
-        ConnectingLeft = _leftTop || _leftBot;
-        First = _first;
         Applied();
     }
 

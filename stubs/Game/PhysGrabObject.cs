@@ -30,10 +30,6 @@ public partial class PhysGrabObject : MonoBehaviour
     public float overrideIndestructibleTimer;
     /// <summary>Seconds impacts cannot knock the object out of a grab (OverrideKnockOutOfGrabDisable).</summary>
     public float overrideKnockOutOfGrabDisableTimer;
-    /// <summary>How many death-pit effects were played on this object.</summary>
-    public int deathPitEffects;
-    /// <summary>Where the last impact effect was played.</summary>
-    public Vector3 lastImpactEffect;
     bool kinematicBefore;
 
     void Awake()
@@ -126,13 +122,11 @@ public partial class PhysGrabObject : MonoBehaviour
     /// <summary>The effect shown when an object falls into a death pit (here: counted).</summary>
     public void DeathPitEffectCreate()
     {
-        deathPitEffects++;
     }
 
     [PunRPC]
     public void ImpactEffectRPC(Vector3 position, PhotonMessageInfo _info = default)
     {
-        lastImpactEffect = position;
     }
 
     /// <summary>A grabber took hold of the object.</summary>

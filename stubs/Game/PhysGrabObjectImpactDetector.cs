@@ -18,10 +18,6 @@ public partial class PhysGrabObjectImpactDetector : MonoBehaviour
     public float impactThreshold = 3f;
     /// <summary>Fraction of the current value lost per m/s above the threshold.</summary>
     public float valueLossPerSpeed = 0.05f;
-    /// <summary>The body's velocity in the last physics step.</summary>
-    public Vector3 previousVelocity;
-    /// <summary>The last body this object touched.</summary>
-    public Rigidbody lastContact;
 
     void Awake()
     {
@@ -38,14 +34,12 @@ public partial class PhysGrabObjectImpactDetector : MonoBehaviour
             currentCart = null;
             inCart = false;
         }
-        if (rb) previousVelocity = rb.velocity;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void OnCollisionStay(Collision collision)
     {
         if (collision == null) return;
-        lastContact = collision.rigidbody;
         if (!canHurtLogic || !physGrabObject || physGrabObject.dead) return;
         float speed = collision.relativeVelocity.magnitude;
         if (speed <= impactThreshold) return;

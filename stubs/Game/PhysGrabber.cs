@@ -18,8 +18,6 @@ public partial class PhysGrabber : MonoBehaviour
     public PhysGrabObject grabbedPhysGrabObject;
     /// <summary>True when the grab was started by a toggle rather than a held button.</summary>
     public bool toggleGrab;
-    /// <summary>Where on the object the ray hit when the grab started.</summary>
-    public Vector3 grabPoint;
     /// <summary>Seconds during which grabbing is disabled after a release.</summary>
     public float grabDisableTimer;
     /// <summary>An object some other code asked this grabber to hold (OverrideGrab).</summary>
@@ -84,7 +82,6 @@ public partial class PhysGrabber : MonoBehaviour
         if (!_physGrabObject || _physGrabObject.dead) return;
         grabbed = true;
         grabbedPhysGrabObject = _physGrabObject;
-        grabPoint = _hit.collider ? _hit.point : _physGrabObject.centerPoint;
         _physGrabObject.GrabStarted(this);
     }
 

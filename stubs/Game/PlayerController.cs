@@ -29,8 +29,6 @@ public partial class PlayerController : MonoBehaviour
     public float InputDisableTimer;
     public bool Crouching;
     public bool Crawling;
-    /// <summary>True while the sprint input is held and the player actually sprints.</summary>
-    public bool sprinting;
     /// <summary>The speed used in the last physics step.</summary>
     public float CurrentSpeed;
 
@@ -78,19 +76,16 @@ public partial class PlayerController : MonoBehaviour
         float speed;
         if (Crouching || Crawling)
         {
-            sprinting = false;
             speed = CrouchSpeed;
         }
         else if (moving && sprintHeld && EnergyCurrent > 0f)
         {
-            sprinting = true;
             speed = SprintSpeed;
             if (!DebugEnergy)
                 EnergyCurrent = Mathf.Max(0f, EnergyCurrent - (EnergySprintDrain + SprintSpeedUpgrades) * Time.fixedDeltaTime);
         }
         else
         {
-            sprinting = false;
             speed = MoveSpeed;
         }
         // Stamina comes back only while the player is not trying to sprint.

@@ -4,8 +4,6 @@ using UnityEngine;
 
 public partial class PlayerExpression : MonoBehaviour
 {
-    /// <summary>The expression shown (0 is neutral).</summary>
-    public int expression;
     /// <summary>Seconds until the face returns to neutral.</summary>
     public float expressionTimer;
     /// <summary>The last frame the expression was animated.</summary>
@@ -17,6 +15,6 @@ public partial class PlayerExpression : MonoBehaviour
         animatedFrame = Time.frameCount;
         if (expressionTimer <= 0f) return;
         expressionTimer -= Time.deltaTime;
-        if (expressionTimer <= 0f) { expressionTimer = 0f; expression = 0; }
+        if (expressionTimer <= 0f) { expressionTimer = 0f; }
     }
 }

@@ -30,7 +30,6 @@ public partial class RunManager : MonoBehaviour
     /// <summary>The playable levels, used in turn.</summary>
     public List<Level> levels = new List<Level>();
     public Level levelCurrent;
-    public Level levelPrevious;
     public int levelsCompleted;
     public bool gameOver;
     /// <summary>True from RestartScene until the new scene is in place.</summary>
@@ -90,7 +89,6 @@ public partial class RunManager : MonoBehaviour
                 break;
         }
         if (!next) return;
-        levelPrevious = levelCurrent;
         levelCurrent = next;
         if (SemiFunc.IsMultiplayer() && runManagerPUN && runManagerPUN.photonView)
             runManagerPUN.photonView.RPC("UpdateLevelRPC", RpcTarget.Others, levelCurrent.name, levelsCompleted, gameOver);
@@ -105,7 +103,6 @@ public partial class RunManager : MonoBehaviour
         gameOver = _gameOver;
         if (found && found != levelCurrent)
         {
-            levelPrevious = levelCurrent;
             levelCurrent = found;
         }
     }

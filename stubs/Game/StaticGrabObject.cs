@@ -11,7 +11,6 @@ public partial class StaticGrabObject : MonoBehaviour
     public string hoverText = "";
     /// <summary>The grabbers holding it.</summary>
     public List<PhysGrabber> playerGrabbing = new List<PhysGrabber>();
-    public bool grabbed;
 
     void Awake()
     {
@@ -21,7 +20,6 @@ public partial class StaticGrabObject : MonoBehaviour
     void Update()
     {
         playerGrabbing.RemoveAll(grabber => !grabber || !grabber.grabbed);
-        grabbed = playerGrabbing.Count > 0;
     }
 
     /// <summary>A player's grabber takes hold (told to everyone when networked).</summary>
@@ -45,6 +43,5 @@ public partial class StaticGrabObject : MonoBehaviour
     void GrabStartedLocal(PhysGrabber grabber)
     {
         if (!playerGrabbing.Contains(grabber)) playerGrabbing.Add(grabber);
-        grabbed = true;
     }
 }

@@ -13,13 +13,6 @@ public partial class ValuableDirector : MonoBehaviour
     public PhotonView PhotonView;
     /// <summary>Every valuable alive in the level.</summary>
     public List<ValuableObject> valuableList = new List<ValuableObject>();
-    /// <summary>How many valuables this level should have (set by the master).</summary>
-    public int valuableTargetAmount;
-    public int valuableSpawnAmount;
-    /// <summary>How many cosmetic boxes this level should have (set by the master).</summary>
-    public int cosmeticWorldObjectTargetAmount;
-    /// <summary>True once the level's loot volumes and switches were set up.</summary>
-    public bool volumesSetUp;
 
     public List<CosmeticWorldObjectSetup> cosmeticWorldObjectSetups = new List<CosmeticWorldObjectSetup>();
     public CosmeticWorldObjectDebug cosmeticWorldObjectDebug;
@@ -57,7 +50,6 @@ public partial class ValuableDirector : MonoBehaviour
         }
         if (spawned)
         {
-            valuableSpawnAmount++;
             var valuable = spawned.GetComponent<ValuableObject>();
             if (valuable) valuable.volumeType = _volume.VolumeType;
         }
@@ -67,19 +59,16 @@ public partial class ValuableDirector : MonoBehaviour
     [PunRPC]
     public void ValuablesTargetSetRPC(int _amount, PhotonMessageInfo _info = default)
     {
-        valuableTargetAmount = _amount;
     }
 
     [PunRPC]
     public void CosmeticWorldObjectTargetSetRPC(int _amount, PhotonMessageInfo _info = default)
     {
-        cosmeticWorldObjectTargetAmount = _amount;
     }
 
     [PunRPC]
     public void VolumesAndSwitchSetupRPC(PhotonMessageInfo _info = default)
     {
-        volumesSetUp = true;
     }
 
     /// <summary>Whole cosmetic loops completed in this run.</summary>

@@ -11,12 +11,9 @@ public partial class ValuableDiscoverGraphic : MonoBehaviour
     public GameObject target;
     /// <summary>Half size of the framed box around the target's position, in metres (used when it has no collider).</summary>
     public Vector3 targetExtents = new Vector3(0.25f, 0.25f, 0.25f);
-    /// <summary>The frame in viewport space (0..1), refreshed every frame.</summary>
-    public Rect screenRect;
 
     void Update()
     {
-        screenRect = RendererBoundsInScreenSpace();
     }
 
     /// <summary>The target's bounds projected by the main camera, as a viewport rect (0..1).</summary>

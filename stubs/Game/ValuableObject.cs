@@ -19,8 +19,6 @@ public partial class ValuableObject : MonoBehaviour
     public bool discovered;
     /// <summary>True when the player should be reminded of this already discovered valuable.</summary>
     public bool discoveredReminder;
-    /// <summary>How the valuable was last shown (Discover or Reminder).</summary>
-    public ValuableDiscoverGraphic.State lastDiscoverState;
 
     void Awake()
     {
@@ -79,7 +77,6 @@ public partial class ValuableObject : MonoBehaviour
     public void Discover(ValuableDiscoverGraphic.State _state)
     {
         discovered = true;
-        lastDiscoverState = _state;
         if (_state == ValuableDiscoverGraphic.State.Reminder) discoveredReminder = false;
     }
 }

@@ -5,8 +5,6 @@ public partial class BatteryVisualLogic
 {
     /// <summary>The battery whose charge the display shows; null while it shows none.</summary>
     public ItemBattery itemBattery;
-    /// <summary>Bars lit, as last drawn (the battery's whole bars).</summary>
-    public int barsShown;
     /// <summary>Bars of a full battery, as last drawn.</summary>
     public int barsTotal;
 
@@ -16,11 +14,9 @@ public partial class BatteryVisualLogic
         if (itemBattery)
         {
             barsTotal = Mathf.Max(0, itemBattery.batteryBars);
-            barsShown = Mathf.Clamp(itemBattery.batteryLifeInt, 0, barsTotal);
         }
         else
         {
-            barsShown = 0;
             barsTotal = 0;
         }
     }

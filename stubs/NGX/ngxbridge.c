@@ -7,9 +7,9 @@
  * so NeuralRenderer's own code runs unchanged.
  *
  * What it does: one session on a stand-in device; the model "loads" once the session is open; features
- * are handles that keep their sizes and settings; every call checks its arguments as the bridge does
+ * are handles that keep their working size; every call checks its arguments as the bridge does
  * and answers with the NGX result codes. There is no GPU: no image work is done, and the GPU time
- * reported is the time the call took. The NGXBridge_Host* functions are for the tests. */
+ * reported is the time the call took. The NGXBridge_Host* functions are for the tests and the example. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -29,18 +29,15 @@
 #define MISSING_INPUT ((int)0xBAD0000Au)
 
 typedef struct Feature {
-    uint32_t outW, outH, renderW, renderH, style;
-    float intensity, detail, lighting, maxRatio;
-    int autoMask;
-    int64_t evals, resets;
+    uint32_t renderW, renderH;
+    int64_t evals;
     struct Feature *next;
 } Feature;
 
 static int session, neuralReady, lastInit = NOT_INITIALIZED;
-static char dataPath[1024], reason[256] = "not initialized";
+static char reason[256] = "not initialized";
 static Feature *features;
-static float gain = 1.0f, lastMs[2];
-static int64_t cacheClears;
+static float lastMs[2];
 
 static double nowMs(void) {
     struct timespec t;
@@ -56,7 +53,6 @@ static Feature *find(void *handle) {
 
 EXPORT int NGXBridge_Init(const char *appDataPath) {
     if (!appDataPath || !*appDataPath) return INVALID_PARAMETER;
-    snprintf(dataPath, sizeof dataPath, "%s", appDataPath);
     session = 1;
     return SUCCESS;
 }
@@ -79,7 +75,7 @@ EXPORT void NGXBridge_NeuralReason(char *buffer, int capacity) {
 
 EXPORT int NGXBridge_NeuralLastInitResult(void) { return lastInit; }
 
-EXPORT void NGXBridge_ClearSharedCache(void) { cacheClears++; }
+EXPORT void NGXBridge_ClearSharedCache(void) {}
 
 /* Sizes must be set, the input no larger than the output and no more than maxRatio times smaller
  * on either side; the style is 0 to 2. */
@@ -95,26 +91,25 @@ EXPORT void *NGXBridge_NeuralCreate(uint32_t outW, uint32_t outH, uint32_t rende
     }
     Feature *f = calloc(1, sizeof *f);
     if (!f) { *result = (int)0xBAD0000Du; return NULL; }
-    f->outW = outW; f->outH = outH; f->renderW = renderW; f->renderH = renderH; f->style = style;
-    f->intensity = intensity; f->detail = detail; f->lighting = lighting; f->autoMask = autoMask; f->maxRatio = maxRatio;
+    f->renderW = renderW; f->renderH = renderH;
+    (void)intensity; (void)detail; (void)lighting; (void)autoMask;
     f->next = features;
     features = f;
     *result = SUCCESS;
     return f;
 }
 
-EXPORT void NGXBridge_NeuralSetGain(float value) { gain = value; }
+EXPORT void NGXBridge_NeuralSetGain(float value) { (void)value; }
 
 EXPORT int NGXBridge_NeuralEval(void *handle, void *color, void *depth, void *motion, void *output, uint32_t renderW,
                                 uint32_t renderH, float motionScaleX, float motionScaleY, int reversedDepth, int reset) {
     double start = nowMs();
     Feature *f = find(handle);
-    (void)motionScaleX; (void)motionScaleY; (void)reversedDepth;
+    (void)motionScaleX; (void)motionScaleY; (void)reversedDepth; (void)reset;
     if (!f) return FEATURE_NOT_FOUND;
     if (!color || !depth || !motion || !output) return MISSING_INPUT;
     if (renderW != f->renderW || renderH != f->renderH) return INVALID_PARAMETER;
     f->evals++;
-    if (reset) f->resets++;
     lastMs[1] = (float)(nowMs() - start);
     return SUCCESS;
 }
@@ -140,19 +135,9 @@ EXPORT int NGXBridge_HostFeatureCount(void) {
     return n;
 }
 
-/* Evaluations of a feature and how many of them reset the history; -1 for an unknown handle. */
-EXPORT int64_t NGXBridge_HostEvalCount(void *handle, int resets) {
-    Feature *f = find(handle);
-    return f ? (resets ? f->resets : f->evals) : -1;
-}
-
 /* Evaluations of all live features. */
 EXPORT int64_t NGXBridge_HostEvals(void) {
     int64_t n = 0;
     for (Feature *f = features; f; f = f->next) n += f->evals;
     return n;
 }
-
-EXPORT float NGXBridge_HostGain(void) { return gain; }
-
-EXPORT int64_t NGXBridge_HostCacheClears(void) { return cacheClears; }

@@ -57,9 +57,6 @@ namespace Steamworks.Data
             return true;
         }
 
-        public IEnumerable<KeyValuePair<string, string>> Data =>
-            State == null ? Enumerable.Empty<KeyValuePair<string, string>>() : State.Data.ToArray();
-
         public bool SetJoinable(bool b)
         {
             if (State == null) return false;

@@ -32,9 +32,6 @@ namespace UnityEngine
         /// <summary>True while Frame() runs.</summary>
         public static bool InFrame { get; private set; }
 
-        /// <summary>Every error and exception logged through Debug (newest last), for hosts and tests to check.</summary>
-        public static readonly List<string> Errors = new List<string>();
-
         /// <summary>Every exception caught from a behaviour or logged with Debug.LogException.</summary>
         public static readonly List<Exception> Exceptions = new List<Exception>();
 
@@ -119,7 +116,6 @@ namespace UnityEngine
             s_PendingAwake.Clear();
             s_Coroutines.Clear();
             s_DestroyQueue.Clear();
-            Errors.Clear();
             Exceptions.Clear();
             FrameStep = 1f / 60f;
             Time.HostReset();

@@ -96,11 +96,7 @@ namespace UnityEngine.SceneManagement
             }
             var data = new SceneData { Handle = ++s_NextHandle, Name = name, Path = "Assets/Scenes/" + name + ".unity", BuildIndex = buildIndex, Loaded = true };
             s_Scenes.Add(data);
-            if (mode == LoadSceneMode.Single)
-            {
-                s_Active = data.Handle;
-                Time.HostLevelLoaded();
-            }
+            if (mode == LoadSceneMode.Single) s_Active = data.Handle;
             var scene = new Scene(data.Handle);
             var previous = s_CreationOverride;
             s_CreationOverride = data.Handle;

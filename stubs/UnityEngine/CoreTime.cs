@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public static class Time
     {
-        static double s_Time, s_Unscaled, s_Realtime, s_FixedTime, s_FixedUnscaled, s_FixedAccumulator, s_LevelLoad;
+        static double s_Time, s_Unscaled, s_FixedTime, s_FixedUnscaled, s_FixedAccumulator;
         static float s_Delta, s_UnscaledDelta;
         static bool s_InFixed;
 
@@ -28,7 +28,6 @@ namespace UnityEngine
             s_Delta = step * timeScale;
             s_Time += s_Delta;
             s_Unscaled += step;
-            s_Realtime += step;
             s_FixedAccumulator += s_Delta;
         }
 
@@ -55,11 +54,9 @@ namespace UnityEngine
 
         internal static void HostEndFixedStep() => s_InFixed = false;
 
-        internal static void HostLevelLoaded() => s_LevelLoad = s_Time;
-
         internal static void HostReset()
         {
-            s_Time = s_Unscaled = s_Realtime = s_FixedTime = s_FixedUnscaled = s_FixedAccumulator = s_LevelLoad = 0;
+            s_Time = s_Unscaled = s_FixedTime = s_FixedUnscaled = s_FixedAccumulator = 0;
             s_Delta = s_UnscaledDelta = 0f;
             s_InFixed = false;
             frameCount = 0;
@@ -76,8 +73,6 @@ namespace UnityEngine
         public static string persistentDataPath { get; set; } = Path.Combine(s_DefaultRoot, "PersistentData");
         /// <summary>Settable by the host.</summary>
         public static string streamingAssetsPath { get; set; } = Path.Combine(s_DefaultRoot, "StreamingAssets");
-        /// <summary>Settable by the host.</summary>
-        public static string dataPath { get; set; } = Path.Combine(s_DefaultRoot, "Data");
         /// <summary>Settable by the host.</summary>
         public static string version { get; set; } = "1.0.0";
         /// <summary>Settable by the host.</summary>
@@ -96,7 +91,6 @@ namespace UnityEngine
         {
             persistentDataPath = Path.Combine(s_DefaultRoot, "PersistentData");
             streamingAssetsPath = Path.Combine(s_DefaultRoot, "StreamingAssets");
-            dataPath = Path.Combine(s_DefaultRoot, "Data");
             version = "1.0.0";
             isFocused = true;
             HostOpenedUrls.Clear();
@@ -158,7 +152,6 @@ namespace UnityEngine
                     Console.WriteLine("[Warning] " + text);
                     break;
                 default:
-                    EngineHost.Errors.Add(text);
                     Console.WriteLine("[" + type + "] " + text);
                     break;
             }

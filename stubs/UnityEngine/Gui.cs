@@ -33,8 +33,6 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => GUIHost.Record("Label", text, position, false);
-
-        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => Button(position, content?.text, style);
         public static bool Button(Rect position, string text, GUIStyle style)
         {
@@ -113,10 +111,6 @@ namespace UnityEngine
             return new Rect(position.x + (position.width - w) / 2f, position.y, w, position.height);
         }
 
-        // ---------------------------------------------------------------- windows
-
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, text, skin.window);
-
         /// <summary>Draws a window and runs its callback at once, with coordinates relative to the window; returns the (possibly dragged) rect.</summary>
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
         {
@@ -167,13 +161,6 @@ namespace UnityEngine
         internal static string TakeNextControlName() { var n = s_NextControlName; s_NextControlName = null; return n; }
 
         internal static Rect ToGuiSpace(Rect local) => new Rect(local.x + CurrentOrigin.x, local.y + CurrentOrigin.y, local.width, local.height);
-
-        internal static Rect ToScreen(Rect gui)
-        {
-            Vector3 a = s_Matrix.MultiplyPoint3x4(new Vector3(gui.xMin, gui.yMin, 0f));
-            Vector3 b = s_Matrix.MultiplyPoint3x4(new Vector3(gui.xMax, gui.yMax, 0f));
-            return Rect.MinMaxRect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y));
-        }
 
         /// <summary>GUI state is reset at the start of every pass, as the engine does before calling OnGUI.</summary>
         internal static void BeginPass()

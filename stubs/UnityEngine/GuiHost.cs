@@ -16,8 +16,6 @@ namespace UnityEngine
         public string Text;
         /// <summary>Rect in GUI coordinates (window/group offsets applied, GUI.matrix not applied).</summary>
         public Rect Rect;
-        /// <summary>Rect on the screen (GUI.matrix applied).</summary>
-        public Rect ScreenRect;
         /// <summary>The name given with GUI.SetNextControlName, or null.</summary>
         public string ControlName;
         /// <summary>Field text, slider value or texture name; null for plain text.</summary>
@@ -55,8 +53,6 @@ namespace UnityEngine
         public static bool LastClickFound { get; private set; }
         /// <summary>Whether the last frame's click made a control return true (found and enabled).</summary>
         public static bool LastClickFired { get; private set; }
-        /// <summary>Number of frames whose IMGUI passes ran.</summary>
-        public static int Frames { get; private set; }
 
         static readonly List<string> s_Clicks = new List<string>();
         static readonly Dictionary<string, string> s_Types = new Dictionary<string, string>();
@@ -94,7 +90,7 @@ namespace UnityEngine
         {
             Drawn.Clear(); s_Clicks.Clear(); s_Types.Clear(); s_Slides.Clear(); s_Drags.Clear();
             s_Records = new List<GUIDrawn>(); s_FireOrdinals.Clear(); s_SlideOrdinals.Clear(); s_TypeOrdinals.Clear();
-            LastClickFound = LastClickFired = false; Frames = 0; s_Pass = Pass.None;
+            LastClickFound = LastClickFired = false; s_Pass = Pass.None;
             GUIUtility.HostReset();
             GUI.HostReset();
             Event.current = new Event(EventType.Layout);
@@ -110,7 +106,6 @@ namespace UnityEngine
         public static void RunPasses(Action callAllOnGUI)
         {
             if (callAllOnGUI == null) return;
-            Frames++;
             try
             {
                 Vector2 mouse = MouseGuiPosition();
@@ -337,7 +332,6 @@ namespace UnityEngine
                 Window = GUI.CurrentWindow, Color = GUI.color * GUI.contentColor,
                 Line = GUILayoutUtility.CurrentLine(),
             };
-            d.ScreenRect = GUI.ToScreen(d.Rect);
             if (control)
             {
                 d.Ordinal = s_NextOrdinal++;

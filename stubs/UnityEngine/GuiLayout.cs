@@ -19,22 +19,16 @@ namespace UnityEngine
         public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption(GUILayoutOption.Type.MinHeight, minHeight);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption(GUILayoutOption.Type.StretchWidth, expand ? 1 : 0);
         public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption(GUILayoutOption.Type.StretchHeight, expand ? 1 : 0);
-
-        public static void Label(string text, params GUILayoutOption[] options) => Label(text, GUI.skin.label, options);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options)
         {
             style ??= GUIStyle.none;
             GUI.Label(GUILayoutUtility.TextRect(text, style, options, true), text, style);
         }
-
-        public static bool Button(string text, params GUILayoutOption[] options) => Button(text, GUI.skin.button, options);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options)
         {
             style ??= GUIStyle.none;
             return GUI.Button(GUILayoutUtility.TextRect(text, style, options, false), text, style);
         }
-
-        public static string TextField(string text, params GUILayoutOption[] options) => TextField(text, -1, GUI.skin.textField, options);
         public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options)
         {
             style ??= GUIStyle.none;

@@ -9,7 +9,6 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
         static Vector3 mouse;
-        static Vector2 scroll;
 
         public static Vector3 mousePosition => mouse;
 
@@ -30,7 +29,7 @@ namespace UnityEngine
         /// <summary>Called by the frame loop at the start of a frame (nothing to do: host input set before Frame counts for it).</summary>
         public static void HostBeginFrame() { }
         /// <summary>Called by the frame loop at the end of a frame: clears the keys pressed/released this frame.</summary>
-        public static void HostEndFrame() { down.Clear(); up.Clear(); scroll = Vector2.zero; }
-        public static void HostReset() { held.Clear(); down.Clear(); up.Clear(); mouse = Vector3.zero; scroll = Vector2.zero; }
+        public static void HostEndFrame() { down.Clear(); up.Clear(); }
+        public static void HostReset() { held.Clear(); down.Clear(); up.Clear(); mouse = Vector3.zero; }
     }
 }

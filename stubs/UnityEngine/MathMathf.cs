@@ -59,8 +59,6 @@ namespace UnityEngine
         public static int Range(int minInclusive, int maxExclusive) =>
             maxExclusive <= minInclusive ? minInclusive : rng.Next(minInclusive, maxExclusive);
 
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
-
         internal static void HostReset() => rng = new System.Random(12345);
     }
 }

@@ -88,15 +88,6 @@ namespace UnityEngine
             return m;
         }
 
-        public Quaternion rotation
-        {
-            get
-            {
-                Vector3 c0 = ((Vector3)GetColumn(0)).normalized, c1 = ((Vector3)GetColumn(1)).normalized, c2 = ((Vector3)GetColumn(2)).normalized;
-                return Quaternion.FromBasis(c0, c1, c2);
-            }
-        }
-
         public Matrix4x4 inverse
         {
             get

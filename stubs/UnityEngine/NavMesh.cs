@@ -8,17 +8,11 @@ namespace UnityEngine.AI
     {
         public Vector3[] vertices;
         public int[] indices;
-        /// <summary>Area of each triangle (indices.Length / 3 entries).</summary>
-        public int[] areas;
     }
 
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        /// <summary>Area bit of the triangle that was hit.</summary>
-        public int mask { get; set; }
         public bool hit { get; set; }
     }
 
@@ -63,7 +57,6 @@ namespace UnityEngine.AI
         {
             vertices = (Vector3[])vertices.Clone(),
             indices = (int[])indices.Clone(),
-            areas = (int[])areas.Clone(),
         };
 
         /// <summary>The point of the navigation mesh (on triangles whose area is in areaMask) nearest to
@@ -73,10 +66,10 @@ namespace UnityEngine.AI
             int triangle = Nearest(sourcePosition, areaMask, null, out Vector3 point, out float distance);
             if (triangle < 0 || distance > maxDistance)
             {
-                hit = new NavMeshHit { position = Vector3.positiveInfinity, normal = Vector3.zero, distance = float.PositiveInfinity };
+                hit = new NavMeshHit { position = Vector3.positiveInfinity };
                 return false;
             }
-            hit = new NavMeshHit { position = point, normal = Normal(triangle), distance = distance, mask = 1 << (areas[triangle] & 31), hit = true };
+            hit = new NavMeshHit { position = point, hit = true };
             return true;
         }
 
@@ -112,12 +105,6 @@ namespace UnityEngine.AI
         static Vector3 Corner(int triangle, int k) => vertices[indices[triangle * 3 + k]];
         static Vector3 Centroid(int triangle) => (Corner(triangle, 0) + Corner(triangle, 1) + Corner(triangle, 2)) / 3f;
         static bool InAreas(int triangle, int areaMask) => (areaMask & (1 << (areas[triangle] & 31))) != 0;
-
-        static Vector3 Normal(int triangle)
-        {
-            Vector3 n = Vector3.Cross(Corner(triangle, 1) - Corner(triangle, 0), Corner(triangle, 2) - Corner(triangle, 0)).normalized;
-            return n.y < 0f ? -n : n;
-        }
 
         /// <summary>Joins triangles that share an edge (vertices compared by position, to the millimetre).</summary>
         static void Link()
@@ -328,10 +315,9 @@ namespace UnityEngine.AI
 
     public sealed class NavMeshPath
     {
-        Vector3[] m_Corners = Array.Empty<Vector3>();
 
         public NavMeshPathStatus status { get; private set; } = NavMeshPathStatus.PathInvalid;
 
-        internal void Set(Vector3[] corners, NavMeshPathStatus status) { m_Corners = corners; this.status = status; }
+        internal void Set(Vector3[] corners, NavMeshPathStatus status) { this.status = status; }
     }
 }

@@ -140,13 +140,6 @@ namespace UnityEngine
         }
     }
 
-    public struct Ray
-    {
-        Vector3 m_Direction;
-        public Vector3 origin { get; set; }
-        public override string ToString() => "Origin: " + origin + ", Dir: " + m_Direction;
-    }
-
     /// <summary>One query hit. transform and rigidbody name the body the collider belongs to.</summary>
     public struct RaycastHit
     {

@@ -4,7 +4,6 @@ namespace UnityEngine
     /// <summary>What OnCollisionEnter/Stay/Exit receive: the other side of the contact.</summary>
     public class Collision
     {
-        public Collider collider { get; set; }
         public Rigidbody rigidbody { get; set; }
         public Vector3 relativeVelocity { get; set; }
     }

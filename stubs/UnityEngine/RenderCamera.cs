@@ -32,8 +32,6 @@ namespace UnityEngine
         public bool allowMSAA { get; set; } = true;
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public bool useOcclusionCulling { get; set; } = true;
-        /// <summary>How many times Render() ran (the host can check that a camera drew).</summary>
-        public int HostRenderCount { get; private set; }
 
         /// <summary>The first enabled camera tagged "MainCamera".</summary>
         public static Camera main => FindObjectsByType<Camera>(FindObjectsSortMode.None)
@@ -98,7 +96,6 @@ namespace UnityEngine
         /// <summary>Draws one frame into the target: creates the target texture and executes the attached command buffers (which draw nothing here).</summary>
         public void Render()
         {
-            HostRenderCount++;
             if (targetTexture) targetTexture.EnsureCreated();
             foreach (var list in m_Buffers.OrderBy(kv => kv.Key).Select(kv => kv.Value).ToArray())
                 foreach (var buffer in list.ToArray()) Graphics.ExecuteCommandBuffer(buffer);

@@ -4,13 +4,10 @@ using System.Runtime.InteropServices;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot = 0, Point = 2 }
     public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum FogMode { ExponentialSquared = 3 }
 
     public class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public LightShadows shadows { get; set; } = LightShadows.None;
@@ -33,16 +30,12 @@ namespace UnityEngine
         static RenderSettings() { EngineHost.Resetting += HostReset; }
 
         public static bool fog { get; set; }
-        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
-        public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static float fogDensity { get; set; } = 0.01f;
         public static float fogStartDistance { get; set; }
         public static float fogEndDistance { get; set; } = 300f;
 
         static void HostReset()
         {
-            fog = false; fogMode = FogMode.ExponentialSquared; fogColor = new Color(0.5f, 0.5f, 0.5f, 1f);
-            fogDensity = 0.01f; fogStartDistance = 0f; fogEndDistance = 300f;
+            fog = false; fogStartDistance = 0f; fogEndDistance = 300f;
         }
     }
 

@@ -24,18 +24,14 @@ namespace UnityEngine
     {
         static Texture2D s_White;
         Color32[] m_Pixels;
-
-        public TextureFormat format { get; private set; }
         public bool isReadable { get; private set; } = true;
-        internal int mipmapCount { get; private set; } = 1;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             if (width < 0 || height < 0) throw new ArgumentException("Texture2D size must not be negative");
-            m_Width = width; m_Height = height; format = textureFormat;
+            m_Width = width; m_Height = height;
             m_Pixels = new Color32[width * height];
-            mipmapCount = mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) : 1;
         }
 
         public override int width { get => m_Width; set => throw new UnityException("Texture2D width is read only"); }
@@ -61,16 +57,11 @@ namespace UnityEngine
             if (colors == null || colors.Length != m_Pixels.Length) throw new ArgumentException("SetPixels32 needs width*height colours");
             Array.Copy(colors, m_Pixels, colors.Length);
         }
-
-        /// <summary>Uploads the pixels ("GPU" side is implicit); makeNoLongerReadable drops the CPU copy.</summary>
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
 
         internal void HostLoadPixels(int width, int height, Color32[] pixels, bool markNonReadable)
         {
             m_Width = width; m_Height = height; m_Pixels = pixels;
-            format = TextureFormat.RGBA32;
             isReadable = !markNonReadable;
         }
     }

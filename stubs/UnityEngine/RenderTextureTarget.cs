@@ -15,9 +15,8 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
-            m_Width = width; m_Height = height; this.depth = depth;
+            m_Width = width; m_Height = height;
             this.format = format == RenderTextureFormat.Default ? RenderTextureFormat.ARGB32 : format == RenderTextureFormat.DefaultHDR ? RenderTextureFormat.ARGBHalf : format;
-            sRGB = readWrite != RenderTextureReadWrite.Linear;
         }
 
         /// <summary>Size; changing it while created logs an error and keeps the size, as in the engine (Release first).</summary>
@@ -29,10 +28,7 @@ namespace UnityEngine
             Debug.LogError("Setting the size of a created RenderTexture is not supported; Release it first.");
             return true;
         }
-
-        public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public bool sRGB { get; private set; }
         public bool enableRandomWrite { get; set; }
 
         /// <summary>The render target GL and Graphics draw into (null: the screen).</summary>
