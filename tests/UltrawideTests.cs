@@ -52,7 +52,7 @@ public class UltrawideTests
     public void WideScreenHudFixesApplyAndComeOffWithTheirSettings()
     {
         using var world = World.Start();
-        Screen.HostSetSize(2560, 1080);
+        world.Run("display 2560 1080");
         world.Run("key F8");
         world.Run("click Settings");
         world.Run("click Sharp HUD");

@@ -712,7 +712,8 @@ namespace REPOFidelity.Patches
                     continue;
                 }
                 RectTransform component = item.rectTransform;
-                if (!IsCover(item, component))
+                // An edge plate the edge-art extension widened is its own, not a cover.
+                if (!IsCover(item, component) || MenuEdgeArtExtend.Manages(component))
                 {
                     continue;
                 }
