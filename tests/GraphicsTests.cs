@@ -18,8 +18,8 @@ public class GraphicsTests
     public void GraphicsSectionChoicesAreSavedShownAndApplied()
     {
         using var world = World.Start();
-        Screen.HostSetSize(2560, 1080);
-        world.Run("frames 40");
+        world.Run("display 2560 1080");
+        world.Run("frames 24");
         Assert.True(UltrawideCanvasFix.UnderlayActive);
         Assert.Equal(853, RenderTextureMain.instance.renderTexture.width);
         world.Run("key F8");
@@ -165,9 +165,10 @@ public class GraphicsTests
                 Assert.False(NeuralPass.Active);
                 Assert.Equal(0, NGXBridge_HostFeatureCount());
                 // A working size the bridge refuses: the feature is not created and the pass says so.
-                REPOFidelity.Settings.NeuralMaxRatio = 1f;
+                world.Run("config \"Graphics - Neural\" Max ratio 1");
                 world.Run("click DLSS");
-                Assert.Equal("unavailable (pass disabled, see the log)", NeuralPass.Describe());
+                world.Run("config Graphics Show overlay true");
+                Assert.Contains("Upscaler DLSS: unavailable (pass disabled, see the log)", world.Run("screen"));
             }
         }
         finally
