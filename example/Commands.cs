@@ -30,7 +30,8 @@ type NAME TEXT            type into the text field with that control name (money
 slide TEXT VALUE          set the slider with that label; 2 frames
 drag ID DX DY             drag the window with that id (777103 menu, 777104 team HUD, 777105 stats, 777106 map); 2 frames
 screen                    what the GUI drew in the last frame
-state                     players, money, extraction, inventory, objects, enemies, shop, hauler, graphics, lobby, view, cursor
+state                     players and the RPCs sent to each alone, money, extraction, inventory, objects, enemies, shop, hauler,
+                          graphics, lobby, view (cameras, fog), cursor
 join NAME STEAMID [mod]   a guest joins (mod: they run the plug-in)
 leave NAME                a guest leaves
 hurt NAME N / kill NAME   the game hurts / kills a player or an enemy (a dead enemy drops an orb)
@@ -219,6 +220,9 @@ join ... deletesave are each followed by 16 frames (a quarter second: one host p
             if (room != null)
                 foreach (Player p in room.Players.Values.Where(p => !avatars.Any(a => a.photonView && a.photonView.Owner == p)))
                     s.AppendLine($"  {p.NickName} #{p.ActorNumber}: no avatar");
+            // What the host sent to one guest alone: each method once, in the order first sent, with how often.
+            foreach (var sentTo in PhotonNetwork.HostSentRpcs.Where(r => r.TargetPlayer != null && !r.TargetPlayer.IsLocal).GroupBy(r => r.TargetPlayer.ActorNumber))
+                s.AppendLine($"  RPCs sent to #{sentTo.Key} alone: " + string.Join(", ", sentTo.GroupBy(r => r.Method).Select(m => m.Key + (m.Count() > 1 ? " x" + m.Count() : ""))));
             StatsManager stats = StatsManager.instance;
             if (stats) s.AppendLine($"Money ${stats.runStats.GetValueOrDefault("currency"):N0}" + (SemiFunc.RunIsShop() && ShopManager.instance ? $" (shop ${ShopManager.instance.totalCurrency:N0})" : ""));
             RoundDirector round = RoundDirector.instance;
@@ -251,13 +255,15 @@ join ... deletesave are each followed by 16 frames (a quarter second: one host p
             GameObject screen = Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None).Select(p => p.haulGoalScreen).FirstOrDefault(g => g);
             s.AppendLine($"Graphics: shadow distance {QualitySettings.shadowDistance:0} m · lights casting shadows {Object.FindObjectsByType<Light>(FindObjectsSortMode.None).Count(l => l.shadows != LightShadows.None)}" +
                 $" · render size {(graphics ? graphics.renderWidth + "x" + graphics.renderHeight : "none")} · extraction screen offset {(screen ? $"{screen.transform.localPosition.z:0.000} m" : "none")}" +
-                $" · cosmetic updates skipped {Skipped<PlayerAvatarEyelids>(c => c.animatedFrame) + Skipped<PlayerExpression>(c => c.animatedFrame) + Skipped<PlayerAvatarOverchargeVisuals>(c => c.animatedFrame) + Skipped<AnimNoise>(c => c.animatedFrame) + Skipped<FlashlightLightAim>(c => c.animatedFrame) + Skipped<FlashlightTilt>(c => c.animatedFrame)}");
+                $" · cosmetic updates skipped {Skipped<PlayerAvatarEyelids>(c => c.animatedFrame) + Skipped<PlayerExpression>(c => c.animatedFrame) + Skipped<PlayerAvatarOverchargeVisuals>(c => c.animatedFrame) + Skipped<AnimNoise>(c => c.animatedFrame) + Skipped<FlashlightLightAim>(c => c.animatedFrame) + Skipped<FlashlightTilt>(c => c.animatedFrame)}" +
+                $" · grabbable object updates skipped {Skipped<PhysGrabObject>(o => o.updatedFrame)}");
             SentEvent sent = PhotonNetwork.HostSentEvents.LastOrDefault(e => e.Code < 200);
             if (sent != null) s.AppendLine("Last event sent: " + sent);
-            Camera eyes = Camera.main;
+            Camera eyes = Camera.main, menu = CameraNoPlayerTarget.instance ? CameraNoPlayerTarget.instance.cam : null;
             RenderTexture texture = RenderTextureMain.instance ? RenderTextureMain.instance.renderTexture : null;
             s.AppendLine($"View {Screen.width}x{Screen.height}" + (eyes ? $" · camera fov {eyes.fieldOfView:0.##} aspect {eyes.aspect:0.###}" : "") +
-                (texture ? $" · world texture {texture.width}x{texture.height}" : "") + $" · GPU {SystemInfo.graphicsDeviceName} · neural features {NGXBridge_HostFeatureCount()}, evaluations {NGXBridge_HostEvals()}" +
+                (texture ? $" · world texture {texture.width}x{texture.height}" : "") + (menu ? $" · menu camera fov {menu.fieldOfView:0.##} aspect {menu.aspect:0.###}" : "") +
+                $" · fog {RenderSettings.fogStartDistance:0.#}-{RenderSettings.fogEndDistance:0.#} m · GPU {SystemInfo.graphicsDeviceName} · neural features {NGXBridge_HostFeatureCount()}, evaluations {NGXBridge_HostEvals()}" +
                 (eyes && eyes.TryGetComponent(out UnityEngine.Rendering.PostProcessing.PostProcessLayer layer) ? " · anti-aliasing " + layer.antialiasingMode : ""));
             s.Append($"Cursor {Cursor.lockState}{(Cursor.visible ? ", visible" : ", hidden")} · menu window {(GUIHost.Drawn.Any(d => d.Kind == "Window" && d.Window == 777103) ? "open" : "closed")}");
             return s.ToString();

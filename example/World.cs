@@ -476,14 +476,15 @@ namespace Example
             GameObject item = shop ? shop.shopItems.FirstOrDefault(i => i && i.name.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0) : null;
             if (!item) return "No shop item called " + what + ".";
             var attributes = item.GetComponent<ItemAttributes>();
-            if (attributes.value > shop.totalCurrency) return $"The team can't afford {Name(item)} (${attributes.value:N0}).";
+            string name = Name(item);
+            if (attributes.value > shop.totalCurrency) return $"The team can't afford {name} (${attributes.value:N0}).";
             shop.totalCurrency -= attributes.value;
             PunManager.instance.SetRunStatSet("currency", shop.totalCurrency);
             StatsManager.instance.ItemAdd(attributes.item.itemName, attributes.item.itemName + "/" + (StatsManager.instance.items.Count + 1));
             shop.shopItems.Remove(item);
             Object.Destroy(item);
             Frames(PollFrames);
-            return $"Bought {Name(item)} for ${attributes.value:N0}.";
+            return $"Bought {name} for ${attributes.value:N0}.";
         }
 
         /// <summary>The level changes: next (a finished run level leads to the shop, other levels to the next run level), shop, lobby or arena.</summary>

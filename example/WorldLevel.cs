@@ -323,8 +323,9 @@ namespace Example
         /// <summary>The HUD's inventory row with its three spots (each with its number label and battery display).</summary>
         static void BuildInventoryRow()
         {
+            // The game's HUD canvas keeps its 16:9 size whatever the window.
             var hud = new GameObject("HUD Canvas", typeof(RectTransform));
-            ((RectTransform)hud.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
+            ((RectTransform)hud.transform).sizeDelta = new Vector2(1920f, 1080f);
             hud.AddComponent<HUDCanvas>();
             // A full-screen fade, a gradient on the left edge and an energy bar parked past that edge.
             foreach (var (name, w, x) in new[] { ("Fade", 1920f, 0f), ("Gradient Left", 300f, -810f), ("Energy", 100f, -1000f) })

@@ -98,19 +98,16 @@ public class GraphicsTests
         world.Frames(15);
         Assert.Equal(at + Vector3.left, enemy.LookAtPoint);
 
-        // A gun taken out of a slot is force-grabbed; dropped, it rests asleep and its updates are skipped, an awake prop's are not.
+        // A gun taken out of a slot is force-grabbed and keeps updating while held; dropped, it comes to rest, the engine puts it
+        // to sleep and its updates are skipped like the other idle props'.
         world.Run("grab me Gun");
         world.Run("key Alpha1");
         world.Run("key Alpha1");
-        Assert.Contains("holds Item Gun Handgun", world.Run("state"));
+        string held = world.Run("frames 30") + world.Run("state");
+        Assert.Contains("holds Item Gun Handgun", held);
+        Assert.Contains("grabbable object updates skipped 11", held);
         world.Run("drop me");
-        var gun = Object.FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None).First(p => p.name.Contains("Gun"));
-        gun.rb.Sleep();
-        gun.OverrideIndestructible(1f);
-        diamond.OverrideIndestructible(1f);
-        world.Frames(30);
-        Assert.Equal(1f, gun.overrideIndestructibleTimer);
-        Assert.True(diamond.overrideIndestructibleTimer < 0.6f);
+        Assert.Contains("grabbable object updates skipped 12", world.Run("frames 30") + world.Run("state"));
 
         // The player's grab ray discovers an orb in view; a far avatar beyond 1.1 x the fog end skips its cosmetic updates;
         // the explosion's flash and the gun's light lose their shadows; the game's render size is left alone.
@@ -126,7 +123,7 @@ public class GraphicsTests
         // Off: the game's own shadow distance, lights, render size and avatar updates; the spectate camera still caps shadows.
         world.Run("config Graphics Enabled false");
         world.Run("explode 0 1 -8");
-        Assert.Contains("Graphics: shadow distance 150 m · lights casting shadows 1 · render size 960x540 · extraction screen offset -0.002 m · cosmetic updates skipped 0", world.Run("state"));
+        Assert.Contains("Graphics: shadow distance 150 m · lights casting shadows 1 · render size 960x540 · extraction screen offset -0.002 m · cosmetic updates skipped 0 · grabbable object updates skipped 0", world.Run("state"));
         world.Run("kill me");
         Assert.Contains("Graphics: shadow distance 45 m", world.Run("state"));
         world.Run("config Graphics Extraction point flicker fix false");

@@ -79,7 +79,7 @@ public class LobbyRunTests
         // Host at spawn point 1 (-3, 0, -12): the farthest point is spawn point 4.
         Assert.Contains("Lena #2: alive · health 100/100 · at (3.0, 0.0, -12.0)", state);
         Assert.Contains("· open ·", Lobby(world));
-        var toLena = PhotonNetwork.HostSentRpcs.Where(r => r.TargetPlayer?.ActorNumber == 2).Select(r => r.Method).ToList();
+        string toLena = state.Split('\n').Single(l => l.StartsWith("  RPCs sent to #2 alone: "));
         foreach (string stage in new[] { "UpdateLevelRPC", "AllPlayerSpawnedRPC", "ModuleConnectionSetRPC", "ModuleAmountRPC", "NavMeshSetupRPC",
                      "ReceiveSyncData", "StartRoundRPC", "GenerateDone", "LoadingLevelAnimationCompletedRPC", "ExtractionPointActivateRPC", "StateSetRPC", "HaulGoalSetRPC" })
             Assert.Contains(stage, toLena);

@@ -158,7 +158,8 @@ public class OptionsTests
         Assert.Equal(8, ShopManager.instance.shopItems.Count);
         Assert.Equal(4, ShopManager.instance.itemSpawnTargetAmount);
         Assert.Contains("Shop: Item Upgrade Player Health $8 · Item Upgrade Player Health $8 · Item Power Crystal $5 · Item Power Crystal $5 · Item Health Pack Small $5", w.Run("state"));
-        Run(w, "buy Gun", "buy Gun");
+        Assert.Equal("Bought Item Gun Handgun for $10.", w.Run("buy Gun"));
+        w.Run("buy Gun");
         Assert.Contains("Money $80 (shop $80)", w.Run("state"));
         w.Run("level next");
         // Three handguns and the revolver.

@@ -142,6 +142,11 @@ public class SettingsHudTests
         Assert.Contains("Save protection kept " + run + ".", w.Run("screen"));
         w.Run("click Protect saves");
         Assert.Equal("Save " + run + " deleted.", w.Run("deletesave " + run));
+        // The deleted run is still listed; its backup fails and leaves no empty backup behind.
+        w.Run("click " + run + " > Back up");
+        Assert.Contains("Action failed. See the BepInEx log.", w.Run("screen"));
+        w.Run("click Refresh list");
+        Assert.DoesNotContain(run + "_2  [Restore as new run]", w.Run("screen"));
     }
 
     [Fact]

@@ -41,11 +41,9 @@ public class UltrawideTests
         // On 2560x1080 the menu camera keeps its own view at the screen's aspect, and the menu fog comes nearer.
         world.Run("display 2560 1080");
         world.Run("frames 24");
-        Assert.Equal(60f, menu.fieldOfView);
-        Assert.Equal(2560f / 1080f, menu.aspect, 0.001f);
-        Assert.Equal(180f, RenderSettings.fogEndDistance, 0.01f);
+        Assert.Contains("menu camera fov 60 aspect 2.37 · fog 0-180 m", world.Run("state"));
         Assert.StartsWith("clicked", world.Run("click Real ultrawide UI"));
-        Assert.Equal(300f, RenderSettings.fogEndDistance);
+        Assert.Contains("menu camera fov 60 aspect 2.37 · fog 0-300 m", world.Run("state"));
     }
 
     [Fact]
@@ -93,6 +91,14 @@ public class UltrawideTests
         Assert.Equal(wide, frame.RendererBoundsInScreenSpace().xMin, 0.001f);
         Assert.StartsWith("clicked", world.Run("click Sharp HUD"));
         Assert.Equal((640, 360), (overlay.targetTexture.width, overlay.targetTexture.height));
+
+        // A level built on a 3440x1440 window has the game's 16:9 HUD canvas: the bar is pushed by the extra 338 and the edge art extended.
+        world.Run("click Real ultrawide UI");
+        world.Run("click Unstretched ultrawide HUD");
+        world.Run("display 3440 1440");
+        world.Run("level next");
+        Assert.Equal(-1338f, Hud<SemiUI>("Energy").hidePosition.x, 0.1f);
+        Assert.True(Hud<Image>("Gradient Left").transform.localScale.x > 1f);
     }
 
     [Fact]

@@ -32,6 +32,9 @@ public partial class PhysGrabObject : MonoBehaviour
     public float overrideKnockOutOfGrabDisableTimer;
     bool kinematicBefore;
 
+    /// <summary>The last frame Update ran.</summary>
+    public int updatedFrame;
+
     void Awake()
     {
         if (!photonView) photonView = GetComponent<PhotonView>();
@@ -52,6 +55,12 @@ public partial class PhysGrabObject : MonoBehaviour
             RoundDirector.instance.physGrabObjects.Add(this);
     }
 
+    /// <summary>The grab beam pulls a held body each physics step, which keeps it awake.</summary>
+    void FixedUpdate()
+    {
+        if (grabbed && rb) rb.WakeUp();
+    }
+
     void OnDestroy()
     {
         if (RoundDirector.instance) RoundDirector.instance.physGrabObjects.Remove(this);
@@ -60,6 +69,7 @@ public partial class PhysGrabObject : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()
     {
+        updatedFrame = Time.frameCount;
         playerGrabbing.RemoveAll(grabber => !grabber || !grabber.grabbed || grabber.grabbedPhysGrabObject != this);
         grabbed = playerGrabbing.Count > 0;
         float dt = Time.deltaTime;

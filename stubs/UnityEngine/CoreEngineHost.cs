@@ -11,7 +11,7 @@ namespace UnityEngine
     /// <summary>
     /// Drives the stand-in engine for a host program or a test: one call to Frame() is one frame of the player loop.
     /// Order: Input.HostBeginFrame, time advances by FrameStep, Start (behaviours that existed when the frame began),
-    /// FixedUpdate + WaitForFixedUpdate coroutines, Update, coroutines, LateUpdate, enabled cameras render, OnGUI (GUIHost.RunPasses),
+    /// FixedUpdate + WaitForFixedUpdate coroutines + bodies' sleep states, Update, coroutines, LateUpdate, enabled cameras render, OnGUI (GUIHost.RunPasses),
     /// WaitForEndOfFrame coroutines, pending Destroys, pending scene loads, Input.HostEndFrame.
     /// </summary>
     public static class EngineHost
@@ -67,6 +67,7 @@ namespace UnityEngine
                         foreach (var mb in behaviours)
                             if (Runs(mb) && mb.m_Started) Send(mb, "FixedUpdate");
                         StepCoroutines(Coroutine.Phase.FixedUpdate);
+                        foreach (var body in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None)) body.HostStep(Time.fixedDeltaTime);
                     }
                     finally { Time.HostEndFixedStep(); }
                 }

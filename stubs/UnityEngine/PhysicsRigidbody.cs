@@ -13,11 +13,17 @@ namespace UnityEngine
 
     /// <summary>
     /// A body's motion state. Position and rotation are its transform's; it moves only as scripts
-    /// and the host move it. Sleep/WakeUp, setting a velocity or adding a force change its sleep state.
+    /// and the host move it. Sleep/WakeUp, setting a velocity or adding a force change its sleep state; each physics
+    /// step the engine wakes a body that was moved and puts one that nobody moved for SleepDelay seconds to sleep.
     /// </summary>
     public class Rigidbody : Component
     {
-        Vector3 m_Velocity, m_AngularVelocity;
+        /// <summary>Seconds a body rests unmoved before the engine puts it to sleep.</summary>
+        public const float SleepDelay = 0.4f;
+
+        Vector3 m_Velocity, m_AngularVelocity, m_StepPosition;
+        Quaternion m_StepRotation;
+        float m_Resting;
         bool m_Sleeping;
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
@@ -63,7 +69,19 @@ namespace UnityEngine
         public void MovePosition(Vector3 position) { this.position = position; WakeUp(); }
 
         public void Sleep() { m_Sleeping = true; m_Velocity = Vector3.zero; m_AngularVelocity = Vector3.zero; }
-        public void WakeUp() { m_Sleeping = false; }
+        public void WakeUp() { m_Sleeping = false; m_Resting = 0f; }
+
+        /// <summary>One physics step (EngineHost): a moved body wakes, an unmoved one sleeps once it has rested SleepDelay seconds.</summary>
+        internal void HostStep(float step)
+        {
+            if (transform.position != m_StepPosition || !transform.rotation.Equals(m_StepRotation))
+            {
+                m_StepPosition = transform.position;
+                m_StepRotation = transform.rotation;
+                WakeUp();
+            }
+            else if (!m_Sleeping && (m_Resting += step) >= SleepDelay) Sleep();
+        }
         public bool IsSleeping() => m_Sleeping;
     }
 }

@@ -28,6 +28,7 @@ namespace CalleNo.Util
         public static string Copy(string fromRoot, string name, string toRoot)
         {
             string source = Path.Combine(fromRoot, name);
+            if (!Directory.Exists(source)) throw new DirectoryNotFoundException("No saved run " + name + ".");
             Directory.CreateDirectory(toRoot);
             string stored = FreeName(toRoot, name);
             string target = Path.Combine(toRoot, stored);
