@@ -281,9 +281,9 @@ join ... deletesave are each followed by 16 frames (a quarter second: one host p
             return levels.Length == 0 ? "" : " · upgrades " + string.Join(", ", levels);
         }
 
-        /// <summary>How many cosmetic parts of that kind did not animate in the last frame.</summary>
-        static int Skipped<T>(Func<T, int> animatedFrame) where T : Object =>
-            Object.FindObjectsByType<T>(FindObjectsSortMode.None).Count(c => animatedFrame(c) != Time.frameCount);
+        /// <summary>How many objects of that kind did not update (animate) in the last frame.</summary>
+        static int Skipped<T>(Func<T, int> updatedFrame) where T : Object =>
+            Object.FindObjectsByType<T>(FindObjectsSortMode.None).Count(c => updatedFrame(c) != Time.frameCount);
 
         static string ItemName(GameObject item) =>
             item.TryGetComponent(out ItemAttributes attributes) && attributes.item ? attributes.item.itemName : World.Name(item);
