@@ -505,8 +505,9 @@ public sealed partial class HostMenu : BaseUnityPlugin
         }
         if (preview)
         {
-            // RenderTexture rows are flipped on platforms whose UVs start at the top.
-            GUI.DrawTextureWithTexCoords(rect, preview, SystemInfo.graphicsUVStartsAtTop ? new Rect(0, 1, 1, -1) : new Rect(0, 0, 1, 1));
+            // RenderPreview already rendered with the render-texture projection, so the rows are
+            // upright on every platform.
+            GUI.DrawTextureWithTexCoords(rect, preview, new Rect(0, 0, 1, 1));
         }
     }
 

@@ -271,13 +271,13 @@ namespace REPOFidelity
         }
 
         /// <summary>
-        /// Runs after every stored change. Switching the module on a wide screen first moves the
-        /// compare view, then everyone hears of the change.
+        /// Runs after every stored change. Switching the module off on a wide screen first starts
+        /// the compare view and switching it on ends it, then everyone hears of the change.
         /// </summary>
         private static void Changed(object setting)
         {
             if (setting == _modEnabled)
-                UltrawideCompareResolution.HandleToggle(ModEnabled);
+                UltrawideCompareResolution.HandleToggle(!ModEnabled);
             OnSettingsChanged?.Invoke();
         }
 

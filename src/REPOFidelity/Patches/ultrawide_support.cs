@@ -148,7 +148,7 @@ namespace REPOFidelity.Patches
                 {
                     ApplyOnce(camera);
                 }
-                EnforceEachFrame();
+                if (_applied && _trackedCam == camera) EnforceEachFrame();
             }
             else
             {
@@ -226,7 +226,7 @@ namespace REPOFidelity.Patches
                 return;
             }
             float num = (float)Screen.width / (float)Screen.height;
-            if (!enabling)
+            if (enabling)
             {
                 // A second enable while compare is active returns here, so the saved UI-fix value
                 // is never overwritten with the false forced below.

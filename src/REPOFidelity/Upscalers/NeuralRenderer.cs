@@ -188,6 +188,7 @@ namespace REPOFidelity.Upscalers
             // The first evaluation after any rebuild is told to discard history.
             _needsReset = true;
             _timingFrames = 0;
+            _framesSinceRebuild = 0;
 
             Plugin.Log.LogDebug((object)("Neural: frame " + _outputWidth + "x" + _outputHeight + ", model " + _renderWidth + "x" + _renderHeight + ", "
                 + Settings.NeuralLookSetting + " " + Settings.NeuralStrength + "/" + Settings.NeuralDetail + "/" + Settings.NeuralLighting
@@ -288,8 +289,8 @@ namespace REPOFidelity.Upscalers
             // continuously during a drag.
             if (gameRT.width != _outputWidth || gameRT.height != _outputHeight)
             {
-                // Within the first RebuildCooldownFrames calls, a size mismatch skips the pass for
-                // that frame instead of rebuilding.
+                // Within RebuildCooldownFrames calls of the last rebuild, a size mismatch skips the
+                // pass for that frame instead of rebuilding.
                 if (_framesSinceRebuild < RebuildCooldownFrames) return;
                 SetSizes(gameRT.width, gameRT.height);
                 _gameFormat = gameRT.format;
