@@ -229,8 +229,8 @@ namespace CalleNo
         // ---------- Physical final-extraction confirmation ----------
         private bool ClownAvailableAt(ExtractionPoint point)
         {
-            // 0.42249995 is just under 0.65 squared, so the clown counts as available only while
-            // its body stays within 0.65 units of the anchor. The room check rejects a clown left
+            // The clown counts as available only while its body stays within MaxClownDrift
+            // (0.65 units) of the anchor. The room check rejects a clown left
             // over from an earlier room, and PhotonView.Find rejects a view that is no longer
             // registered.
             ExtractionClown clown = extractionClown;
@@ -246,7 +246,7 @@ namespace CalleNo
                 && !clown.Body.dead
                 && clown.Nose
                 && clown.Rigidbody
-                && (clown.Rigidbody.position - clown.Anchor).sqrMagnitude <= 0.42249995f;
+                && (clown.Rigidbody.position - clown.Anchor).sqrMagnitude <= MaxClownDrift * MaxClownDrift;
         }
 
         private void TickExtractionClown()
@@ -579,12 +579,12 @@ namespace CalleNo
             Player player = presser && presser.photonView ? presser.photonView.Owner : null;
             if (player == null || player.IsInactive || host.room.GetPlayer(player.ActorNumber, false) != player
                 || presser.deadSet || presser.isDisabled
-                || (presser.transform.position - clown.Anchor).sqrMagnitude > 36f)
+                || (presser.transform.position - clown.Anchor).sqrMagnitude > GrabDistanceMeters * GrabDistanceMeters)
                 return false;
 
             // Presses are debounced for 0.65 s. The presser must be an active member of this room,
             // alive, enabled and within 6 units (36 = 6²) of the anchor.
-            clown.NextPress = Time.unscaledTime + .65f;
+            clown.NextPress = Time.unscaledTime + NosePressCooldown;
             if (host.PointConfirmState(clown.Point) == ConfirmState.Ready)
             {
                 host.FinishExtraction(false);

@@ -94,9 +94,9 @@ namespace CalleNo
                 return false;
             }
 
-            // Code 176 is used in both directions. It is sent reliably to the one target, and the
+            // TeamEvent is used in both directions. It is sent reliably to the one target, and the
             // result reports whether the send was queued.
-            return PhotonNetwork.RaiseEvent(176, new object[] { TeamProtocol, verb, actor, arg },
+            return PhotonNetwork.RaiseEvent(TeamEvent, new object[] { TeamProtocol, verb, actor, arg },
                 new RaiseEventOptions { TargetActors = new[] { target.ActorNumber } }, SendOptions.SendReliable);
         }
 
@@ -105,7 +105,7 @@ namespace CalleNo
             // Packets are dropped if they come from another room, if the host changed after
             // masterActor was recorded, if the shape is not [protocol, verb, int, string], or if
             // arg is over 200 characters. That limit matches the note field.
-            if (data.Code != 176 || room == null || room != PhotonNetwork.CurrentRoom ||
+            if (data.Code != TeamEvent || room == null || room != PhotonNetwork.CurrentRoom ||
                 masterActor != room.MasterClientId || !(data.CustomData is object[] packet) || packet.Length != 4 ||
                 !Equals(packet[0], TeamProtocol) || !(packet[1] is string verb) || !(packet[2] is int actor) ||
                 !(packet[3] is string arg) || arg.Length > 200)

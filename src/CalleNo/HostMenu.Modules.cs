@@ -47,7 +47,7 @@ namespace CalleNo
             Vector3 point = button.Renderer.transform.position;
             // The grabbing avatar must be within 6 units of the button (36 is the squared
             // distance).
-            if ((grabber.playerAvatar.transform.position - point).sqrMagnitude > 36f) return;
+            if ((grabber.playerAvatar.transform.position - point).sqrMagnitude > GrabDistanceMeters * GrabDistanceMeters) return;
             self.FinishExtraction(false);
             self.AddHistory(HostMenu.Clean(sender.NickName) + " confirmed the extraction.", false);
         }
@@ -64,7 +64,7 @@ namespace CalleNo
                 (state == ConfirmState.Idle || now < nextExtractionSync)) return;
             int[] targets = room.Players.Values.Where(p => p != null && !p.IsLocal &&
                 !p.IsInactive && SameMod(p)).Select(p => p.ActorNumber).ToArray();
-            if (targets.Length > 0) PhotonNetwork.RaiseEvent((byte)175,
+            if (targets.Length > 0) PhotonNetwork.RaiseEvent(ExtractionStateEvent,
                 new object[] { Id, pointId, (int)state }, new RaiseEventOptions { TargetActors = targets },
                 SendOptions.SendReliable);
             // Recorded even when no guest qualified, so an empty room does not retry every frame.
@@ -76,7 +76,7 @@ namespace CalleNo
             // Accepted only on a guest, only from the recorded master who is still master, and
             // only with our Id. State must be 0–3. State 0 must carry point 0 and any other state
             // a positive view ID, matching what SyncExtractionState sends.
-            if (data.Code != 175 || room == null || room != PhotonNetwork.CurrentRoom || IsHost ||
+            if (data.Code != ExtractionStateEvent || room == null || room != PhotonNetwork.CurrentRoom || IsHost ||
                 data.Sender != masterActor || room.MasterClientId != masterActor ||
                 room.GetPlayer(masterActor) is not Player master || !SameMod(master) ||
                 data.CustomData is not object[] values || values.Length != 3 || !Equals(values[0], Id) ||
@@ -86,7 +86,7 @@ namespace CalleNo
             remoteExtractionState = (ConfirmState)rawState;
             // The received state lasts 5 s. That is over three of the host's 1.5 s resend
             // intervals, so it expires only after the host stops sending.
-            remoteExtractionUntil = Time.unscaledTime + 5f;
+            remoteExtractionUntil = Time.unscaledTime + StateLeaseSeconds;
         }
 
         private void ResetExtractionState()

@@ -309,7 +309,7 @@ namespace CalleNo
             if (Button("Copy version info"))
             {
                 var role = !PhotonNetwork.InRoom ? "Outside a room" : PhotonNetwork.IsMasterClient ? "Host" : "Guest";
-                GUIUtility.systemCopyBuffer = "JaldeZo 1.4.0\nR.E.P.O. " + UnityEngine.Application.version + "\nRole: " + role;
+                GUIUtility.systemCopyBuffer = "JaldeZo " + Version + "\nR.E.P.O. " + Application.version + "\nRole: " + role;
                 status = "Version info copied to clipboard.";
             }
             GUILayout.EndHorizontal();

@@ -200,16 +200,16 @@ namespace CalleNo
         private void SendProtection(Photon.Realtime.Player target)
         {
             if(!IsHost||target.IsLocal||!SameMod(target))return;
-            // Event 173 carries Id plus the god and stamina flags, sent reliably to that one actor
+            // ProtectionEvent carries Id plus the god and stamina flags, sent reliably to that one actor
             // only.
-            PhotonNetwork.RaiseEvent(173,new object[]{Id,god.Contains(target.ActorNumber),unlimitedStamina.Contains(target.ActorNumber)},new RaiseEventOptions{TargetActors=new[]{target.ActorNumber}},SendOptions.SendReliable);
+            PhotonNetwork.RaiseEvent(ProtectionEvent,new object[]{Id,god.Contains(target.ActorNumber),unlimitedStamina.Contains(target.ActorNumber)},new RaiseEventOptions{TargetActors=new[]{target.ActorNumber}},SendOptions.SendReliable);
         }
         private void ReceiveProtection(EventData data)
         {
             // Only the current master is accepted, and only if it is the master recorded as
             // masterActor. A grant from any other sender, or from after a master change, is
             // ignored.
-            if(data.Code!=173||room==null||room!=PhotonNetwork.CurrentRoom||room.MasterClientId!=masterActor||masterActor!=data.Sender)return;
+            if(data.Code!=ProtectionEvent||room==null||room!=PhotonNetwork.CurrentRoom||room.MasterClientId!=masterActor||masterActor!=data.Sender)return;
             var sender=room.GetPlayer(masterActor);
             if(sender==null||!SameMod(sender)||!(data.CustomData is object[] values)||values.Length!=3||!Equals(values[0],Id)||!(values[1] is bool hasGod)||!(values[2] is bool hasStamina))return;
             // The 7 second window outlasts the 3 second resend interval in

@@ -375,7 +375,7 @@ public sealed partial class HostMenu : BaseUnityPlugin
                 }
         }
         GUILayout.FlexibleSpace();
-        Text("v1.4.0", Muted);
+        Text("v" + Version, Muted);
         GUILayout.EndVertical();
         bool ownsScroll = IsHost || SoloRun;
         // Host and solo menus share one scroll position and the guest panel keeps its own, so

@@ -129,7 +129,7 @@ internal static class SlotLabelPainter
             return;
 
         // Slots 1-3 keep the vanilla number rendering.
-        if (slotIndex < 3)
+        if (slotIndex < SlotSettings.VanillaSlotCount)
             return;
 
         var label = SlotSettings.SlotLabel(slotIndex);

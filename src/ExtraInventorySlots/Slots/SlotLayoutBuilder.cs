@@ -42,7 +42,7 @@ internal static class SlotLayoutBuilder
         }
 
         int slotCount = SlotSettings.EffectiveSlotCount;
-        if (!live && slotCount <= 3)
+        if (!live && slotCount <= SlotSettings.VanillaSlotCount)
         {
             return;
         }
@@ -269,7 +269,7 @@ internal static class SlotLayoutBuilder
     /// </summary>
     private static List<float> VanillaSlotPositions(List<InventorySpot> spots)
     {
-        return spots.Where(spot => spot.inventorySpotIndex >= 0 && spot.inventorySpotIndex < 3)
+        return spots.Where(spot => spot.inventorySpotIndex >= 0 && spot.inventorySpotIndex < SlotSettings.VanillaSlotCount)
             .OrderBy(spot => spot.inventorySpotIndex)
             .Select(spot => spot.transform.localPosition.x)
             .ToList();

@@ -140,7 +140,7 @@ namespace REPOFidelity.Patches
                 _menuFrames++;
                 // 30 consecutive qualifying ticks must pass before fog is captured. Any
                 // non-qualifying tick resets the count to zero.
-                if (_menuFrames < 30)
+                if (_menuFrames < StabilizationFrames)
                 {
                     return;
                 }
@@ -189,8 +189,8 @@ namespace REPOFidelity.Patches
         {
             // The multiplier is applied to the captured values, not the current ones, so repeated
             // frames never compound. For example, an end distance of 100 stays at 60.
-            RenderSettings.fogStartDistance = _vanillaFogStart * 0.6f;
-            RenderSettings.fogEndDistance = _vanillaFogEnd * 0.6f;
+            RenderSettings.fogStartDistance = _vanillaFogStart * FogMult;
+            RenderSettings.fogEndDistance = _vanillaFogEnd * FogMult;
         }
 
         private static void Restore()

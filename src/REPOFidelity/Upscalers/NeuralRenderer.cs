@@ -74,41 +74,41 @@ namespace REPOFidelity.Upscalers
                 string modelPath = ModelPath;
                 // Files under 100,000,000 bytes are treated as truncated, and NGX is never
                 // touched.
-                if (!File.Exists(modelPath) || new FileInfo(modelPath).Length < 100000000L)
+                if (!File.Exists(modelPath) || new FileInfo(modelPath).Length < NeuralSupport.MinModelBytes)
                 {
                     _reason = "nvngx_dlssnr.dll missing or truncated";
-                    Plugin.Log.LogWarning((object)("Neural: " + _reason + "; neural rendering disabled. Reinstall the mod."));
+                    Plugin.Log.LogWarning("Neural: " + _reason + "; neural rendering disabled. Reinstall the mod.");
                     return false;
                 }
 
                 if (!NGXBridge.EnsureSession())
                 {
                     _reason = "NGX session unavailable";
-                    Plugin.Log.LogWarning((object)"Neural: NGX session unavailable; neural rendering disabled");
+                    Plugin.Log.LogWarning("Neural: NGX session unavailable; neural rendering disabled");
                     return false;
                 }
 
                 // The native side signals success with 1. Any other value leaves _ready false.
-                _ready = NGXBridge.NGXBridge_NeuralInit() == 1;
+                _ready = NGXBridge.NGXBridge_NeuralInit() == NeuralSupport.ResultSuccess;
                 StringBuilder reason = new StringBuilder(256);
                 NGXBridge.NGXBridge_NeuralReason(reason, reason.Capacity);
                 _reason = reason.ToString();
 
                 if (_ready)
                 {
-                    Plugin.Log.LogInfo((object)("Neural rendering ready (" + (new FileInfo(modelPath).Length / 1024L / 1024L) + " MB model)"));
+                    Plugin.Log.LogInfo("Neural rendering ready (" + (new FileInfo(modelPath).Length / 1024L / 1024L) + " MB model)");
                 }
                 else
                 {
-                    Plugin.Log.LogWarning((object)("Neural rendering unavailable: " + _reason
-                        + " (init " + NeuralSupport.ResultName(NGXBridge.NGXBridge_NeuralLastInitResult()) + ")"));
+                    Plugin.Log.LogWarning("Neural rendering unavailable: " + _reason
+                        + " (init " + NeuralSupport.ResultName(NGXBridge.NGXBridge_NeuralLastInitResult()) + ")");
                 }
                 return _ready;
             }
             catch (Exception ex)
             {
                 _reason = ex.GetType().Name;
-                Plugin.Log.LogWarning((object)("Neural probe failed: " + ex.GetType().Name + ": " + ex.Message));
+                Plugin.Log.LogWarning("Neural probe failed: " + ex.GetType().Name + ": " + ex.Message);
                 return false;
             }
         }
@@ -178,7 +178,7 @@ namespace REPOFidelity.Upscalers
             // A failed create disables the pass until the next Initialize.
             if (handle == IntPtr.Zero)
             {
-                Plugin.Log.LogError((object)("Neural: feature creation failed (" + NeuralSupport.ResultName(createResult) + ")"));
+                Plugin.Log.LogError("Neural: feature creation failed (" + NeuralSupport.ResultName(createResult) + ")");
                 _disabled = true;
                 return false;
             }
@@ -190,9 +190,9 @@ namespace REPOFidelity.Upscalers
             _timingFrames = 0;
             _framesSinceRebuild = 0;
 
-            Plugin.Log.LogDebug((object)("Neural: frame " + _outputWidth + "x" + _outputHeight + ", model " + _renderWidth + "x" + _renderHeight + ", "
+            Plugin.Log.LogDebug("Neural: frame " + _outputWidth + "x" + _outputHeight + ", model " + _renderWidth + "x" + _renderHeight + ", "
                 + Settings.NeuralLookSetting + " " + Settings.NeuralStrength + "/" + Settings.NeuralDetail + "/" + Settings.NeuralLighting
-                + "%, path " + _path));
+                + "%, path " + _path);
             return true;
         }
 
@@ -324,7 +324,7 @@ namespace REPOFidelity.Upscalers
                 _needsReset ? 1 : 0);
 
             // Only 1 counts as success. Any other result leaves gameRT as the game rendered it.
-            if (result != 1)
+            if (result != NeuralSupport.ResultSuccess)
             {
                 OnEvalFailed(result);
                 return;
@@ -335,8 +335,8 @@ namespace REPOFidelity.Upscalers
             // Counts successful frames only, logging GPU time every 900 of them.
             if (++_timingFrames % TimingLogFrames == 0)
             {
-                Plugin.Log.LogDebug((object)("Neural: GPU " + NGXBridge.NGXBridge_LastGpuMs(1).ToString("F2") + " ms at "
-                    + _renderWidth + "x" + _renderHeight + " for " + _outputWidth + "x" + _outputHeight));
+                Plugin.Log.LogDebug("Neural: GPU " + NGXBridge.NGXBridge_LastGpuMs(NeuralSupport.GpuTimingNeural).ToString("F2") + " ms at "
+                    + _renderWidth + "x" + _renderHeight + " for " + _outputWidth + "x" + _outputHeight);
             }
 
             if (_path == NeuralColorPath.Direct)
@@ -356,8 +356,8 @@ namespace REPOFidelity.Upscalers
             // _frameLog is never reset, so at most five failures are logged per instance.
             if (_frameLog++ < 5)
             {
-                Plugin.Log.LogWarning((object)("Neural: evaluate failed (" + NeuralSupport.ResultName(result) + ") "
-                    + _outputWidth + "x" + _outputHeight + " path " + _path));
+                Plugin.Log.LogWarning("Neural: evaluate failed (" + NeuralSupport.ResultName(result) + ") "
+                    + _outputWidth + "x" + _outputHeight + " path " + _path);
             }
 
             // A rejected input format on the automatic path falls back to the
@@ -365,7 +365,7 @@ namespace REPOFidelity.Upscalers
             if (NeuralSupport.IsFormatRejection(result) && _path == NeuralColorPath.Direct
                 && Settings.NeuralColorPathSetting == NeuralColorPath.Auto)
             {
-                Plugin.Log.LogInfo((object)"Neural: switching to the 16-bit color path");
+                Plugin.Log.LogInfo("Neural: switching to the 16-bit color path");
                 _path = NeuralColorPath.Half;
                 Rebuild();
                 return;
@@ -375,8 +375,8 @@ namespace REPOFidelity.Upscalers
             // pass.
             if (_failStreak >= MaxFailStreak)
             {
-                Plugin.Log.LogWarning((object)("Neural: " + _failStreak + " frames refused in a row (last "
-                    + NeuralSupport.ResultName(result) + "); pass disabled until the pipeline rebuilds"));
+                Plugin.Log.LogWarning("Neural: " + _failStreak + " frames refused in a row (last "
+                    + NeuralSupport.ResultName(result) + "); pass disabled until the pipeline rebuilds");
                 _disabled = true;
             }
         }
