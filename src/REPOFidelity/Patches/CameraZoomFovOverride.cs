@@ -4,7 +4,7 @@ using UnityEngine;
 namespace REPOFidelity.Patches
 {
     // ----------------------------------------------------------------------
-    //  1a. PLAYER-CAMERA FOV
+    //  PLAYER-CAMERA FOV
     // ----------------------------------------------------------------------
     // The player cameras' default field of view lives on CameraZoom. It is set
     // from the game's own value (captured once per CameraZoom), the user's

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace REPOFidelity.Patches
 {
     // ══════════════════════════════════════════════════════════════════════
-    //  Fix : EnemyDirector.Update — run the director at most every 0.1 s
+    //  EnemyDirector.Update — run the director at most every 0.1 s
     // ══════════════════════════════════════════════════════════════════════
     [HarmonyPatch(typeof(EnemyDirector), "Update")]
     internal static class EnemyDirectorThrottlePatch

@@ -7,7 +7,7 @@ using UnityEngine;
 namespace REPOFidelity.Patches {
 
     // ══════════════════════════════════════════════════════════════════════
-    //  Fix #2 : SemiFunc.EnemyGetNearestPhysObject — non-allocating lookup with short cache
+    //  SemiFunc.EnemyGetNearestPhysObject — non-allocating lookup with short cache
     // ══════════════════════════════════════════════════════════════════════
     [HarmonyPatch(typeof(SemiFunc), nameof(SemiFunc.EnemyGetNearestPhysObject))]
     static class SemiFuncCachePatch {
@@ -86,7 +86,7 @@ namespace REPOFidelity.Patches {
     }
 
     // ══════════════════════════════════════════════════════════════════════
-    //  Fix #4 : PhysGrabObject.Update — early-exit for idle world props
+    //  PhysGrabObject.Update — early-exit for idle world props
     //  We use a static cache of Rigidbody references to avoid GetComponent.
     // ══════════════════════════════════════════════════════════════════════
     [HarmonyPatch(typeof(PhysGrabObject), "Update")]
@@ -130,7 +130,7 @@ namespace REPOFidelity.Patches {
     }
 
     // ══════════════════════════════════════════════════════════════════════
-    //  Fix #6 : LightManager.UpdateLights — single-pass cleanup loop
+    //  LightManager.UpdateLights — single-pass cleanup loop
     // ══════════════════════════════════════════════════════════════════════
     [HarmonyPatch(typeof(LightManager), "UpdateLights")]
     static class LightManagerBatchPatch {
@@ -181,7 +181,7 @@ namespace REPOFidelity.Patches {
     }
 
     // ══════════════════════════════════════════════════════════════════════
-    //  Fix #10 : Distance-based culling for per-player cosmetic comps
+    //  Distance-based culling for per-player cosmetic comps
     //  Per-frame per-player avatar comps: Eyelids, Expression, OverchargeVisuals,
     //  AnimNoise, FlashlightLightAim, FlashlightTilt
     // ══════════════════════════════════════════════════════════════════════

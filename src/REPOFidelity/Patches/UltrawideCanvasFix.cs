@@ -4,7 +4,7 @@ using UnityEngine.UI;
 namespace REPOFidelity.Patches
 {
     // ----------------------------------------------------------------------
-    //  1. 3D VIEW UNDERLAY
+    //  3D VIEW UNDERLAY
     // ----------------------------------------------------------------------
     // On a screen that is not 16:9 the game shows its 16:9 world texture
     // stretched to the screen. The underlay gives the world texture the

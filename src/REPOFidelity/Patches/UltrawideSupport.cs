@@ -24,7 +24,7 @@ namespace REPOFidelity.Patches
     }
 
     // ----------------------------------------------------------------------
-    //  1b. VERTICAL MENU-CAMERA FOV
+    //  VERTICAL MENU-CAMERA FOV
     // ----------------------------------------------------------------------
     internal static class MenuCameraFovOverride
     {
@@ -112,7 +112,7 @@ namespace REPOFidelity.Patches
     }
 
     // ----------------------------------------------------------------------
-    //  2. MAIN-MENU POLISH
+    //  MAIN-MENU POLISH
     // ----------------------------------------------------------------------
     internal static class UltrawideMenuTweaks
     {
@@ -209,7 +209,7 @@ namespace REPOFidelity.Patches
     }
 
     // ----------------------------------------------------------------------
-    //  3. RESOLUTION COMPARE
+    //  RESOLUTION COMPARE
     // ----------------------------------------------------------------------
     internal static class UltrawideCompareResolution
     {
@@ -313,7 +313,7 @@ namespace REPOFidelity.Patches
     }
 
     // ----------------------------------------------------------------------
-    //  4. HUD UN-STRETCH + CURSOR REMAP
+    //  HUD UN-STRETCH + CURSOR REMAP
     // ----------------------------------------------------------------------
     internal static class HudCursorRemap
     {
@@ -401,7 +401,7 @@ namespace REPOFidelity.Patches
     }
 
     // ----------------------------------------------------------------------
-    //  5. VALUABLES-FOUND WORLD-TRACKER ULTRAWIDE SCALE
+    //  VALUABLES-FOUND WORLD-TRACKER ULTRAWIDE SCALE
     // ----------------------------------------------------------------------
     [HarmonyPatch(typeof(SemiFunc), "UIWorldToCanvasPosition")]
     internal static class WorldToCanvasUltrawidePatch
@@ -461,7 +461,7 @@ namespace REPOFidelity.Patches
     }
 
     // ----------------------------------------------------------------------
-    //  6. OVERLAY-CAMERA WIDEN (B)
+    //  OVERLAY-CAMERA WIDEN
     // ----------------------------------------------------------------------
     internal static class OverlayCameraWiden
     {
