@@ -3,9 +3,6 @@ using System.Text.RegularExpressions;
 
 namespace REPOFidelity
 {
-    using System;
-    using System.Text.RegularExpressions;
-
     internal static class NeuralSupport
     {
         internal const long MinModelBytes = 100000000L;

@@ -8,10 +8,9 @@ namespace REPOFidelity.Patches {
         public static void PrefixStart(ExtractionPoint __instance) {
             if (!Settings.ExtractionPointFlicker)
                 return;
-            bool noScreen = __instance.haulGoalScreen?.transform == null;
             // Moves the screen 0.002 units along local -z. This runs once per extraction point in
             // Start, so the offset does not build up.
-            if (!noScreen)
+            if (__instance.haulGoalScreen?.transform != null)
                 __instance.haulGoalScreen.transform.localPosition += new Vector3(0f, 0f, -0.002f);
         }
     }
@@ -24,8 +23,7 @@ namespace REPOFidelity.Patches {
         private static void Prefix(PhysGrabber __instance, bool _grab) {
             if (!Settings.ModEnabled)
                 return;
-            bool grabbing = _grab;
-            if (!grabbing) {
+            if (!_grab) {
                 bool inactive = __instance.playerAvatar.isDisabled || __instance.playerAvatar.deadSet;
                 if (!inactive) {
                     Transform transform = __instance.playerCamera.transform;
@@ -34,8 +32,7 @@ namespace REPOFidelity.Patches {
                     int hitCount = Physics.SphereCastNonAlloc(transform.position, 1f, transform.forward, PhysicsBuffers.Hits, 10f, __instance.mask, QueryTriggerInteraction.Collide);
                     for (int i = 0; i < hitCount; i++) {
                         ValuableObject component = PhysicsBuffers.Hits[i].transform.GetComponent<ValuableObject>();
-                        bool missing = !component;
-                        if (!missing) {
+                        if (component) {
                             // Skips valuables that are already discovered unless a reminder is
                             // pending.
                             bool alreadyHandled = component.discovered && !component.discoveredReminder;
@@ -60,10 +57,8 @@ namespace REPOFidelity.Patches {
                                 // Points from the hit back to the camera. Its length is used as
                                 // the cast distance.
                                 Vector3 direction = transform.position - point;
-                                bool discovered = component.discovered;
-                                if (discovered) {
-                                    bool discoveredReminder = component.discoveredReminder;
-                                    if (discoveredReminder) {
+                                if (component.discovered) {
+                                    if (component.discoveredReminder) {
                                         // The reminder is blocked only by Wall-tagged colliders
                                         // between the point and the camera.
                                         int wallHits = Physics.RaycastNonAlloc(point, direction, PhysicsBuffers.Hits2, direction.magnitude, __instance.mask, QueryTriggerInteraction.Collide);
@@ -75,8 +70,7 @@ namespace REPOFidelity.Patches {
                                                 break;
                                             }
                                         }
-                                        bool reminderVisible = clear;
-                                        if (reminderVisible) {
+                                        if (clear) {
                                             // The flag is cleared before Discover, so the reminder
                                             // fires once.
                                             component.discoveredReminder = false;
@@ -96,8 +90,7 @@ namespace REPOFidelity.Patches {
                                             break;
                                         }
                                     }
-                                    bool canDiscover = visible;
-                                    if (canDiscover)
+                                    if (visible)
                                         component.Discover(ValuableDiscoverGraphic.State.Discover);
                                 }
                             }
@@ -111,9 +104,8 @@ namespace REPOFidelity.Patches {
         private static int _physGrabMask = -1;
         internal static int PhysGrabMask {
             get {
-                bool unset = _physGrabMask < 0;
-                if (unset)
-                    _physGrabMask = LayerMask.GetMask(new string[] { "PhysGrabObject" });
+                if (_physGrabMask < 0)
+                    _physGrabMask = LayerMask.GetMask("PhysGrabObject");
                 return _physGrabMask;
             }
         }
@@ -133,21 +125,17 @@ namespace REPOFidelity.Patches {
             // ignoring triggers.
             int hitCount = Physics.RaycastNonAlloc(__instance.playerCamera.transform.position, direction.normalized, PhysicsBuffers.Hits, direction.magnitude, PhysicsBuffers.PhysGrabMask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < hitCount; i++) {
-                bool alive = _physObject;
-                if (alive) {
+                if (_physObject) {
                     // The collider may sit on a child object, so the owning PhysGrabObject is
                     // found through the parents.
                     PhysGrabObject physGrabObject = PhysicsBuffers.Hits[i].collider?.GetComponentInParent<PhysGrabObject>();
-                    bool isTarget = physGrabObject == _physObject;
-                    if (isTarget) {
-                        bool grabbed = __instance.grabbed;
-                        if (grabbed)
+                    if (physGrabObject == _physObject) {
+                        if (__instance.grabbed)
                             __instance.ReleaseObject(-1, 0.1f);
                         __instance.StartGrabbingPhysObject(PhysicsBuffers.Hits[i], _physObject);
-                        bool notGrabbed = !__instance.grabbed;
                         // If the grab did not take, searching stops. The method still returns
                         // false.
-                        if (notGrabbed)
+                        if (!__instance.grabbed)
                             break;
                         __instance.toggleGrab = true;
                         return false;
@@ -189,8 +177,7 @@ namespace REPOFidelity.Patches {
         private static void Postfix() {
             // Runs every LateUpdate while spectating. It only lowers the shadow distance to the
             // resolved cap and never raises it.
-            bool tooFar = QualitySettings.shadowDistance > Settings.ResolvedShadowDistance;
-            if (tooFar)
+            if (QualitySettings.shadowDistance > Settings.ResolvedShadowDistance)
                 QualitySettings.shadowDistance = Settings.ResolvedShadowDistance;
         }
     }

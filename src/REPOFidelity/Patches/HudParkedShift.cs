@@ -92,7 +92,7 @@ namespace REPOFidelity.Patches
                 {
                     if (_pendingLogged.Add(n))
                         Plugin.Log.LogInfo(
-                            $"[ultrawide] parked-shift: {((Component)n).gameObject.name} start pending"
+                            $"[ultrawide] parked-shift: {n.gameObject.name} start pending"
                         );
                     continue;
                 }
@@ -114,7 +114,7 @@ namespace REPOFidelity.Patches
                 {
                     if (_classified.Add(n))
                         Plugin.Log.LogInfo(
-                            $"[ultrawide] parked-shift: {((Component)n).gameObject.name} no mover (animateEntire={n.animateTheEntireObject})"
+                            $"[ultrawide] parked-shift: {n.gameObject.name} no mover (animateEntire={n.animateTheEntireObject})"
                         );
                     continue;
                 }
@@ -170,7 +170,7 @@ namespace REPOFidelity.Patches
                 {
                     if (_classified.Add(n))
                         Plugin.Log.LogInfo(
-                            $"[ultrawide] parked-shift: {((Component)n).gameObject.name} inside parked=({parked.x:F1},{parked.y:F1}) half=({halfX:F0},{halfY:F0})"
+                            $"[ultrawide] parked-shift: {n.gameObject.name} inside parked=({parked.x:F1},{parked.y:F1}) half=({halfX:F0},{halfY:F0})"
                         );
                     continue;
                 }
@@ -188,7 +188,7 @@ namespace REPOFidelity.Patches
                     n.hidePositionCurrent = n.hidePosition;
                 _classified.Add(n);
                 Plugin.Log.LogInfo(
-                    $"[ultrawide] parked-shift: {((Component)n).gameObject.name} shifted push=({push.x:F1},{push.y:F1}) parked=({parked.x:F1},{parked.y:F1}) atPark={atParked}"
+                    $"[ultrawide] parked-shift: {n.gameObject.name} shifted push=({push.x:F1},{push.y:F1}) parked=({parked.x:F1},{parked.y:F1}) atPark={atParked}"
                 );
             }
         }

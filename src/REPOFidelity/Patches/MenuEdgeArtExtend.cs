@@ -62,8 +62,8 @@ namespace REPOFidelity.Patches
         {
             if (!_active || Screen.height == 0)
                 return;
-            var red = HUDCanvas.instance;
-            if (red == null || red.rect == null)
+            var hud = HUDCanvas.instance;
+            if (hud == null || hud.rect == null)
                 return;
             float aspect = (float)Screen.width / Screen.height;
             // xF and yF are never both above 1. For 21:9 (2.333), xF = 2.333 / 1.778 ≈ 1.31 and yF
@@ -72,13 +72,13 @@ namespace REPOFidelity.Patches
             float yF = aspect < (16f / 9f) ? (16f / 9f) / aspect : 1f;
             if (xF <= 1f && yF <= 1f)
                 return;
-            float canvasHalfX = red.rect.sizeDelta.x * 0.5f;
-            float canvasHeight = red.rect.sizeDelta.y;
+            float canvasHalfX = hud.rect.sizeDelta.x * 0.5f;
+            float canvasHeight = hud.rect.sizeDelta.y;
             // Half-width of the visible view in canvas units. With a 1920-wide canvas at xF 1.31
             // this gives 960 * 1.31 ≈ 1260.
             float capX = canvasHalfX * xF;
 
-            var graphics = red.rect.GetComponentsInChildren<Graphic>(true);
+            var graphics = hud.rect.GetComponentsInChildren<Graphic>(true);
             for (int i = 0; i < graphics.Length; i++)
             {
                 Graphic g = graphics[i];
@@ -95,7 +95,7 @@ namespace REPOFidelity.Patches
                 string texName =
                     g is Image im
                         ? (im.sprite != null ? im.sprite.name : "")
-                        : ((g as RawImage) is RawImage ri
+                        : (g is RawImage ri
                             ? (ri.texture != null ? ri.texture.name : "")
                             : "");
                 string sig = (g.gameObject.name + "|" + texName).ToLowerInvariant();

@@ -65,19 +65,19 @@ namespace REPOFidelity.Patches
                 _vanillaFov = cam.fieldOfView;
                 _captured = true;
             }
-            float num = ApplyAspectCorrection(_vanillaFov);
-            if (!Mathf.Approximately(cam.fieldOfView, num))
+            float fov = ApplyAspectCorrection(_vanillaFov);
+            if (!Mathf.Approximately(cam.fieldOfView, fov))
             {
-                cam.fieldOfView = num;
+                cam.fieldOfView = fov;
             }
             if (Screen.height != 0)
             {
-                float num2 = (float)Screen.width / (float)Screen.height;
+                float aspect = (float)Screen.width / Screen.height;
                 // The aspect is forced only on panels wider than 16:9 plus the 0.01 tolerance.
                 // Other panels keep Unity's automatic aspect.
-                if (num2 > 16f / 9f + 0.01f && !Mathf.Approximately(cam.aspect, num2))
+                if (aspect > 16f / 9f + 0.01f && !Mathf.Approximately(cam.aspect, aspect))
                 {
-                    cam.aspect = num2;
+                    cam.aspect = aspect;
                 }
             }
         }
@@ -134,8 +134,7 @@ namespace REPOFidelity.Patches
         {
             CameraNoPlayerTarget cameraNoPlayerTarget = CameraNoPlayerTarget.instance;
             Camera camera = ((cameraNoPlayerTarget != null) ? cameraNoPlayerTarget.cam : null);
-            bool flag = Settings.ModEnabled && Settings.UltrawideUiFix && Screen.height > 0 && (float)Screen.width / (float)Screen.height > 1.7877778f && SemiFunc.MenuLevel() && camera != null;
-            if (flag)
+            if (Settings.ModEnabled && Settings.UltrawideUiFix && Screen.height > 0 && (float)Screen.width / Screen.height > 1.7877778f && SemiFunc.MenuLevel() && camera != null)
             {
                 _menuFrames++;
                 // 30 consecutive qualifying ticks must pass before fog is captured. Any
@@ -225,7 +224,7 @@ namespace REPOFidelity.Patches
             {
                 return;
             }
-            float num = (float)Screen.width / (float)Screen.height;
+            float aspect = (float)Screen.width / Screen.height;
             if (enabling)
             {
                 // A second enable while compare is active returns here, so the saved UI-fix value
@@ -234,7 +233,7 @@ namespace REPOFidelity.Patches
                 {
                     return;
                 }
-                if (num <= 1.7877778f)
+                if (aspect <= 1.7877778f)
                 {
                     return;
                 }
@@ -269,10 +268,10 @@ namespace REPOFidelity.Patches
             {
                 Camera.main.aspect = aspect;
             }
-            RenderTextureMain instance = RenderTextureMain.instance;
-            if (instance != null && instance.cameras != null)
+            RenderTextureMain main = RenderTextureMain.instance;
+            if (main != null && main.cameras != null)
             {
-                foreach (Camera camera in instance.cameras)
+                foreach (Camera camera in main.cameras)
                 {
                     if (camera != null)
                     {
@@ -280,10 +279,10 @@ namespace REPOFidelity.Patches
                     }
                 }
             }
-            CameraNoPlayerTarget instance2 = CameraNoPlayerTarget.instance;
-            if (instance2 != null && instance2.cam != null)
+            CameraNoPlayerTarget menuTarget = CameraNoPlayerTarget.instance;
+            if (menuTarget != null && menuTarget.cam != null)
             {
-                instance2.cam.aspect = aspect;
+                menuTarget.cam.aspect = aspect;
             }
         }
 
@@ -293,10 +292,10 @@ namespace REPOFidelity.Patches
             {
                 Camera.main.ResetAspect();
             }
-            RenderTextureMain instance = RenderTextureMain.instance;
-            if (instance != null && instance.cameras != null)
+            RenderTextureMain main = RenderTextureMain.instance;
+            if (main != null && main.cameras != null)
             {
-                foreach (Camera camera in instance.cameras)
+                foreach (Camera camera in main.cameras)
                 {
                     if (camera != null)
                     {
@@ -304,10 +303,10 @@ namespace REPOFidelity.Patches
                     }
                 }
             }
-            CameraNoPlayerTarget instance2 = CameraNoPlayerTarget.instance;
-            if (instance2 != null && instance2.cam != null)
+            CameraNoPlayerTarget menuTarget = CameraNoPlayerTarget.instance;
+            if (menuTarget != null && menuTarget.cam != null)
             {
-                instance2.cam.ResetAspect();
+                menuTarget.cam.ResetAspect();
             }
         }
     }
@@ -327,25 +326,25 @@ namespace REPOFidelity.Patches
             }
             if (Active)
             {
-                float num = (float)Screen.width / (float)Screen.height;
+                float aspect = (float)Screen.width / Screen.height;
                 // 1.7877778 is 16/9 + 0.01 and 1.7677778 is 16/9 - 0.01. Inside that band the
                 // position passes through unchanged.
-                if (num > 1.7877778f)
+                if (aspect > 1.7877778f)
                 {
                     // Wider than 16:9: the 16:9 band is centred and is mapped onto the full width.
                     // For example, at 3440x1440 the band is 2560 wide with a 440 margin, so x=440
                     // maps to 0 and x=3000 maps to 3440.
-                    float num2 = (float)Screen.height * 1.7777778f;
-                    float num3 = ((float)Screen.width - num2) * 0.5f;
-                    screenPos.x = (screenPos.x - num3) * ((float)Screen.width / num2);
+                    float bandWidth = Screen.height * 1.7777778f;
+                    float margin = (Screen.width - bandWidth) * 0.5f;
+                    screenPos.x = (screenPos.x - margin) * (Screen.width / bandWidth);
                 }
-                else if (num < 1.7677778f)
+                else if (aspect < 1.7677778f)
                 {
-                    float num4 = (float)Screen.width / 1.7777778f;
-                    float num5 = ((float)Screen.height - num4) * 0.5f;
+                    float bandHeight = Screen.width / 1.7777778f;
+                    float margin = (Screen.height - bandHeight) * 0.5f;
                     // Narrower than 16:9: the same mapping is applied vertically to a centred 16:9
                     // band of height width/1.778.
-                    screenPos.y = (screenPos.y - num5) * ((float)Screen.height / num4);
+                    screenPos.y = (screenPos.y - margin) * (Screen.height / bandHeight);
                 }
             }
             return screenPos;
@@ -425,13 +424,13 @@ namespace REPOFidelity.Patches
             {
                 return;
             }
-            float num = (float)Screen.width / (float)Screen.height;
-            float num2 = ((num > 16f / 9f) ? (num / (16f / 9f)) : 1f);
-            float num3 = ((num < 16f / 9f) ? ((16f / 9f) / num) : 1f);
+            float aspect = (float)Screen.width / Screen.height;
+            float xF = aspect > 16f / 9f ? aspect / (16f / 9f) : 1f;
+            float yF = aspect < 16f / 9f ? (16f / 9f) / aspect : 1f;
             // The rect is in 0..1 coordinates and is scaled about its centre 0.5. Only one of the
             // two factors can exceed 1. For example, at 3440x1440 the x factor is 1.34375, so xMin
             // 0.4 becomes 0.3656.
-            __result = Rect.MinMaxRect(0.5f + (__result.xMin - 0.5f) * num2, 0.5f + (__result.yMin - 0.5f) * num3, 0.5f + (__result.xMax - 0.5f) * num2, 0.5f + (__result.yMax - 0.5f) * num3);
+            __result = Rect.MinMaxRect(0.5f + (__result.xMin - 0.5f) * xF, 0.5f + (__result.yMin - 0.5f) * yF, 0.5f + (__result.xMax - 0.5f) * xF, 0.5f + (__result.yMax - 0.5f) * yF);
         }
     }
 
@@ -447,15 +446,15 @@ namespace REPOFidelity.Patches
             {
                 return;
             }
-            float num = (float)Screen.width / (float)Screen.height;
-            if (num > 1.7777778f)
+            float aspect = (float)Screen.width / Screen.height;
+            if (aspect > 1.7777778f)
             {
                 // At exactly 16:9 the else branch multiplies y by 1, so nothing changes.
-                canvasPos.x *= num / 1.7777778f;
+                canvasPos.x *= aspect / 1.7777778f;
             }
             else
             {
-                canvasPos.y *= 1.7777778f / num;
+                canvasPos.y *= 1.7777778f / aspect;
             }
         }
     }
@@ -491,7 +490,7 @@ namespace REPOFidelity.Patches
             if (!_panelLogged && Screen.height > 0)
             {
                 _panelLogged = true;
-                Plugin.Log.LogInfo($"[ultrawide] panel {Screen.width}x{Screen.height} aspect={(float)Screen.width / (float)Screen.height:F3} requiresFix={UltrawideCanvasFix.RequiresAspectFix()}");
+                Plugin.Log.LogInfo($"[ultrawide] panel {Screen.width}x{Screen.height} aspect={(float)Screen.width / Screen.height:F3} requiresFix={UltrawideCanvasFix.RequiresAspectFix()}");
             }
             Camera camera = ((CameraOverlay.instance != null) ? CameraOverlay.instance.overlayCamera : null);
             // With no overlay camera there is nothing to restore. The state is simply cleared and
@@ -511,21 +510,20 @@ namespace REPOFidelity.Patches
                 _vanillaSize = camera.orthographicSize;
                 _applied = false;
             }
-            bool flag = Settings.ModEnabled && Settings.UltrawideUiFix && Settings.UltrawideHudUnstretch && !VRCompat.Active && !UltrawideCompareResolution.IsCompareActive && UltrawideCanvasFix.RequiresAspectFix() && UltrawideCanvasFix.UnderlayActive && Screen.height > 0;
-            if (flag)
+            if (Settings.ModEnabled && Settings.UltrawideUiFix && Settings.UltrawideHudUnstretch && !VRCompat.Active && !UltrawideCompareResolution.IsCompareActive && UltrawideCanvasFix.RequiresAspectFix() && UltrawideCanvasFix.UnderlayActive && Screen.height > 0)
             {
-                float num = (float)Screen.width / (float)Screen.height;
+                float aspect = (float)Screen.width / Screen.height;
                 // The orthographic size is half the view height, and the visible width is size * 2
                 // * aspect. At 4:3 the size becomes vanilla * 1.333, so the width matches the 16:9
                 // vanilla view. Wider panels keep the vanilla size through the Max.
-                float val = Mathf.Max(_vanillaSize, _vanillaSize * (16f / 9f) / num);
-                if (!Mathf.Approximately(camera.aspect, num))
+                float size = Mathf.Max(_vanillaSize, _vanillaSize * (16f / 9f) / aspect);
+                if (!Mathf.Approximately(camera.aspect, aspect))
                 {
-                    camera.aspect = num;
+                    camera.aspect = aspect;
                 }
-                if (!Mathf.Approximately(camera.orthographicSize, val))
+                if (!Mathf.Approximately(camera.orthographicSize, size))
                 {
-                    camera.orthographicSize = val;
+                    camera.orthographicSize = size;
                 }
                 _applied = true;
             }
@@ -538,8 +536,7 @@ namespace REPOFidelity.Patches
             // The cursor remap runs only while the overlay camera is widened, so pointer and HUD
             // stay in step.
             HudCursorRemap.Active = _applied;
-            bool flag2 = Settings.ModEnabled && Settings.SharpHud && !VRCompat.Active && !UltrawideCompareResolution.IsCompareActive && Screen.height > 0;
-            if (flag2)
+            if (Settings.ModEnabled && Settings.SharpHud && !VRCompat.Active && !UltrawideCompareResolution.IsCompareActive && Screen.height > 0)
             {
                 // Sharp HUD lifts the render resolution even when the camera is not widened. In
                 // that case the original texture ratio is kept.
@@ -549,14 +546,14 @@ namespace REPOFidelity.Patches
             {
                 RestoreOverlayResolution(camera);
             }
-            float num2 = ((Screen.height > 0) ? ((float)Screen.width / (float)Screen.height) : 0f);
+            float hudAspect = Screen.height > 0 ? (float)Screen.width / Screen.height : 0f;
             // On an aspect change, the helpers first run with false so they restore and forget
             // every element, then run with the real state so they re-apply using the new ratios.
             // Without this, HudCoverStretch would skip covers it already holds and keep the old
             // ratio's scale.
-            if (Mathf.Abs(num2 - _lastHudAspect) > 0.01f)
+            if (Mathf.Abs(hudAspect - _lastHudAspect) > 0.01f)
             {
-                _lastHudAspect = num2;
+                _lastHudAspect = hudAspect;
                 HudCoverStretch.Tick(widenActive: false);
                 MenuEdgeArtExtend.Tick(widenActive: false);
                 HudParkedShift.Tick(widenActive: false);
@@ -585,8 +582,8 @@ namespace REPOFidelity.Patches
             if (!_overlayDiagLogged)
             {
                 _overlayDiagLogged = true;
-                RenderTextureMain instance = RenderTextureMain.instance;
-                UnityEngine.Texture texture = ((instance != null && instance.overlayRawImage != null) ? instance.overlayRawImage.texture : null);
+                RenderTextureMain main = RenderTextureMain.instance;
+                UnityEngine.Texture texture = main != null && main.overlayRawImage != null ? main.overlayRawImage.texture : null;
                 Plugin.Log.LogInfo($"[ultrawide] overlay RT {targetTexture.width}x{targetTexture.height} id={targetTexture.GetInstanceID()} " + "displayedTex=" + ((texture != null) ? $"{texture.width}x{texture.height} id={texture.GetInstanceID()}" : "null") + $" screen={Screen.width}x{Screen.height} widened={widened}");
             }
             int width;
@@ -602,7 +599,7 @@ namespace REPOFidelity.Patches
                 // When not widened, the height follows the screen and the width keeps the
                 // texture's original ratio. For example, a 640x360 original on a 3440x1440 panel
                 // gives 2560x1440.
-                width = ((_overlayOrigH > 0) ? Mathf.Max(1, Mathf.RoundToInt((float)height * (float)_overlayOrigW / (float)_overlayOrigH)) : Screen.width);
+                width = ((_overlayOrigH > 0) ? Mathf.Max(1, Mathf.RoundToInt((float)height * _overlayOrigW / _overlayOrigH)) : Screen.width);
             }
             if (width <= 0 || height <= 0)
             {
@@ -631,8 +628,8 @@ namespace REPOFidelity.Patches
 
         private static void ResizeBoundRT(Camera cam, RenderTexture rt, int w, int h)
         {
-            bool flag = cam.targetTexture == rt;
-            if (flag)
+            bool bound = cam.targetTexture == rt;
+            if (bound)
             {
                 cam.targetTexture = null;
             }
@@ -643,7 +640,7 @@ namespace REPOFidelity.Patches
             rt.width = w;
             rt.height = h;
             rt.Create();
-            if (flag)
+            if (bound)
             {
                 cam.targetTexture = rt;
             }
@@ -691,49 +688,49 @@ namespace REPOFidelity.Patches
             {
                 return;
             }
-            HUDCanvas instance = HUDCanvas.instance;
-            if (instance == null || instance.rect == null)
+            HUDCanvas hud = HUDCanvas.instance;
+            if (hud == null || hud.rect == null)
             {
                 return;
             }
-            float num = (float)Screen.width / (float)Screen.height;
+            float aspect = (float)Screen.width / Screen.height;
             // The stretch is non-uniform: only x grows on wide panels and only y on narrow ones.
             // At exactly 16:9 nothing is stretched.
-            float num2 = ((num > 16f / 9f) ? (num / (16f / 9f)) : 1f);
-            float num3 = ((num < 16f / 9f) ? ((16f / 9f) / num) : 1f);
-            if (num2 <= 1f && num3 <= 1f)
+            float xF = aspect > 16f / 9f ? aspect / (16f / 9f) : 1f;
+            float yF = aspect < 16f / 9f ? (16f / 9f) / aspect : 1f;
+            if (xF <= 1f && yF <= 1f)
             {
                 return;
             }
-            foreach (Graphic item in instance.rect.GetComponentsInChildren<Graphic>(includeInactive: true))
+            foreach (Graphic graphic in hud.rect.GetComponentsInChildren<Graphic>(includeInactive: true))
             {
-                if (!(item is Image) && !(item is RawImage))
+                if (!(graphic is Image) && !(graphic is RawImage))
                 {
                     continue;
                 }
-                RectTransform component = item.rectTransform;
+                RectTransform rect = graphic.rectTransform;
                 // An edge plate the edge-art extension widened is its own, not a cover.
-                if (!IsCover(item, component) || MenuEdgeArtExtend.Manages(component))
+                if (!IsCover(graphic, rect) || MenuEdgeArtExtend.Manages(rect))
                 {
                     continue;
                 }
-                bool flag = false;
+                bool known = false;
                 foreach (var (rt, _) in _stretched)
                 {
-                    if (rt == component)
+                    if (rt == rect)
                     {
-                        flag = true;
+                        known = true;
                         break;
                     }
                 }
                 // Each RectTransform is scaled once, and its vanilla scale is stored the first
                 // time. Later rescans skip it, so the scale never compounds.
-                if (!flag)
+                if (!known)
                 {
-                    Vector3 localScale = component.localScale;
-                    _stretched.Add((component, localScale));
-                    component.localScale = new Vector3(localScale.x * num2, localScale.y * num3, localScale.z);
-                    Plugin.Log.LogDebug("[ultrawide] cover stretched: " + item.gameObject.name + " (" + ArtName(item) + ")");
+                    Vector3 localScale = rect.localScale;
+                    _stretched.Add((rect, localScale));
+                    rect.localScale = new Vector3(localScale.x * xF, localScale.y * yF, localScale.z);
+                    Plugin.Log.LogDebug("[ultrawide] cover stretched: " + graphic.gameObject.name + " (" + ArtName(graphic) + ")");
                 }
             }
         }
@@ -742,21 +739,21 @@ namespace REPOFidelity.Patches
         {
             // Size is measured with lossy scale, so nested scaling counts. Anything under 600x290
             // is never treated as a cover.
-            float num = rt.rect.width * Mathf.Abs(rt.lossyScale.x);
-            float num2 = rt.rect.height * Mathf.Abs(rt.lossyScale.y);
-            if (num < 600f || num2 < 290f)
+            float w = rt.rect.width * Mathf.Abs(rt.lossyScale.x);
+            float h = rt.rect.height * Mathf.Abs(rt.lossyScale.y);
+            if (w < 600f || h < 290f)
             {
                 return false;
             }
-            string text = ArtName(g);
+            string artName = ArtName(g);
             // An Image or RawImage with no sprite or texture counts as a cover once it passes the
             // size test.
-            if (text.Length == 0)
+            if (artName.Length == 0)
             {
                 return true;
             }
-            string text2 = (g.gameObject.name + "|" + text).ToLowerInvariant();
-            return text2.Contains("vignette") || text2.Contains("fade") || text2.Contains("background") || text2.Contains("gradient") || text2.Contains("dark") || text2.Contains("dim");
+            string sig = (g.gameObject.name + "|" + artName).ToLowerInvariant();
+            return sig.Contains("vignette") || sig.Contains("fade") || sig.Contains("background") || sig.Contains("gradient") || sig.Contains("dark") || sig.Contains("dim");
         }
 
         private static string ArtName(Graphic g)
@@ -764,7 +761,7 @@ namespace REPOFidelity.Patches
             Image image = g as Image;
             if (image != null)
             {
-                if (!(image.sprite != null))
+                if (image.sprite == null)
                 {
                     return "";
                 }
@@ -773,7 +770,7 @@ namespace REPOFidelity.Patches
             RawImage rawImage = g as RawImage;
             if (rawImage != null)
             {
-                if (!(rawImage.texture != null))
+                if (rawImage.texture == null)
                 {
                     return "";
                 }
@@ -788,7 +785,7 @@ namespace REPOFidelity.Patches
             {
                 // Destroyed entries compare equal to null and are skipped. Children of a stretched
                 // cover count as managed.
-                if (!(rt == null) && (t == rt || t.IsChildOf(rt)))
+                if (rt != null && (t == rt || t.IsChildOf(rt)))
                 {
                     return true;
                 }
