@@ -237,7 +237,7 @@ public sealed partial class HostMenu : BaseUnityPlugin {
         LevelGenerator currentLevel = LevelGenerator.Instance; if (!WantsMinimap || !SemiFunc.RunIsLevel() || !currentLevel || !currentLevel.Generated) { ReleaseMinimap(); return; }
         // A new generator or a new scene handle means a different level, so the old mesh and
         // camera are released.
-        if (minimapLevel != currentLevel || minimapLevelHandle != (int)currentLevel.gameObject.scene.handle) { ReleaseMinimap(); minimapLevel = currentLevel; minimapLevelHandle = (int)currentLevel.gameObject.scene.handle; }
+        if (minimapLevel != currentLevel || minimapLevelHandle != currentLevel.gameObject.scene.handle) { ReleaseMinimap(); minimapLevel = currentLevel; minimapLevelHandle = currentLevel.gameObject.scene.handle; }
         // Renders at most five times per second.
         if (Time.unscaledTime < nextMapFrame) return; nextMapFrame = Time.unscaledTime + .2f;
         if (!minimapCamera) {

@@ -29,7 +29,7 @@ public sealed partial class HostMenu : BaseUnityPlugin
     int previewFrame = -1;
 
     readonly Harmony fidelityPatches = new("bravinex.repo.jaldezo.fidelity");
-    readonly Dictionary<ItemValuableBox, (float damage, ValuableVolume.Type haul)> haulerDefaults = new();
+    readonly Dictionary<ItemValuableBox, (float valueLimit, ValuableVolume.Type typeLimit)> haulerDefaults = new();
     readonly Dictionary<PhysGrabObjectImpactDetector, Vector3> cartVelocities = new();
     readonly HashSet<PhysGrabObjectComponentInsideBoxChecker> haulerCheckers = new();
 

@@ -22,9 +22,9 @@ namespace CalleNo
             // ancestor, the walk runs to the top of the hierarchy.
             for (Transform current = part; current && current != root; current = current.parent)
             {
-                if (!((Component)current).gameObject.activeSelf
-                    || ((UnityEngine.Object)current).name.IndexOf("collider", StringComparison.OrdinalIgnoreCase) >= 0
-                    || ((UnityEngine.Object)current).name.IndexOf("particle", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (!current.gameObject.activeSelf
+                    || current.name.IndexOf("collider", StringComparison.OrdinalIgnoreCase) >= 0
+                    || current.name.IndexOf("particle", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return true;
                 }
@@ -48,16 +48,16 @@ namespace CalleNo
 
             previews.Clear();
             itemIcons.Clear();
-            foreach (Texture2D sprite in bakedItems.Values)
+            foreach (Texture2D texture in bakedItems.Values)
             {
-                Destroy(sprite);
+                Destroy(texture);
             }
 
             bakedItems.Clear();
             packLabels.Clear();
-            foreach (Material sample in previewMaterials.Values)
+            foreach (Material material in previewMaterials.Values)
             {
-                Destroy(sample);
+                Destroy(material);
             }
 
             previewMaterials.Clear();
@@ -157,10 +157,8 @@ namespace CalleNo
 
             foreach (KeyValuePair<string, int> purchase in StatsManager.instance.itemsPurchased)
             {
-                Item item;
-                int alreadyLoaded;
-                if (!StatsManager.instance.itemDictionary.TryGetValue(purchase.Key, out item)
-                    || !loaded.TryGetValue(item, out alreadyLoaded))
+                if (!StatsManager.instance.itemDictionary.TryGetValue(purchase.Key, out Item item)
+                    || !loaded.TryGetValue(item, out int alreadyLoaded))
                     continue;
                 int target = Mathf.Min(purchase.Value, __instance.itemVolumes.Count);
                 for (int extra = alreadyLoaded; extra < target; extra++)
@@ -452,10 +450,10 @@ namespace CalleNo
             foreach (Vector2 offset in ClownFloorOffsets)
             {
                 Vector3 sample = pedestal + rotation * new Vector3(offset.x, 0f, offset.y);
-                if (!StationFloor(sample, point, out float minFloor))
+                if (!StationFloor(sample, point, out float centerFloor))
                     continue;
-                float maxFloor = minFloor;
-                float minimumFloor = minFloor;
+                float maxFloor = centerFloor;
+                float minimumFloor = centerFloor;
                 bool supported = true;
                 for (int corner = 0; corner < 4; corner++)
                 {
@@ -476,8 +474,8 @@ namespace CalleNo
                 // count as an obstruction.
                 if (!supported || maxFloor - minimumFloor > 0.12f)
                     continue;
-                Vector3 resetBounds = new Vector3(sample.x, maxFloor + halfExtents.y + .025f, sample.z);
-                if (Physics.CheckBox(resetBounds, halfExtents, rotation, -5, QueryTriggerInteraction.Ignore))
+                Vector3 boxCenter = new Vector3(sample.x, maxFloor + halfExtents.y + .025f, sample.z);
+                if (Physics.CheckBox(boxCenter, halfExtents, rotation, -5, QueryTriggerInteraction.Ignore))
                     continue;
 
                 // Keep the bounding box's lowest part on the measured floor.
@@ -491,14 +489,14 @@ namespace CalleNo
             return false;
         }
 
-        private static bool StationFloor(Vector3 pedestal, ExtractionPoint point, out float y)
+        private static bool StationFloor(Vector3 sample, ExtractionPoint point, out float y)
         {
             y = float.NegativeInfinity;
             // The ray starts ConfirmClownSize above the sample and reaches 1.65 units down. Mask
             // -5 is every layer except layer 2. Only nearly flat (normal.y ≥ 0.9), non-physics
             // surfaces count, excluding the point's own ramp, platform and tube. The highest
             // remaining hit wins.
-            RaycastHit[] hits = Physics.RaycastAll(pedestal + Vector3.up * ConfirmClownSize, Vector3.down, 1.65f, -5, QueryTriggerInteraction.Ignore);
+            RaycastHit[] hits = Physics.RaycastAll(sample + Vector3.up * ConfirmClownSize, Vector3.down, 1.65f, -5, QueryTriggerInteraction.Ignore);
             foreach (RaycastHit hit in hits)
             {
                 if (hit.normal.y < .9f || hit.rigidbody || hit.collider.GetComponentInParent<PhysGrabObject>()) continue;

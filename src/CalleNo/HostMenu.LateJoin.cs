@@ -68,9 +68,10 @@ public sealed partial class HostMenu : BaseUnityPlugin
     /// </summary>
     static RpcTarget PreloadRoute(RpcTarget original) {
         var instance = Instance;
-        return instance == null || !instance.joinSupported || !instance.IsHost || !LevelGenerator.Instance ||
-            LevelGenerator.Instance.Generated || (!SemiFunc.RunIsLevel() && !SemiFunc.RunIsShop()) ? original :
-            (instance.preparedLevel = LevelGenerator.Instance, RpcTarget.OthersBuffered).Item2;
+        if (instance == null || !instance.joinSupported || !instance.IsHost || !LevelGenerator.Instance ||
+            LevelGenerator.Instance.Generated || (!SemiFunc.RunIsLevel() && !SemiFunc.RunIsShop())) return original;
+        instance.preparedLevel = LevelGenerator.Instance;
+        return RpcTarget.OthersBuffered;
     }
     /// <summary>
     /// Level completion goes unbuffered only for the prepared generator. TickLateJoin later sends
@@ -78,8 +79,10 @@ public sealed partial class HostMenu : BaseUnityPlugin
     /// </summary>
     static RpcTarget CompletionRoute(RpcTarget original) {
         var instance = Instance;
-        return instance == null || !instance.IsHost || !instance.joinSupported || !LevelGenerator.Instance ||
-            instance.preparedLevel != LevelGenerator.Instance ? original : (instance.completionOwned = LevelGenerator.Instance, RpcTarget.All).Item2;
+        if (instance == null || !instance.IsHost || !instance.joinSupported || !LevelGenerator.Instance ||
+            instance.preparedLevel != LevelGenerator.Instance) return original;
+        instance.completionOwned = LevelGenerator.Instance;
+        return RpcTarget.All;
     }
     static void BeforeSceneTransition() {
         var instance = Instance;
@@ -107,12 +110,12 @@ public sealed partial class HostMenu : BaseUnityPlugin
         instance.RetireLobbyStartRoom();
         // The avatar's instantiation root is destroyed only if it is a runtime object owned here.
         if (!avatar || !avatar.photonView || !avatar.photonView.IsMine) return;
-        var room = PhotonView.Find(avatar.photonView.InstantiationId);
-        if (!room || !room.IsMine || !room.isRuntimeInstantiated) return;
+        var rootView = PhotonView.Find(avatar.photonView.InstantiationId);
+        if (!rootView || !rootView.IsMine || !rootView.isRuntimeInstantiated) return;
         Transform levelRoom = avatar.transform.parent;
         // Destroys the parent only if every view under it is ours and shares the avatar's
         // instantiation. Destroying it must not take other players' or scene objects along.
-        if (!levelRoom || !room.transform.IsChildOf(levelRoom) || levelRoom.GetComponentsInChildren<PhotonView>(true).Any(view => !view.IsMine ||
+        if (!levelRoom || !rootView.transform.IsChildOf(levelRoom) || levelRoom.GetComponentsInChildren<PhotonView>(true).Any(view => !view.IsMine ||
             view.InstantiationId != avatar.photonView.InstantiationId)) return;
         instance.Logger.LogInfo("Late Join: retiring outgoing host avatar " + avatar.photonView.ViewID + ".");
         PhotonNetwork.Destroy(levelRoom.gameObject);
@@ -366,10 +369,10 @@ public sealed partial class HostMenu : BaseUnityPlugin
             }
         }
         if (ValuableDirector.instance && ValuableDirector.instance.PhotonView) {
-            PhotonView valuable = ValuableDirector.instance.PhotonView;
-            valuable.RPC("ValuablesTargetSetRPC", join.Player, 0);
-            valuable.RPC("CosmeticWorldObjectTargetSetRPC", join.Player, 0);
-            valuable.RPC("VolumesAndSwitchSetupRPC", join.Player);
+            PhotonView directorView = ValuableDirector.instance.PhotonView;
+            directorView.RPC("ValuablesTargetSetRPC", join.Player, 0);
+            directorView.RPC("CosmeticWorldObjectTargetSetRPC", join.Player, 0);
+            directorView.RPC("VolumesAndSwitchSetupRPC", join.Player);
         }
         // Tells the newcomer where everyone already spawned is, before the newcomer itself spawns.
         foreach (PlayerAvatar existing in GameDirector.instance.PlayerList) {

@@ -271,12 +271,12 @@ public sealed partial class HostMenu : BaseUnityPlugin
         bool solo = SoloRun;
         if ((!IsHost && !solo) || pending != null) return;
         Room origin = room;
-        LevelGenerator scene = level;
+        LevelGenerator originLevel = level;
         pending = () =>
         {
             // World actions also require the same level and a ready world. Lobby-only actions
             // check just the role and the room.
-            if ((solo ? !SoloRun : !IsHost) || room != origin || (world && (!AdminWorldReady || scene != level)))
+            if ((solo ? !SoloRun : !IsHost) || room != origin || (world && (!AdminWorldReady || originLevel != level)))
             {
                 Report("Action cancelled because the lobby or level changed.");
                 return;
@@ -425,7 +425,7 @@ public sealed partial class HostMenu : BaseUnityPlugin
         // The local player always counts as a friend. Anyone else needs a running Steam client and
         // a numeric ID in range.
         return player.IsLocal || (SteamClient.IsValid && IsSteamId(player.UserId) &&
-            new Friend((SteamId)ulong.Parse(player.UserId, CultureInfo.InvariantCulture)).IsFriend);
+            new Friend(ulong.Parse(player.UserId, CultureInfo.InvariantCulture)).IsFriend);
     }
 
     private void RejectArrival(Player player)
@@ -512,15 +512,15 @@ public sealed partial class HostMenu : BaseUnityPlugin
         if (room.IsOpen != accept) PhotonNetwork.SetRoomOpen(accept);
         // The room is publicly listed only when open, not friends-only and random matchmaking is
         // enabled.
-        bool ranked = accept && !friendsOnly && GameManager.instance && GameManager.instance.connectRandom;
-        if (room.IsVisible != ranked) room.IsVisible = ranked;
+        bool listed = accept && !friendsOnly && GameManager.instance && GameManager.instance.connectRandom;
+        if (room.IsVisible != listed) room.IsVisible = listed;
         if (SteamLobbyManager.instance && SteamClient.IsValid)
         {
             var lobby = SteamLobbyManager.instance.currentLobby;
             // Steam is called only when the accept state changes, or when the lobby's privacy
-            // disagrees with ranked. This avoids repeating the calls every tick.
+            // disagrees with listed. This avoids repeating the calls every tick.
             if (lobby.Id.IsValid && lobby.IsOwnedBy(SteamClient.SteamId) &&
-                (lastSteamAccept != accept || (accept && SteamLobbyManager.instance.privateLobby == ranked)))
+                (lastSteamAccept != accept || (accept && SteamLobbyManager.instance.privateLobby == listed)))
             {
                 if (accept)
                 {
@@ -528,7 +528,7 @@ public sealed partial class HostMenu : BaseUnityPlugin
                     // either is stale.
                     if (lobby.GetData("RoomName") != room.Name || lobby.GetData("Region") != PhotonNetwork.CloudRegion)
                         SteamLobbyManager.instance.SetLobbyData(room.Name);
-                    SteamLobbyManager.instance.UnlockLobby(ranked);
+                    SteamLobbyManager.instance.UnlockLobby(listed);
                 }
                 else SteamLobbyManager.instance.LockLobby();
                 lastSteamAccept = accept;
@@ -630,12 +630,12 @@ public sealed partial class HostMenu : BaseUnityPlugin
     /// </summary>
     private void RememberModule(Module module, string method, params object[] ports)
     {
-        LevelGenerator scene = LevelGenerator.Instance;
-        if (!IsHost || !scene || scene.Generated || scene != preparedLevel ||
+        LevelGenerator generator = LevelGenerator.Instance;
+        if (!IsHost || !generator || generator.Generated || generator != preparedLevel ||
             !module.photonView || !module.photonView.IsRoomView) return;
-        if (layoutLevel != scene)
+        if (layoutLevel != generator)
         {
-            layoutLevel = scene;
+            layoutLevel = generator;
             moduleLayout.Clear();
         }
         var entry = (module.photonView, method, ports);

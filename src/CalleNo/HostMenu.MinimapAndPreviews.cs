@@ -389,8 +389,7 @@ public sealed partial class HostMenu : BaseUnityPlugin
 
     private void DrawBrand()
     {
-        Rect brandRect = GUILayoutUtility.GetRect(34, 34, GUILayout.Width(34), GUILayout.Height(34));
-        DrawBrand(brandRect);
+        DrawBrand(GUILayoutUtility.GetRect(34, 34, GUILayout.Width(34), GUILayout.Height(34)));
     }
 
     private void DrawBrand(Rect rect)
@@ -468,7 +467,7 @@ public sealed partial class HostMenu : BaseUnityPlugin
                 }
                 else
                 {
-                    preview = RenderPreview(model!, entry.Monster != null);
+                    preview = RenderPreview(model!, isMonster);
                 }
             }
             catch (Exception ex)
@@ -479,24 +478,24 @@ public sealed partial class HostMenu : BaseUnityPlugin
             // therefore tried only once, and the per-kind dictionaries decide what is drawn.
             previews[entry.Path] = preview;
         }
-        if (bakedItems.TryGetValue(entry.Path, out Texture2D? baked2))
+        if (bakedItems.TryGetValue(entry.Path, out Texture2D? bakedIcon))
         {
-            GUI.DrawTexture(rect, baked2, ScaleMode.ScaleToFit);
+            GUI.DrawTexture(rect, bakedIcon, ScaleMode.ScaleToFit);
             return;
         }
         // Upgrade packs show the label region of their own albedo texture.
-        if (packLabels.TryGetValue(entry.Path, out Texture? label))
+        if (packLabels.TryGetValue(entry.Path, out Texture? packLabel))
         {
             // UV origin is bottom-left, so this selects the right half and lower half of the
             // albedo.
             Rect front = new(0.5f, 0.015f, 0.49f, 0.51f);
-            GUI.DrawTextureWithTexCoords(rect, label, front);
+            GUI.DrawTextureWithTexCoords(rect, packLabel, front);
             return;
         }
-        if (itemIcons.TryGetValue(entry.Path, out Sprite? icon2) && icon2 && icon2.texture)
+        if (itemIcons.TryGetValue(entry.Path, out Sprite? sprite) && sprite && sprite.texture)
         {
-            Rect textureRect = icon2.textureRect;
-            Texture2D texture = icon2.texture;
+            Rect textureRect = sprite.textureRect;
+            Texture2D texture = sprite.texture;
             // The pixel rectangle is converted to UV fractions. A 64×64 sprite at (128, 0) in a
             // 256×256 atlas becomes (0.5, 0, 0.25, 0.25).
             GUI.DrawTextureWithTexCoords(rect, texture, new Rect(textureRect.x / texture.width, textureRect.y / texture.height,
@@ -683,11 +682,11 @@ public sealed partial class HostMenu : BaseUnityPlugin
                 Matrix4x4 local = renderer.localToWorldMatrix;
                 // Corners are taken in view-aligned space (world rotated by the inverse look
                 // rotation) so the orthographic frame fits what the camera actually sees.
-                Matrix4x4 transform = toTarget * local;
+                Matrix4x4 localToView = toTarget * local;
                 Bounds bounds = mesh.bounds;
                 for (int corner = 0; corner < 8; corner++)
                 {
-                    Vector3 point = transform.MultiplyPoint3x4(new Vector3(
+                    Vector3 point = localToView.MultiplyPoint3x4(new Vector3(
                         (corner & 1) == 0 ? bounds.min.x : bounds.max.x,
                         (corner & 2) == 0 ? bounds.min.y : bounds.max.y,
                         (corner & 4) == 0 ? bounds.min.z : bounds.max.z));

@@ -207,7 +207,7 @@ namespace CalleNo
             }
             // Each sender may issue one command every 0.5 seconds of unscaled time. read-note has
             // already returned above, so it is never throttled.
-            if (lastCommand.TryGetValue(data.Sender, out float tooSoon) && Time.unscaledTime < tooSoon + 0.5f)
+            if (lastCommand.TryGetValue(data.Sender, out float lastAt) && Time.unscaledTime < lastAt + 0.5f)
             {
                 TeamSend(sender, "result", 0, "Please retry in a moment.");
                 return;
@@ -341,9 +341,9 @@ namespace CalleNo
                 // While Admin is selected, the other toggles are greyed out. The Admin toggle
                 // itself stays usable so it can be cleared.
                 GUI.enabled = old && (right == Rights.Admin || (selected & Rights.Admin) == 0);
-                bool enabled = Toggle(right == Rights.Admin ? "Admin (all)" : right.ToString(), (ModeratorStore.Effective(selected) & right) != 0);
+                bool clicked = Toggle(right == Rights.Admin ? "Admin (all)" : right.ToString(), (ModeratorStore.Effective(selected) & right) != 0);
                 GUI.enabled = old;
-                if (enabled)
+                if (clicked)
                 {
                     // Only this bit is flipped, and it is flipped on the stored selection, not on
                     // the effective set shown in the toggle.
@@ -414,11 +414,11 @@ namespace CalleNo
             {
                 Title("Extraction");
                 GUILayout.BeginHorizontal();
-                ev("Open extraction", "open", Rights.Run);
-                ev("Confirm extraction", "confirm", Rights.Run, true);
+                RequestButton("Open extraction", "open", Rights.Run);
+                RequestButton("Confirm extraction", "confirm", Rights.Run, true);
                 GUILayout.EndHorizontal();
                 Title("Lobby");
-                ev("Return to lobby with the group", "return", Rights.Run, true);
+                RequestButton("Return to lobby with the group", "return", Rights.Run, true);
                 return;
             }
 
@@ -453,7 +453,7 @@ namespace CalleNo
                 {
                     guestNote = TextInputField("moderator-note-" + guestSelection, guestNote, 200);
                     GUILayout.BeginHorizontal();
-                    ev("Save note", "note", Rights.Notes, false, guestNote);
+                    RequestButton("Save note", "note", Rights.Notes, false, guestNote);
                     if (Button("Reload note", 120))
                     {
                         LoadGuestNote();
@@ -473,9 +473,9 @@ namespace CalleNo
             if ((myRights & Rights.Admin) != 0 && selectedAvatar && selectedAvatar.spawned)
             {
                 GUILayout.BeginHorizontal();
-                if (selectedAvatar.deadSet) ev("Revive", "revive", Rights.Admin);
-                else ev("Heal", "heal", Rights.Admin);
-                ev("Send to truck", "truck", Rights.Admin, true);
+                if (selectedAvatar.deadSet) RequestButton("Revive", "revive", Rights.Admin);
+                else RequestButton("Heal", "heal", Rights.Admin);
+                RequestButton("Send to truck", "truck", Rights.Admin, true);
                 GUILayout.EndHorizontal();
             }
 
@@ -484,8 +484,8 @@ namespace CalleNo
             if (guestSelection != masterActor && (myRights & (Rights.Kick | Rights.Ban)) != 0)
             {
                 GUILayout.BeginHorizontal();
-                ev("Kick player", "kick", Rights.Kick, true);
-                ev("Ban player", "ban", Rights.Ban, true);
+                RequestButton("Kick player", "kick", Rights.Kick, true);
+                RequestButton("Ban player", "ban", Rights.Ban, true);
                 GUILayout.EndHorizontal();
             }
         }

@@ -211,10 +211,10 @@ namespace CalleNo
             try
             {
                 REPOFidelity.Bootstrap.InitSettings(Config, false);
-                IEnumerable<Type> patches = typeof(REPOFidelity.Settings).Assembly.GetTypes()
+                IEnumerable<Type> patchTypes = typeof(REPOFidelity.Settings).Assembly.GetTypes()
                     .Where(type => (type.Namespace?.StartsWith("REPOFidelity.Patches", StringComparison.Ordinal) ?? false) &&
                         type.GetCustomAttributes(typeof(HarmonyPatch), true).Length > 0);
-                foreach (Type patch in patches)
+                foreach (Type patch in patchTypes)
                 {
                     // Each graphics patch is tried alone, so one failure only drops that patch.
                     try { fidelityPatches.CreateClassProcessor(patch).Patch(); }
@@ -325,8 +325,8 @@ namespace CalleNo
                 foreach (var item in haulerDefaults)
                 {
                     if (!item.Key) continue;
-                    item.Key.valueLimit = item.Value.Item1;
-                    item.Key.typeLimit = item.Value.Item2;
+                    item.Key.valueLimit = item.Value.valueLimit;
+                    item.Key.typeLimit = item.Value.typeLimit;
                 }
                 haulerDefaults.Clear();
                 haulerCheckers.Clear();

@@ -522,8 +522,8 @@ namespace CalleNo
                 }
                 // The merged orb inherits the higher count plus one. Example: counts 2 and 0 with
                 // a limit of 3 give 3, and a later pair whose higher count is 3 is skipped.
-                var firstMerges = Math.Max(firstOrb.Merges, secondOrb.Merges);
-                if (firstMerges >= orbMergeLimit.Value)
+                var priorMerges = Math.Max(firstOrb.Merges, secondOrb.Merges);
+                if (priorMerges >= orbMergeLimit.Value)
                 {
                     continue;
                 }
@@ -534,11 +534,11 @@ namespace CalleNo
                 var secondProtected = secondOrb.Marker.indestructibleTimer > 0f;
                 // The tie-breaks apply in order: only one protected, then only one held, then
                 // value. Equal values keep the first orb.
-                var firstOwnsCard = firstProtected != secondProtected ? firstProtected
+                var firstSurvives = firstProtected != secondProtected ? firstProtected
                     : firstHeld != secondHeld ? firstHeld
                     : firstOrb.Value.dollarValueCurrent >= secondOrb.Value.dollarValueCurrent;
-                var source = firstOwnsCard ? firstOrb : secondOrb;
-                var target = firstOwnsCard ? secondOrb : firstOrb;
+                var source = firstSurvives ? firstOrb : secondOrb;
+                var target = firstSurvives ? secondOrb : firstOrb;
                 var totalValue = firstOrb.Value.dollarValueCurrent +
                     secondOrb.Value.dollarValueCurrent;
                 // Only the owner of the removed orb's view can destroy it, and that view must
@@ -560,7 +560,7 @@ namespace CalleNo
                     "DollarValueSetRPC", RpcTarget.All, totalValue);
                 source.Marker.indestructibleTimer = 5f;
                 source.Body.OverrideIndestructible(5f);
-                source.Merges = firstMerges + 1;
+                source.Merges = priorMerges + 1;
                 // Removing the destroyed orb and raising the survivor's count affects later
                 // contacts in this pass. A contact that names the removed orb is skipped, and one
                 // that names the survivor respects the limit.
@@ -570,7 +570,7 @@ namespace CalleNo
                 source.nextSpark = Time.time + 2.4f;
                 source.Body.photonView.RPC(
                     "ImpactEffectRPC", RpcTarget.All,
-                    (Vector3)impactSpot);
+                    impactSpot);
                 Report($"Enemy orbs merged · ${totalValue:N0}.");
             }
             orbContacts.Clear();

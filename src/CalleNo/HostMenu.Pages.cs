@@ -421,15 +421,14 @@ namespace CalleNo
         {
             int current = UpgradeLevel(upgrade, avatar);
             int max = UpgradeEditorMaximum(current);
-            int value = current;
             GUILayout.BeginHorizontal();
             GUILayout.Label(upgrade.Name, label, GUILayout.Width(180f));
             GUILayout.Label("0", caption, GUILayout.Width(18f));
-            int dragged = Mathf.RoundToInt(GUILayout.HorizontalSlider(value, 0f, max, sliderTrack, sliderKnob, GUILayout.MinWidth(85f)));
+            int dragged = Mathf.RoundToInt(GUILayout.HorizontalSlider(current, 0f, max, sliderTrack, sliderKnob, GUILayout.MinWidth(85f)));
             GUILayout.Label(max.ToString(), caption, GUILayout.Width(42f));
             // An upgrade change is sent only when the drag actually changes the value.
-            if (dragged != value) { value = dragged; SelectUpgrade(actor, upgrade, dragged); }
-            GUILayout.Label(value.ToString(), label, GUILayout.Width(42f));
+            if (dragged != current) SelectUpgrade(actor, upgrade, dragged);
+            GUILayout.Label(dragged.ToString(), label, GUILayout.Width(42f));
             bool enabled = GUI.enabled;
             // − is disabled at 0 and + at the editor maximum.
             GUI.enabled = enabled && current > 0;

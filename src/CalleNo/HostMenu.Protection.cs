@@ -79,18 +79,18 @@ namespace CalleNo
         {
             var menu=Instance;
             if(menu==null||!menu.IsHost||menu.noTarget.Count==0||!GameDirector.instance)return true;
-            bool known=false;
+            bool anyShielded=false;
             foreach(var avatar in GameDirector.instance.PlayerList)
             {
                 // Only living, enabled avatars within 1 unit of the investigated point count
                 // (squared distance 1).
                 if(!avatar||avatar.isDisabled||avatar.deadSet||(avatar.transform.position-position).sqrMagnitude>1f)continue;
                 if(AllowChase(avatar))return true;
-                known=true;
+                anyShielded=true;
             }
             // Investigation is blocked only when every avatar at the point is shielded. A point
             // with no avatars stays allowed.
-            return !known;
+            return !anyShielded;
         }
         private void UpdateEnemyIgnoreList()
         {
@@ -456,7 +456,7 @@ namespace CalleNo
                     yield return new WaitForFixedUpdate();
                 }
                 // A leftover pending monster exists in the game but did not spawn at any point.
-                if(AdminWorldReady&&level==origin)Report($"{entry.Name}: {active}/{quantity} active."+(active<quantity?" No more reachable spawn points nearby.":"")+((bool)pending?" One monster remains in the game's respawn cycle.":""));
+                if(AdminWorldReady&&level==origin)Report($"{entry.Name}: {active}/{quantity} active."+(active<quantity?" No more reachable spawn points nearby.":"")+(pending?" One monster remains in the game's respawn cycle.":""));
             }
             finally
             {

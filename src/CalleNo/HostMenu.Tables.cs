@@ -59,7 +59,7 @@ namespace CalleNo
         /// <summary>
         /// Adds a catalog entry unless its path is already listed.
         /// </summary>
-        void Add(string name, string path, string group, string size, Item item, PrefabRef valuable, GameObject localPrefab, HashSet<string> seen)
+        void AddSpawnChoice(string name, string path, string group, string size, Item item, PrefabRef valuable, GameObject localPrefab, HashSet<string> seen)
         {
             if (string.IsNullOrEmpty(path) || !seen.Add(path)) return;
             spawns.Add(new SpawnChoice
@@ -73,7 +73,7 @@ namespace CalleNo
         /// A guest's request button, drawn only while the guest holds the right. The host checks
         /// the right again and answers with a "result".
         /// </summary>
-        void ev(string label, string verb, Rights right, bool confirm = false, string arg = "")
+        void RequestButton(string label, string verb, Rights right, bool confirm = false, string arg = "")
         {
             if ((myRights & right) == 0 || !Button(label)) return;
             // Selection and text are taken at the click, so later edits do not change the request.

@@ -337,9 +337,9 @@ namespace CalleNo
         {
             var admin = PlayerAvatar.instance;
             if (!admin || !target || target == admin) return;
-            var landedAt = target.deadSet && target.playerDeathHead
+            var destination = target.deadSet && target.playerDeathHead
                 ? target.playerDeathHead.transform : target.transform;
-            if (!MoveNear(admin, landedAt, new List<Vector3>()))
+            if (!MoveNear(admin, destination, new List<Vector3>()))
                 Report("No clear floor beside that player.");
         }
 
@@ -587,7 +587,7 @@ namespace CalleNo
                 foreach (var item in StatsManager.instance.itemDictionary.Values)
                     if (item && !item.disabled && item.prefab != null &&
                         item.prefab.IsValid())
-                        Add(item.itemName, item.prefab.ResourcePath,
+                        AddSpawnChoice(item.itemName, item.prefab.ResourcePath,
                             item.itemType == SemiFunc.itemType.player_upgrade ||
                             item.itemType == SemiFunc.itemType.item_upgrade
                                 ? "Upgrade Packs" : "Items",
@@ -606,7 +606,7 @@ namespace CalleNo
                         if (groups[i] != null)
                             foreach (var prefab in groups[i])
                                 if (prefab != null && prefab.IsValid())
-                                    Add(prefab.PrefabName, prefab.ResourcePath,
+                                    AddSpawnChoice(prefab.PrefabName, prefab.ResourcePath,
                                         "Valuables", SpawnSizes[i + 1],
                                         null, prefab, null, seen);
                 }
@@ -618,7 +618,7 @@ namespace CalleNo
                     AssetManager.instance.surplusValuableMedium,
                     AssetManager.instance.surplusValuableBig };
                 for (var i = 0; i < surplus.Length; i++)
-                    if (surplus[i]) Add("Surplus cash " + SpawnSizes[i + 2],
+                    if (surplus[i]) AddSpawnChoice("Surplus cash " + SpawnSizes[i + 2],
                         "Valuables/" + surplus[i].name, "Cash Objects",
                         SpawnSizes[i + 2], null, null, surplus[i], seen);
             }
