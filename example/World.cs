@@ -190,9 +190,9 @@ namespace Example
         static void SetModProperties(Player player) =>
             player.SetCustomProperties(new Hashtable { ["bravinex.noxaraadminmenu"] = HostMenu.Version, ["noxara.team.1"] = true });
 
-        /// <summary>A guest joins the room (their client then creates its avatar and reports it). Returns what happened.</summary>
         int nextActor;
 
+        /// <summary>A guest joins the room (their client then creates its avatar and reports it). Returns what happened.</summary>
         public string Join(string name, string steamId, bool mod)
         {
             Room room = PhotonNetwork.CurrentRoom;

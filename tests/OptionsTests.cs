@@ -7,7 +7,7 @@ using Object = UnityEngine.Object;
 
 public class OptionsTests
 {
-    const string Alice = "join Alice 76561198000000003 mod";
+    const string JoinAlice = "join Alice 76561198000000003 mod";
 
     static string Run(World w, params string[] lines) => string.Join("\n", lines.Select(w.Run));
 
@@ -22,7 +22,7 @@ public class OptionsTests
     [Fact]
     public void SharedUpgradesAndHealthPacksReachTheTeam()
     {
-        using var w = Options(Alice);
+        using var w = Options(JoinAlice);
         Run(w, "click Shared Upgrades", "grab Host Upgrade", "use Host");
         string state = w.Run("state");
         Assert.Contains("(-3.0, 0.0, -12.0) · upgrades Health 1", state);
@@ -42,7 +42,7 @@ public class OptionsTests
     [Fact]
     public void ExtractionWaitsForTheClownsNose()
     {
-        using var w = Options(Alice);
+        using var w = Options(JoinAlice);
         Run(w, "click Require extraction confirmation", "click Run", "click Open next extraction", "frames 20");
         Assert.Contains("Extraction clown ready. Grab its nose to confirm.", w.Run("screen"));
         Assert.Contains("West #12: Active, current, haul $0/2,000, button lit 'Extraction quota not met'", w.Run("state"));
@@ -66,7 +66,7 @@ public class OptionsTests
     [Fact]
     public void ButtonConfirmsForModdedGuestsAndRuleOffRemovesTheClown()
     {
-        using var w = Options(Alice, "join Bob 76561198000000005");
+        using var w = Options(JoinAlice, "join Bob 76561198000000005");
         Run(w, "click Require extraction confirmation", "click Run", "click Open next extraction", "frames 20", "haul 2500",
             "move Bob -12 0 7", "grab Bob Button");
         Assert.Contains("West #12: Active", w.Run("state"));
@@ -95,7 +95,7 @@ public class OptionsTests
     [Fact]
     public void DeathHeadsReviveInTheTruckOrAnActiveExtraction()
     {
-        using var w = Options(Alice, "join Bob 76561198000000005 mod");
+        using var w = Options(JoinAlice, "join Bob 76561198000000005 mod");
         Run(w, "click Revive heads", "kill Alice", "kill Bob", "move Alice 0 0.3 -16", "move Bob -12 0.3 8", "frames 120");
         string state = w.Run("state");
         Assert.Contains("Alice #2: alive · health 20/100", state);
@@ -141,7 +141,7 @@ public class OptionsTests
     [Fact]
     public void ShopAndTruckRules()
     {
-        using var w = Options(Alice);
+        using var w = Options(JoinAlice);
         foreach (string rule in new[] { "Fuller shelves", "Scale upgrade", "Remove per-item truck limits", "Keep enemy orbs", "Extra truck healing", "Extra revive health", "Revive heads" })
             w.Run("click " + rule);
         Run(w, "type prices 50", "click prices > Apply");

@@ -6,16 +6,16 @@ using Photon.Pun;
 using UnityEngine;
 using Xunit;
 
-// Jobs 7-11: protection flags, upgrade editor, group actions, private notes, moderators.
+// Protection flags, upgrade editor, group actions, private notes, moderators.
 public class PlayerToolsTests
 {
-    const string Bob = "76561198000000003", Carl = "76561198000000005";
+    const string BobSteamId = "76561198000000003", CarlSteamId = "76561198000000005";
 
     static World Host(params string[] lines)
     {
         var world = World.Start();
-        world.Run("join Bob " + Bob + " mod");
-        world.Run("join Carl " + Carl);
+        world.Run("join Bob " + BobSteamId + " mod");
+        world.Run("join Carl " + CarlSteamId);
         world.Run("key F8");
         foreach (string line in lines) world.Run(line);
         return world;
@@ -54,12 +54,12 @@ public class PlayerToolsTests
         Assert.EndsWith("· tumbling", State(w, "Carl #3"));
 
         w.Run("click Enemies ignore");
-        Assert.Contains(Carl, EnemyDirector.instance.debugNoVision);
+        Assert.Contains(CarlSteamId, EnemyDirector.instance.debugNoVision);
         Assert.EndsWith("· target none", State(w, "Snatcher"));
         w.Run("attack Snatcher Carl zap");
         Assert.EndsWith("· target none", State(w, "Snatcher"));
         w.Run("click Enemies ignore");
-        Assert.DoesNotContain(Carl, EnemyDirector.instance.debugNoVision);
+        Assert.DoesNotContain(CarlSteamId, EnemyDirector.instance.debugNoVision);
 
         w.Run("click Host");
         w.Run("click Unlimited stamina");
@@ -74,7 +74,7 @@ public class PlayerToolsTests
     public void GuestRefusesDamageForSevenSecondsOfAHostGrantOnly()
     {
         using var w = World.Start("guest");
-        w.Run("join Bob " + Bob + " mod");
+        w.Run("join Bob " + BobSteamId + " mod");
         w.Run("event Bob 173 \"bravinex.repo.noxaraadminmenu\" true true");
         Assert.Contains("health 90/100", w.Run("hurt me 10"));
         w.Run("event 1 173 \"bravinex.repo.noxaraadminmenu\" true true");
@@ -87,8 +87,8 @@ public class PlayerToolsTests
     public void UpgradeEditorChangesLevelsWithinTheMaximum()
     {
         using var w = Host("click Bob", "click Show upgrades", "click Health > +", "click Health > +", "slide Speed 7");
-        Assert.Equal(2, Level("playerUpgradeHealth", Bob));
-        Assert.Equal(7, Level("playerUpgradeSpeed", Bob));
+        Assert.Equal(2, Level("playerUpgradeHealth", BobSteamId));
+        Assert.Equal(7, Level("playerUpgradeSpeed", BobSteamId));
         Assert.Contains("upgrades Health 2, Speed 7", w.Run("state"));
 
         w.Run("click Settings");
@@ -96,13 +96,13 @@ public class PlayerToolsTests
         w.Run("click Upgrade editor maximum > Apply");
         w.Run("click Players");
         w.Run("slide Strength 9");
-        Assert.Equal(3, Level("playerUpgradeStrength", Bob));
+        Assert.Equal(3, Level("playerUpgradeStrength", BobSteamId));
         Assert.Contains("disabled", w.Run("click Strength > +"));
         w.Run("click Speed > −");
-        Assert.Equal(6, Level("playerUpgradeSpeed", Bob));
+        Assert.Equal(6, Level("playerUpgradeSpeed", BobSteamId));
         w.Run("click Health > −");
         w.Run("click Health > −");
-        Assert.Equal(0, Level("playerUpgradeHealth", Bob));
+        Assert.Equal(0, Level("playerUpgradeHealth", BobSteamId));
         Assert.Contains("disabled", w.Run("click Health > −"));
     }
 
@@ -133,23 +133,23 @@ public class PlayerToolsTests
     [Fact]
     public void PrivateNoteIsSavedRestoredAndDeleted()
     {
-        using var w = Host("click Bob", "type note-" + Bob + " \"Good hauler\"", "click Save note");
+        using var w = Host("click Bob", "type note-" + BobSteamId + " \"Good hauler\"", "click Save note");
         string file = Path.Combine(w.Folder, "config", "bravinex.repo.noxaraadminmenu.notes.tsv");
-        Assert.Contains(Bob + "\tGood hauler", File.ReadAllText(file));
+        Assert.Contains(BobSteamId + "\tGood hauler", File.ReadAllText(file));
         w.Run("restart");
         w.Run("key F8");
         w.Run("click Bob");
-        Assert.Contains("note-" + Bob + ": Good hauler", w.Run("screen"));
-        w.Run("type note-" + Bob + " \"\"");
+        Assert.Contains("note-" + BobSteamId + ": Good hauler", w.Run("screen"));
+        w.Run("type note-" + BobSteamId + " \"\"");
         w.Run("click Save note");
-        Assert.DoesNotContain(Bob, File.ReadAllText(file));
+        Assert.DoesNotContain(BobSteamId, File.ReadAllText(file));
     }
 
     [Fact]
     public void HostGrantsRightsAndCarriesOutModeratorRequests()
     {
         using var w = Host("click Bob", "click [ OFF ]  Kick");
-        Assert.Contains(Bob + "\t1", File.ReadAllText(Path.Combine(w.Folder, "config", "bravinex.repo.noxaraadminmenu.moderators.tsv")));
+        Assert.Contains(BobSteamId + "\t1", File.ReadAllText(Path.Combine(w.Folder, "config", "bravinex.repo.noxaraadminmenu.moderators.tsv")));
         Assert.Equal("noxara.team.1|grant|1|", Data(Last(176)));
         Assert.Equal(new[] { 2 }, Last(176).TargetActors);
 
@@ -177,7 +177,7 @@ public class PlayerToolsTests
     public void GuestModeratorPanelSendsRequests()
     {
         using var w = World.Start("guest");
-        w.Run("join Bob " + Bob + " mod");
+        w.Run("join Bob " + BobSteamId + " mod");
         w.Run("key F8");
         w.Run("event 1 176 \"noxara.team.1\" \"grant\" 5 \"\"");
         string screen = w.Run("screen");

@@ -1,4 +1,4 @@
-// Stand-in for the BepInEx mod loader: acceptable values of a setting (AcceptableValueRange clamps, AcceptableValueList picks).
+// Stand-in for the BepInEx mod loader: acceptable values of a setting (AcceptableValueRange clamps).
 using System;
 using System.Linq;
 

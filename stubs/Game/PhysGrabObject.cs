@@ -129,7 +129,7 @@ public partial class PhysGrabObject : MonoBehaviour
         overrideKnockOutOfGrabDisableTimer = Mathf.Max(overrideKnockOutOfGrabDisableTimer, time);
     }
 
-    /// <summary>The effect shown when an object falls into a death pit (here: counted).</summary>
+    /// <summary>The effect shown when an object falls into a death pit (here: nothing is shown).</summary>
     public void DeathPitEffectCreate()
     {
     }

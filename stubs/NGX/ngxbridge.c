@@ -27,6 +27,7 @@
 #define INVALID_PARAMETER ((int)0xBAD00005u)
 #define NOT_INITIALIZED ((int)0xBAD00007u)
 #define MISSING_INPUT ((int)0xBAD0000Au)
+#define OUT_OF_GPU_MEMORY ((int)0xBAD0000Du)
 
 typedef struct Feature {
     uint32_t renderW, renderH;
@@ -90,7 +91,7 @@ EXPORT void *NGXBridge_NeuralCreate(uint32_t outW, uint32_t outH, uint32_t rende
         return NULL;
     }
     Feature *f = calloc(1, sizeof *f);
-    if (!f) { *result = (int)0xBAD0000Du; return NULL; }
+    if (!f) { *result = OUT_OF_GPU_MEMORY; return NULL; }
     f->renderW = renderW; f->renderH = renderH;
     (void)intensity; (void)detail; (void)lighting; (void)autoMask;
     f->next = features;

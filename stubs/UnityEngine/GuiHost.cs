@@ -277,8 +277,8 @@ namespace UnityEngine
 
         /// <summary>
         /// The last frame's drawing as text lines: window titles as "== title ==", labels as their text, buttons as
-        /// [text] (disabled ones as [text] (disabled)), toggles as [x]/[ ] text, fields as name: value, sliders as
-        /// label: value. Controls laid out in one GUILayout row share a line.
+        /// [text] (disabled ones as [text] (disabled)), fields as name: value, sliders as label: value. Controls laid
+        /// out in one GUILayout row share a line.
         /// </summary>
         public static string[] Screen()
         {

@@ -153,7 +153,7 @@ namespace UnityEngine
         internal static Rect Place(float width, float height, GUILayoutOption[] options, bool stretchWidth)
         {
             var g = Top;
-            float fixedW = -1, fixedH = -1, minW = -1, maxW = -1, minH = -1, maxH = -1;
+            float fixedW = -1, fixedH = -1, minW = -1, minH = -1;
             bool? expandW = null;
             if (options != null)
                 foreach (var o in options)
@@ -164,9 +164,7 @@ namespace UnityEngine
                         case GUILayoutOption.Type.FixedWidth: fixedW = o.value; break;
                         case GUILayoutOption.Type.FixedHeight: fixedH = o.value; break;
                         case GUILayoutOption.Type.MinWidth: minW = o.value; break;
-                        
                         case GUILayoutOption.Type.MinHeight: minH = o.value; break;
-                        
                         case GUILayoutOption.Type.StretchWidth: expandW = o.value != 0; break;
                     }
                 }
@@ -174,7 +172,6 @@ namespace UnityEngine
             if (fixedW < 0)
             {
                 if (minW >= 0) w = Mathf.Max(w, minW);
-                if (maxW >= 0) w = Mathf.Min(w, maxW);
                 // Stretching fills a column; in a row only ExpandWidth(true) takes what is left of the row.
                 if ((expandW ?? stretchWidth) && !g.Horizontal) w = Mathf.Max(w, g.Width);
                 else if (expandW == true) w = Mathf.Max(w, g.Width - g.Cursor);
@@ -183,7 +180,6 @@ namespace UnityEngine
             if (fixedH < 0)
             {
                 if (minH >= 0) h = Mathf.Max(h, minH);
-                if (maxH >= 0) h = Mathf.Min(h, maxH);
             }
             Rect r = Advance(g, w, h);
             s_LineForNext = g.Horizontal ? g.Line : 0;

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: XR settings (no headset here unless the host says so).
+// Stand-in for the Unity engine: XR settings (no headset here).
 namespace UnityEngine.XR
 {
     public static class XRSettings
@@ -6,7 +6,7 @@ namespace UnityEngine.XR
         static XRSettings() { EngineHost.Resetting += () => { enabled = false; isDeviceActive = false; }; }
 
         public static bool enabled { get; set; }
-        /// <summary>True when a headset is active; the host sets it (HostSetDevice).</summary>
+        /// <summary>True when a headset is active; never here.</summary>
         public static bool isDeviceActive { get; private set; }
     }
 }
