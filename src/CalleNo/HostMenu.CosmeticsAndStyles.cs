@@ -60,7 +60,7 @@ public sealed partial class HostMenu : BaseUnityPlugin
     readonly int[] teamUpgrades = new int[Upgrades.Length];
     readonly Dictionary<string, int[]> teamCredits = new(StringComparer.Ordinal);
     readonly Dictionary<int, Orb> enemyOrbs = new();
-    readonly HashSet<(int enemy, int target)> orbContacts = new();
+    readonly HashSet<(int lowerView, int higherView)> orbContacts = new();
     readonly SortedDictionary<int, string> equipmentNames = new();
     readonly HashSet<int> god = new(), noTumble = new(), noTarget = new(), unlimitedStamina = new();
 

@@ -513,8 +513,8 @@ namespace CalleNo
             }
             foreach (var contact in orbContacts)
             {
-                if (!enemyOrbs.TryGetValue(contact.Item1, out var firstOrb) ||
-                    !enemyOrbs.TryGetValue(contact.Item2, out var secondOrb) ||
+                if (!enemyOrbs.TryGetValue(contact.lowerView, out var firstOrb) ||
+                    !enemyOrbs.TryGetValue(contact.higherView, out var secondOrb) ||
                     !firstOrb.IsValid || !secondOrb.IsValid ||
                     !firstOrb.Value.dollarValueSet || !secondOrb.Value.dollarValueSet)
                 {
